@@ -1,0 +1,10 @@
+namespace App.Theming
+{
+    using System.Text.Json.Serialization;
+
+    [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower, WriteIndented = true)]
+    [JsonSerializable(typeof(global::RalmeRo.App.Services.AppStateData))]
+    internal sealed partial class AppStateJsonContext : JsonSerializerContext
+    {
+    }
+}
