@@ -1,4 +1,60 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
 namespace RalmeRo.Contracts;
+
+/// <summary>
+/// Requests are read through this base type; each "type" string must stay unique and match what
+/// both ends expect.
+/// </summary>
+[JsonPolymorphic(TypeDiscriminatorPropertyName = "type"),
+ JsonDerivedType(typeof(StartRequest), "start"),
+ JsonDerivedType(typeof(StopRequest), "stop"),
+ JsonDerivedType(typeof(StatusRequest), "status"),
+ JsonDerivedType(typeof(StatsRequest), "stats"),
+ JsonDerivedType(typeof(FlowsRequest), "flows"),
+ JsonDerivedType(typeof(ProbeRequest), "probe"),
+ JsonDerivedType(typeof(SetConfigRequest), "set_config"),
+ JsonDerivedType(typeof(ReloadRequest), "reload"),
+ JsonDerivedType(typeof(ReconnectRequest), "reconnect"),
+ JsonDerivedType(typeof(OutboundTestRequest), "outbound_test"),
+ JsonDerivedType(typeof(OutboundParseRequest), "outbound_parse"),
+ JsonDerivedType(typeof(DomainCheckRequest), "domain_check"),
+ JsonDerivedType(typeof(SetStartupRequest), "set_startup"),
+ JsonDerivedType(typeof(PauseRequest), "pause"),
+ JsonDerivedType(typeof(ResumeRequest), "resume"),
+ JsonDerivedType(typeof(DebugLogClearRequest), "debug_log_clear"),
+ JsonDerivedType(typeof(PluginStatusRequest), "plugin_status"),
+ JsonDerivedType(typeof(PluginSetRequest), "plugin_set"),
+ JsonDerivedType(typeof(PluginUpdateRequest), "plugin_update")]
+public abstract record PipeRequest
+{
+    public int Id { get; init; }
+}
+
+public sealed record StartRequest : PipeRequest;
+
+public sealed record StopRequest : PipeRequest;
+
+public sealed record StatusRequest : PipeRequest;
+
+public sealed record StatsRequest : PipeRequest;
+
+public sealed record FlowsRequest : PipeRequest
+{
+    public ulong AfterId { get; init; }
+    public uint Max { get; init; }
+}
+
+public sealed record ProbeRequest : PipeRequest
+{
+    public JsonElement Request { get; init; }
+}
+
+public sealed record SetConfigRequest : PipeRequest
+{
+    public JsonElement? Config { get; init; }
+}
 
 public sealed record ReloadRequest : PipeRequest;
 
