@@ -20,7 +20,7 @@ sealed class LatencyTestPanel : UserControl
     public LatencyTestPanel(Func<(ProxyProfile, ProxySecrets)?> source, bool compact)
     {
         _source = source; _compact = compact;
-        _button = compact ? UiFactory.CreateIconButton("\uE768", Strings.Get("VpnPingTest"), 16, "#FF007AFF") : UiFactory.CreateIconTextButton(Strings.Get("VpnPingTest"), "\uE768");
+        _button = compact ? UiFactory.CreateIconButton("\uE768", Strings.Get("VpnPingTest"), 16) : UiFactory.CreateIconTextButton(Strings.Get("VpnPingTest"), "\uE768");
         _button.Click += this.OnTestClick;
         _panel.Children.Add(_result);
         _panel.Children.Add(_button);
@@ -63,11 +63,11 @@ sealed class LatencyTestPanel : UserControl
         // Logged after the catch so every finished test is counted, whether it succeeded or not.
         Analytics.Log("VpnPingTest", ("result", failed ? "fail" : "ok"));
         // When failed is false, latency is non-null, so the 0 fallback is never shown.
-        string text = failed ? _compact ? "VpnPingFailedShort" : Strings.Get("VpnPingFailed") : Strings.Format("VpnPingMs", latency ?? 0);
+        string text = failed ? _compact ? Strings.Get("VpnPingFailedShort") : Strings.Get("VpnPingFailed") : Strings.Format("VpnPingMs", latency ?? 0);
         TextBlock block = new()
         {
             Text = text, FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = PremiumUi.Brush(failed ? "#FFFF3B30" : "#FF007AFF"), VerticalAlignment = VerticalAlignment.Center,
+            Foreground = failed ? ThemePalette.Danger : ThemePalette.MintDeep, VerticalAlignment = VerticalAlignment.Center,
         };
         if (failed && _compact)
         {

@@ -19,7 +19,7 @@ namespace App.Theming;
 internal sealed class ProxyEditorDialog
 {
     const string TransportTcp = "tcp";
-    const string TransportWebSocket = "ws";
+    const string TransportWebSocket = "websocket";
 
     public static async Task ShowProxyEditorAsync(
         FrameworkElement anchor, ProxyProfile? existing = null,
@@ -190,7 +190,7 @@ internal sealed class ProxyEditorDialog
 
         _importError = UiFactory.CreateSubtleText("");
         _importError.Visibility = Visibility.Collapsed;
-        var importButton = PremiumUi.Soft(Strings.Get("settings_routing_import"), "PanelBackgroundBrush");
+        var importButton = PremiumUi.Soft(Strings.Get("settings_routing_import"));
         importButton.Flyout = ProxyImportMenus.BuildImportMenu(importButton, false, ReportMessage, ReportError);
         ToolTipService.SetToolTip(importButton, ProxyImportMenus.GetToggleLabel(false));
         var importRow = new StackPanel { Spacing = 6 };

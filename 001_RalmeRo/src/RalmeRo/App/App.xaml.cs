@@ -108,7 +108,7 @@ namespace RalmeRo.App
             Account.Start();
             // Skip(1) drops the executable path.
             var launchArgs = Environment.GetCommandLineArgs().Skip(1).ToList();
-            var startMinimized = launchArgs.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase));
+            var startMinimized = launchArgs.Any(a => a.Equals(global::App.Theming.StartupRegistration.BackgroundArgument, StringComparison.OrdinalIgnoreCase));
             var launchLink = DeepLink.FindInArguments(launchArgs);
             if (!startMinimized) ShowMainWindow();
             // A minimized launch skips both the window and onboarding; a deep link still opens the

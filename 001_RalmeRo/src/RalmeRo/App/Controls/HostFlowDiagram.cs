@@ -66,8 +66,7 @@ public sealed class HostFlowDiagram : UserControl
         apps.Children.Add(buckets);
         apps.Children.Add(Pill("\uE981", Strings.Get("Diagram.TunnelInterface"), Brush("TextFillColorSecondaryBrush")));
         apps.Children.Add(FlowConnector(true));
-        // The subtitle is passed as the literal key text, not through Strings.Get.
-        apps.Children.Add(P("\uE72B", Strings.Get("Diagram.Allowed"), "Diagram.Blocked", Muted()));
+        apps.Children.Add(P("\uE72B", Strings.Get("Diagram.Allowed"), Strings.Get("Diagram.Blocked"), Muted()));
         root.Children.Add(Section(Strings.Get("Diagram.AppsTitle"), apps));
 
         root.Children.Add(FlowConnector(false));

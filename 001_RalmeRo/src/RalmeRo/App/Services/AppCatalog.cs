@@ -160,7 +160,7 @@ public static partial class AppCatalog
             // Checks whether GetLogoAsRandomAccessStreamReference is available on this system;
             // when it is not, the logo is read from the package's Logo file path instead.
             if (ApiInformation.IsMethodPresent(
-                "Windows.Storage.StorageFile", "GetLogoAsRandomAccessStreamReference"))
+                "Windows.ApplicationModel.Package", "GetLogoAsRandomAccessStreamReference"))
             {
                 fileStream = await package
                     .GetLogoAsRandomAccessStreamReference(new Windows.Foundation.Size(32, 32))

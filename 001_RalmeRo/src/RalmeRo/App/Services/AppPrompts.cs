@@ -119,7 +119,7 @@ public sealed class AppPrompts
         // Forced, so a manual check prompts even when the window is not reported in front and even
         // for an already-prompted optional version.
         await ShowUpdatePromptAsync(manifest, kind, force: true);
-        return Strings.Format("Status_Key_UpdateAvailable", manifest.Latest ?? "Fallback_Ellipsis");
+        return Strings.Format("Status_Key_UpdateAvailable", manifest.Latest ?? Strings.Get("Fallback_Ellipsis"));
     }
 
     private async Task CheckAsync()
@@ -435,7 +435,7 @@ public sealed class AppPrompts
             Title = Strings.Get(required ? "Update_Required_Title" : "Update_Optional_Title"),
             Content = Strings.Get(required ? "Update_Required_Body" : "Update_Optional_Body"),
             PrimaryButtonText = Strings.Get("Update_Action"),
-            CloseButtonText = required ? "Fallback_Ellipsis" : Strings.Get("Update_Later"),
+            CloseButtonText = required ? Strings.Get("Fallback_Ellipsis") : Strings.Get("Update_Later"),
             DefaultButton = ContentDialogButton.Primary,
             FlowDirection = AppLanguage.FlowDirection,
         };
@@ -451,7 +451,7 @@ public sealed class AppPrompts
             installing = await UpdateService.DownloadAndInstallAsync(manifest);
             if (!installing)
             {
-                dialog.Content = Strings.Get("Update_Body");
+                dialog.Content = Strings.Get(required ? "Update_Required_Body" : "Update_Optional_Body");
                 dialog.IsPrimaryButtonEnabled = true;
                 args.Cancel = true;
             }

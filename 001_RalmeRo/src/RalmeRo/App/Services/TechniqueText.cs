@@ -10,9 +10,9 @@ namespace RalmeRo.App.Services;
 /// </summary>
 public static class TechniqueText
 {
-    /// <summary>Describes a list of technique-detail objects (each
-    /// <c>{"technique": ..., "param": <string|number>}</c>); objects without a
-    /// string <c>technique</c> member are skipped.</summary>
+    /// <summary>Describes a list of step objects (each
+    /// <c>{"op": ..., "pos": <string|number>}</c>); objects without a
+    /// string <c>op</c> member are skipped.</summary>
     public static string Describe(IEnumerable<JsonElement> steps)
     {
         // Collected first so the separator goes only between steps, never at either end.
@@ -22,7 +22,7 @@ public static class TechniqueText
             // Non-object entries, a missing technique, or a non-string one are skipped rather than
             // thrown on, so one malformed step never hides the others.
             if (element.ValueKind != JsonValueKind.Object
-                || !element.TryGetProperty("technique", out var techEl)
+                || !element.TryGetProperty("op", out var techEl)
                 || techEl.ValueKind != JsonValueKind.String)
             {
                 continue;
@@ -33,7 +33,7 @@ public static class TechniqueText
             var display = Strings.Get("technique_" + technique, technique);
             // JSON has one number type (no Int/Double split) — a bare number
             // is written out as it appears on the wire.
-            string param = element.TryGetProperty("param", out var paramEl)
+            string param = element.TryGetProperty("pos", out var paramEl)
                 ? paramEl.ValueKind switch
                 {
                     JsonValueKind.String => paramEl.GetString() ?? "",

@@ -31,7 +31,7 @@ public static class FlowInfo
         // Drop is checked first, so a dropped flow counts as Blocked even when it also carries an
         // error. Error then wins over Proxy, so a failed desync shows as Error, not Desync.
         if (f.Action == Verdict.Drop) return FlowKind.Blocked;
-        if (f.Error is not null) return FlowKind.Error;
+        if (!string.IsNullOrEmpty(f.Error)) return FlowKind.Error;
         // Every verdict other than Drop and Proxy lands in Direct.
         return f.Action == Verdict.Proxy ? FlowKind.Desync : FlowKind.Direct;
     }
@@ -73,7 +73,7 @@ public static class FlowInfo
         var noData = f.Action == Verdict.Proxy && f.BytesDown == 0 &&
             (f.Close is "unreplied" or "rst");
         // A null Retries fails the pattern, so only a reported count above zero flags the flow.
-        return f.Error is not null || f.Fallback is not null || (f.Retries is > 0) || noData;
+        return !string.IsNullOrEmpty(f.Error) || !string.IsNullOrEmpty(f.Fallback) || (f.Retries is > 0) || noData;
     }
 
     /// <summary>The program a flow belongs to, grouped on its stable key - the full path, where the worker reported one.</summary>
@@ -182,15 +182,15 @@ public static class FlowInfo
     }
 
     /// <summary>A flow's own clock (Unix milliseconds), in this user's time, in the given format; empty when the time is missing or out of range.</summary>
-    public static string Clock(long unixMs, string format)
+    public static string Clock(long unixSeconds, string format)
     {
         // Zero or negative means the worker sent no time. It shows as empty rather than as 1970.
-        if (unixMs <= 0) return "";
+        if (unixSeconds <= 0) return "";
         try
         {
-            // Milliseconds beyond what DateTimeOffset can hold throw. They are caught below and
+            // Seconds beyond what DateTimeOffset can hold throw. They are caught below and
             // shown as empty.
-            return DateTimeOffset.FromUnixTimeMilliseconds(unixMs).ToLocalTime().ToString(format, CultureInfo.CurrentCulture);
+            return DateTimeOffset.FromUnixTimeSeconds(unixSeconds).ToLocalTime().ToString(format, CultureInfo.CurrentCulture);
         }
         catch (ArgumentOutOfRangeException)
         {

@@ -606,12 +606,12 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
 
     private void OnSettingsChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(AppSettings.LogVerbosity))
+        if (e.PropertyName == nameof(AppSettings.DebugLog))
         {
-            OnPropertyChanged(nameof(AppSettings.LogVerbosity));
+            OnPropertyChanged(nameof(AppSettings.DebugLog));
         }
         // Only these two settings feed the status cards through their descriptions.
-        if (e.PropertyName is nameof(AppSettings.PauseMinutes) or nameof(AppSettings.DnsChoice))
+        if (e.PropertyName is nameof(AppSettings.PauseMinutes) or nameof(AppSettings.SelectedProviders))
         {
             RefreshStatusCards();
         }

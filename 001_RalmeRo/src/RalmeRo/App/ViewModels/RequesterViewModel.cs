@@ -116,8 +116,8 @@ public sealed partial class RequesterViewModel : ObservableObject
         [Strings.Get(Strings.RequesterAnyProto), Strings.Get(Strings.RequesterTcp), Strings.Get(Strings.RequesterUdp)];
 
     public IReadOnlyList<string> SortChoices { get; } =
-        [Strings.Get(Strings.RequesterSortNewest), Strings.Get(Strings.RequesterSortName),
-         Strings.Get(Strings.RequesterSortTraffic)];
+        [Strings.Get(Strings.RequesterSortNewest), Strings.Get(Strings.RequesterSortTraffic),
+         Strings.Get(Strings.RequesterSortName)];
 
     // --- paused ---
     public bool IsPaused
@@ -378,7 +378,7 @@ public sealed partial class RequesterViewModel : ObservableObject
     public void SetAppBlocked(string app, bool blocked)
     {
         if (_settings.SetAppBlocked(app, blocked))
-            Analytics.RequesterRule("app", blocked);
+            Analytics.RequesterRule(RequesterRuleEvent.AppBlock, blocked);
     }
 
     public void ShowOnlyApp(string app)

@@ -47,7 +47,7 @@ public sealed class AccountSectionView : UserControl
             Width = 32, Height = 32, CornerRadius = new CornerRadius(10),
             Child = new FontIcon { Glyph = SharedUi.IconShield, Style = (Style)Application.Current.Resources["IconBadgeIconStyle"] },
         });
-        var title = PremiumUi.Text(Strings.Get("Account"), SharedUi.TextPrimaryBrush, false);
+        var title = PremiumUi.Text(Strings.Get("Account"), "GmBody", false);
         title.FontSize = 17;
         title.VerticalAlignment = VerticalAlignment.Center;
         icon.Children.Add(title);
@@ -59,7 +59,7 @@ public sealed class AccountSectionView : UserControl
         var key = account.ErrorKey ?? _note;
         if (key != null)
         {
-            var noteBlock = PremiumUi.Text(Strings.Get(key), SharedUi.TextPrimaryBrush, true);
+            var noteBlock = PremiumUi.Text(Strings.Get(key), "GmBody", true);
             noteBlock.Foreground = PremiumUi.Brush(account.ErrorKey != null ? SharedUi.DangerBrush : SharedUi.AccentBrush);
             body.Children.Add(noteBlock);
         }
@@ -68,7 +68,7 @@ public sealed class AccountSectionView : UserControl
 
     private void AddSignedOut(StackPanel body, AccountService account)
     {
-        body.Children.Add(PremiumUi.Text(Strings.Get("Signed out / purge when off"), SharedUi.TextSecondaryBrush, true));
+        body.Children.Add(PremiumUi.Text(Strings.Get("Signed out / purge when off"), "GmCaption", true));
 
         // While a browser sign-in is pending, the provider buttons are replaced by a progress row
         // with Cancel, so a second sign-in cannot be started from here.
@@ -79,7 +79,7 @@ public sealed class AccountSectionView : UserControl
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.Children.Add(new ProgressRing { IsActive = true, Width = 20, Height = 20 });
-            var hint = PremiumUi.Text(Strings.Get("Waiting for browser sign in"), SharedUi.TextPrimaryBrush, true);
+            var hint = PremiumUi.Text(Strings.Get("Waiting for browser sign in"), "GmBody", true);
             hint.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(hint, 1);
             row.Children.Add(hint);
@@ -101,7 +101,7 @@ public sealed class AccountSectionView : UserControl
             body.Children.Add(apple);
             body.Children.Add(email);
         }
-        body.Children.Add(PremiumUi.Text(Strings.Get("Opens your browser, signs in, and returns here."), SharedUi.TextSecondaryBrush, true));
+        body.Children.Add(PremiumUi.Text(Strings.Get("Opens your browser, signs in, and returns here."), "GmCaption", true));
         body.Children.Add(PremiumUi.Divider());
         AddPremiumStatus(body, account);
     }
@@ -111,7 +111,7 @@ public sealed class AccountSectionView : UserControl
         var status = account.Account;
         var signed = new StackPanel { Spacing = 2 };
         // Falls back to Uid when the email is empty, so the line always names the account.
-        var email = PremiumUi.Text(Strings.Format("Signed in as {0}", status.Email.Length > 0 ? status.Email : status.Uid), SharedUi.TextPrimaryBrush, true);
+        var email = PremiumUi.Text(Strings.Format("Signed in as {0}", status.Email.Length > 0 ? status.Email : status.Uid), "GmBody", true);
         email.IsTextSelectionEnabled = true;
         signed.Children.Add(email);
         // Only Google and Apple get a display name; any other provider value, including email,
@@ -122,7 +122,7 @@ public sealed class AccountSectionView : UserControl
             WebKeys.ProviderApple => "Apple",
             _ => Strings.Get("Unknown"),
         };
-        signed.Children.Add(PremiumUi.Text(Strings.Format("Provider {0}", provider), SharedUi.TextSecondaryBrush, true));
+        signed.Children.Add(PremiumUi.Text(Strings.Format("Provider {0}", provider), "GmCaption", true));
         body.Children.Add(signed);
         body.Children.Add(PremiumUi.Divider());
 
@@ -151,8 +151,8 @@ public sealed class AccountSectionView : UserControl
         var grid = new Grid { ColumnSpacing = 12 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        grid.Children.Add(PremiumUi.Text(Strings.Get("Premium"), SharedUi.TextPrimaryBrush, true));
-        var value = PremiumUi.Text(PremiumUi.StatusText(account), account.IsPremium ? SharedUi.TextPrimaryBrush : SharedUi.TextSecondaryBrush, true);
+        grid.Children.Add(PremiumUi.Text(Strings.Get("Premium"), "GmBody", true));
+        var value = PremiumUi.Text(PremiumUi.StatusText(account), account.IsPremium ? "GmBody" : "GmCaption", true);
         value.HorizontalAlignment = HorizontalAlignment.Right;
         value.TextAlignment = TextAlignment.Right;
         if (account.IsPremium) value.Foreground = PremiumUi.Brush(SharedUi.AccentBrush);
@@ -230,7 +230,7 @@ public sealed class AccountSectionView : UserControl
             RequestedTheme = ActualTheme,
             FlowDirection = AppLanguage.FlowDirection,
             Title = Strings.Get("Delete your account?"),
-            Content = PremiumUi.Text(Strings.Get("Your account and all stored data will be permanently deleted."), SharedUi.TextSecondaryBrush, true),
+            Content = PremiumUi.Text(Strings.Get("Your account and all stored data will be permanently deleted."), "GmCaption", true),
             PrimaryButtonText = Strings.Get("Delete account"),
             CloseButtonText = Strings.Get("Cancel"),
             DefaultButton = ContentDialogButton.Close,
@@ -261,7 +261,7 @@ public sealed class AccountSectionView : UserControl
                     RequestedTheme = ActualTheme,
                     FlowDirection = AppLanguage.FlowDirection,
                     Title = Strings.Get("Delete account"),
-                    Content = PremiumUi.Text(Strings.Get("Sign in again to confirm account deletion."), SharedUi.TextSecondaryBrush, true),
+                    Content = PremiumUi.Text(Strings.Get("Sign in again to confirm account deletion."), "GmCaption", true),
                     PrimaryButtonText = Strings.Get("Sign in again"),
                     CloseButtonText = Strings.Get("Cancel"),
                     DefaultButton = ContentDialogButton.Primary,

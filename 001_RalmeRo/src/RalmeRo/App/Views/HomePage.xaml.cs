@@ -163,7 +163,7 @@ namespace RalmeRo.App.Views
             => App.Current?.ShowLearnPage();
 
         private void OnWarningClick(object sender, RoutedEventArgs e)
-            => App.Current?.MainWindowInstance?.ShowTab("logs");
+            => App.Current?.MainWindowInstance?.ShowTab("requester");
 
         private void GoSettings(object sender, RoutedEventArgs e)
             => App.Current?.MainWindowInstance?.ShowTab("settings");

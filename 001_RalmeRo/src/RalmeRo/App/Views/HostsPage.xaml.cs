@@ -233,7 +233,7 @@ public sealed partial class HostsPage : Page
         name.TextTrimming = TextTrimming.CharacterEllipsis;
         name.TextReadingOrder = TextReadingOrder.DetectFromContent;
         text.Children.Add(name);
-        var ips = PremiumUi.Text("Hosts_IpsPrefix" + string.Join("Hosts_IpSeparator", entry.Ips), 12);
+        var ips = PremiumUi.Text(Strings.Get("Hosts_IpsPrefix") + string.Join(Strings.Get("Hosts_IpSeparator"), entry.Ips), 12);
         ips.TextTrimming = TextTrimming.CharacterEllipsis;
         ips.TextReadingOrder = TextReadingOrder.DetectFromContent;
         text.Children.Add(ips);
@@ -295,7 +295,7 @@ public sealed partial class HostsPage : Page
         var delete2 = UiFactory.CreateConfirmButton(Strings.Get("Hosts_Delete"), () => _settings?.DeleteHost(entry.Name));
         // The accessible name joins the delete label with the host name, so each row's delete
         // button can be told apart.
-        AutomationProperties.SetName(delete2, Strings.Get("Hosts_Delete") + "Hosts_StatusPrefix" + entry.Name);
+        AutomationProperties.SetName(delete2, Strings.Get("Hosts_Delete") + Strings.Get("Hosts_StatusPrefix") + entry.Name);
         Grid.SetColumn(delete2, 2);
         grid.Children.Add(delete2);
 

@@ -18,8 +18,7 @@ public sealed partial class LearnPage : Page
     private void BuildContent()
     {
         var backPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        var backButton = UiFactory.CreateIconButton("\uE72B", Strings.Get("learnBack", null), 16,
-            "learnBackA11yName");
+        var backButton = UiFactory.CreateIconButton("\uE72B", Strings.Get("learnBackA11yName"), 16);
         // The back arrow is flipped in right-to-left layouts so it keeps pointing backwards. This
         // only applies when the button's content is a FontIcon.
         if (backButton.Content is FontIcon icon) icon.MirroredWhenRightToLeft = true;

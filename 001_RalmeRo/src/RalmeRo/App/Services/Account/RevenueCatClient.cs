@@ -169,8 +169,8 @@ public sealed class RevenueCatClient
             if (!root.TryGetProperty("subscriber", out var sub) || sub.ValueKind != JsonValueKind.Object)
                 throw new JsonException("missing subscriber");
 
-            // The response's last_seen_at, or the local clock.
-            var serverNow = Date(root, "last_seen_at") ?? localNow;
+            // The response's request_date, or the local clock.
+            var serverNow = Date(root, "request_date") ?? localNow;
 
             // The management link is kept only when it is an absolute https URI. Any other value
             // becomes null, not an error.
@@ -266,7 +266,7 @@ public sealed class RevenueCatClient
         }
 
         /// <summary>The <b>current</b> offering's packages each paired with its
-        /// <c>store_product_identifier</c> (null when missing), in configured order.
+        /// <c>platform_product_identifier</c> (null when missing), in configured order.
         /// Empty when no current offering is set.</summary>
         public static IReadOnlyList<(string Package, string? Product)> CurrentPackageProducts(
             string json)
@@ -295,7 +295,7 @@ public sealed class RevenueCatClient
                         if (pkgId == null || pkgId.Length == 0) continue;
                         // A missing or non-string product id is kept as null, so the package still
                         // appears. PlanPackage then cannot match it exactly.
-                        string? product = pkg.TryGetProperty("store_product_identifier", out var sp)
+                        string? product = pkg.TryGetProperty("platform_product_identifier", out var sp)
                                           && sp.ValueKind == JsonValueKind.String ? sp.GetString() : null;
                         list.Add((pkgId, product));
                     }

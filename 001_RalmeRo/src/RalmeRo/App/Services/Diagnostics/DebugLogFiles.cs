@@ -19,14 +19,14 @@ public static class DebugLogFiles
     /// <summary>Platform tag every log header carries.</summary>
     public const string Platform = "Windows";
 
-    /// <summary>Combined byte size of the .log.1 rollover and the main log
+    /// <summary>Combined byte size of the .1 rollover and the main log
     /// (either file may be missing).</summary>
     public static long TotalSize(string path) =>
-        FileSize(path + ".log.1") + FileSize(path);
+        FileSize(path + ".1") + FileSize(path);
 
-    /// <summary>True when either the .log.1 rollover or the main .log exists.</summary>
+    /// <summary>True when either the .1 rollover or the main .log exists.</summary>
     public static bool Exists(string path) =>
-        File.Exists(path) || File.Exists(path + ".log.1");
+        File.Exists(path) || File.Exists(path + ".1");
 
     /// <summary>An unreadable or missing file counts as 0.</summary>
     private static long FileSize(string path)
@@ -65,7 +65,7 @@ public static class DebugLogFiles
         return builder.ToString();
     }
 
-    /// <summary>Writes header plus the .log.1 rollover and/or main .log into
+    /// <summary>Writes header plus the .1 rollover and/or main .log into
     /// destination (created or truncated), streaming each file; returns the
     /// number of log bytes copied, 0 when there was no log.</summary>
     public static long WriteBundle(string path, string header, string destination)
@@ -80,7 +80,7 @@ public static class DebugLogFiles
         outCore.Write(headerBytes);
 
         // The rollover is written first so older lines come before newer ones.
-        foreach (var current in new[] { path + ".log.1", path })
+        foreach (var current in new[] { path + ".1", path })
         {
             FileStream source;
             // Only a missing file is skipped; other open errors reach the caller.

@@ -31,7 +31,7 @@ public static class FlowOutcomes
     {
         // A block wins over any error, and an error with no known kind maps to Other.
         if (action == GtAction.Block) return FlowOutcome.Blocked;
-        if (error is null) return FlowOutcome.Ok;
+        if (string.IsNullOrEmpty(error)) return FlowOutcome.Ok;
         // The kind is compared against action names too, so a Block kind also maps to Blocked.
         return errorKind switch
         {

@@ -90,10 +90,10 @@ public static class MoreAppsFeed
 
             // Home is kept only when it is https; plain http is allowed for icons but not here.
             var home = Str(o["home"]);
-            apps.Add(new FeedApp(id, name,
-                home is { } s && s.StartsWith("https://", StringComparison.Ordinal) ? s : null,
+            apps.Add(new FeedApp(id, name, icon,
                 o["featured"] is JsonValue fv && fv.TryGetValue<bool>(out var f) && f,
-                i18n, icon));
+                i18n,
+                home is { } s && s.StartsWith("https://", StringComparison.Ordinal) ? s : ""));
         }
         return apps;
     }

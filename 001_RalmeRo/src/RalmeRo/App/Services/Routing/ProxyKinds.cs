@@ -32,7 +32,7 @@ namespace RalmeRo.App.Services.Routing
 
         // VLESS: значения transport/security.
         public const string TransportTcp = "tcp";
-        public const string TransportWs = "ws";
+        public const string TransportWs = "websocket";
         public const string SecurityTls = "tls";
         public const string SecurityNone = "none";
 
