@@ -139,7 +139,7 @@ public sealed class AppSettings : ObservableObject
         }
     }
 
-    /// <summary>Turns desynchronization off for all traffic.</summary>
+    /// <summary>Desynchronizes all TLS traffic; off, only the desync list.</summary>
     public bool BypassAll
     {
         get => _bypassAll;
@@ -474,32 +474,24 @@ public sealed class AppSettings : ObservableObject
 
         JsonObject cfg = new()
         {
-            ["resolver"] = new JsonObject
+            ["dns"] = new JsonObject { ["upstreams"] = dns },
+            ["strategy"] = new JsonObject
             {
-                ["dns_servers"] = dns, ["protocol"] = "tcp", ["chunk_size"] = 4096,
-            },
-            ["desync"] = new JsonObject
-            {
-                ["mode"] = _bypassAll ? "disabled" : "auto",
+                ["apply_to"] = _bypassAll ? "all-tls" : "listed",
                 ["quic"] = _blockQuic ? "block" : "allow",
                 ["steps"] = steps,
-                ["default_proxies"] = new JsonArray(),
             },
-            ["lists"] = new JsonObject
-            {
-                ["Desync"] = ToArray(DesyncList),
-                ["Reject"] = new JsonArray(),
-            },
-            ["domains"] = new JsonObject { ["block"] = ToArray(BlockList), ["allow"] = ToArray(AllowList) },
+            ["routing"] = new JsonObject { ["desync_domains"] = ToArray(DesyncList) },
+            ["user_rules"] = new JsonObject { ["block"] = ToArray(BlockList), ["allow"] = ToArray(AllowList) },
         };
 
         // Written only for a non-empty list — clearing it removes the key.
         if (_blockApps.Count > 0)
-            cfg["domains"]!["BlockApps"] = ToArray(_blockApps);
+            cfg["user_rules"]!["block_apps"] = ToArray(_blockApps);
 
         // Written only for a non-empty list — clearing it removes the key.
         if (HostsRules.ToConfig(_hosts) is { Count: > 0 } hosts)
-            cfg["domains"]!["Hosts"] = hosts;
+            cfg["user_rules"]!["hosts"] = hosts;
 
         if (_debugLog)
             cfg["debug_log"] = new JsonObject { ["capacity_bytes"] = 8L * 1024 * 1024 };
