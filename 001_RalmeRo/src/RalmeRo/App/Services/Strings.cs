@@ -19,7 +19,7 @@ public static class Strings
         {
             try
             {
-                string value = Loader.GetString(key);
+                string value = Loader.GetString(key.Replace('.', '/'));
                 if (!string.IsNullOrEmpty(value))
                     return value;
             }
