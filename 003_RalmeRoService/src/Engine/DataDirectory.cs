@@ -15,6 +15,13 @@ internal static class DataDirectory
 {
     public static void EnsureCreated()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // No Windows ACLs here: plain directories (the data directory comes with them).
+            Directory.CreateDirectory(Identifiers.RulesDirectory);
+            Directory.CreateDirectory(Identifiers.LogsDirectory);
+            return;
+        }
         var security = BuildSecurity();
         foreach (var path in new[] { Identifiers.DataDirectory, Identifiers.RulesDirectory, Identifiers.LogsDirectory })
         {
@@ -52,6 +59,12 @@ internal static class DataDirectory
         var temp = path + ".tmp";
         File.Delete(temp);
         var bytes = Encoding.UTF8.GetBytes(content);
+        if (!OperatingSystem.IsWindows())
+        {
+            File.WriteAllBytes(temp, bytes);
+            File.Move(temp, path, overwrite: true);
+            return;
+        }
         using (var stream = new FileInfo(temp).Create(
             FileMode.CreateNew,
             FileSystemRights.FullControl,

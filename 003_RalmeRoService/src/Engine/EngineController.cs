@@ -315,7 +315,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
     {
         if (!_core.IsLoaded)
         {
-            SetState(EngineState.Idle, null);
+            SetState(EngineState.Stopped, null);
             return GetStatus();
         }
 
@@ -326,7 +326,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         ResetConditions();
         if (result is CoreNotRunning or CoreOk)
         {
-            SetState(EngineState.Idle, null);
+            SetState(EngineState.Stopped, null);
         }
         else
         {
@@ -357,7 +357,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
 
             // The engine is stopped only if something is running. Pausing an idle engine still
             // records the pause and pushes the status.
-            if (GetStatus().State != EngineState.Idle)
+            if (GetStatus().State != EngineState.Stopped)
             {
                 await StopCoreLockedAsync("pause").ConfigureAwait(false);
             }
@@ -413,7 +413,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         try
         {
             var current = GetStatus().State;
-            // Reconnect acts only on a running engine. Idle, Error, Starting and Stopping states
+            // Reconnect acts only on a running engine. Stopped, Error, Starting and Stopping states
             // return the status unchanged.
             if (current is not EngineState.Running)
             {
@@ -526,11 +526,11 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
             }
 
             // The config has been saved, or checked to load, before this point. With no running
-            // engine, Applied is false and the next start picks the config up.
+            // engine, Reloaded is false and the next start picks the config up.
             if (GetStatus().State != EngineState.Running || !_core.IsStarted)
             {
                 // Nothing running to reload; the next start reads the saved config.
-                return new ConfigAppliedMessage(saved, Applied: false);
+                return new ConfigAppliedMessage(saved, Reloaded: false, Rc: null);
             }
 
             var result = await ReloadLockedAsync(configObject).ConfigureAwait(false);
@@ -1380,7 +1380,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
             _error = error;
             // Leaving the running states clears the condition, so an old "unstable" or
             // "waiting_network" cannot come back on the next start.
-            if (state is EngineState.Idle or EngineState.Error)
+            if (state is EngineState.Stopped or EngineState.Error)
             {
                 _condition = null;
             }

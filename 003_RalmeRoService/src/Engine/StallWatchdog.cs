@@ -314,7 +314,7 @@ internal sealed class StallWatchdog
             ? v.GetString()
             : null;
 
-    public readonly record struct Sample(int Successes, int Failures, ulong? LastId, IReadOnlyList<string>? Failed = null);
+    public record struct Sample(int Successes, int Failures, ulong? LastId, IReadOnlyList<string>? Failed = null);
 
     public enum Action { None, NetworkChanged, Restart, Unstable, Recovered }
 }

@@ -73,6 +73,12 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
         {
             options |= PipeOptions.FirstPipeInstance;
         }
+        if (!OperatingSystem.IsWindows())
+        {
+            // A Unix domain socket here: no Windows ACL; PipePeer names the client by its pid.
+            return new NamedPipeServerStream("RalmeRo", PipeDirection.InOut, MaxInstances,
+                PipeTransmissionMode.Byte, options);
+        }
         return NamedPipeServerStreamAcl.Create(
             "RalmeRo",
             PipeDirection.InOut,
@@ -116,7 +122,7 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
             });
         void OnStateChanged(object? sender, PipeMessage message) => outbox.Writer.TryWrite(message);
         var writer = WriteLoopAsync(pipe, outbox.Reader, ct);
-        engine.StateChanged += OnStateChanged;
+        engine.Pushed += OnStateChanged;
         var detached = new List<Task>();
         try
         {
@@ -125,9 +131,9 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
                 PipeRequest? request;
                 try
                 {
-                    request = await PipeFraming.TryReadRequestAsync(pipe, ct).ConfigureAwait(false);
+                    request = await PipeFraming.ReadRequestAsync(pipe, ct).ConfigureAwait(false);
                 }
-                catch (FramingException) // oversized/malformed: drop, no spam
+                catch (InvalidDataException) // oversized/malformed: drop, no spam
                 {
                     break;
                 }
@@ -156,8 +162,7 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
                     break;
                 }
                 // Quick requests are answered inline, in order.
-                if (request is Status or Health or Diagnostics
-                    or RestoreActiveProfile or GetProfiles or GetOwnership)
+                if (request is StatusRequest or StatsRequest or FlowsRequest)
                 {
                     var message = await HandleSafeAsync(request, ct).ConfigureAwait(false);
                     await outbox.Writer.WriteAsync(message with { ReplyTo = request.Id }, ct)
@@ -174,7 +179,7 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
         }
         finally
         {
-            engine.StateChanged -= OnStateChanged;
+            engine.Pushed -= OnStateChanged;
             // Replies already queued still go out: complete the outbox and give
             // the writer a bounded time to drain it.
             outbox.Writer.TryComplete();

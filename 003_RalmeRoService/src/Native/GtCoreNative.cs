@@ -24,6 +24,20 @@ internal static unsafe partial class GtCoreNative
     internal const int GtErrInternal = -99;
 
     /// <summary>
+    /// IP protocol numbers as GtFlowKey.Proto carries them.
+    /// </summary>
+    internal static class GtIpProto
+    {
+        internal const byte Tcp = 6;
+        internal const byte Udp = 17;
+    }
+
+    /// <summary>
+    /// The host-log sink NativeCore.HostLog writes to; resolved by name, and optional.
+    /// </summary>
+    internal const string HostLogExport = "gt_host_log";
+
+    /// <summary>
     /// Every symbol the core must export; keep this list in step with the imports below when adding
     /// an entry point.
     /// </summary>

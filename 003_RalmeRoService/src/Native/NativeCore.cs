@@ -62,6 +62,100 @@ internal sealed partial class NativeCore : IDisposable
     }
 
     /// <summary>
+    /// Loads the core once per process (the resolver then hands its handle to every import) and
+    /// reads its version once per instance. Never throws: a failure is left in LoadError.
+    /// </summary>
+    public unsafe bool TryLoad()
+    {
+        if (IsLoaded && Version is not null)
+            return true;
+        try
+        {
+            lock (ResolverLock)
+            {
+                if (!s_resolverInstalled)
+                {
+                    NativeLibrary.SetDllImportResolver(typeof(NativeCore).Assembly, Resolve);
+                    s_resolverInstalled = true;
+                }
+                if (!IsLoaded)
+                {
+                    // Throws with the loader's reason, which the catch below keeps.
+                    var handle = NativeLibrary.Load(LibraryPath);
+                    foreach (var name in GtCoreNative.RequiredExports)
+                    {
+                        if (!NativeLibrary.TryGetExport(handle, name, out _))
+                        {
+                            NativeLibrary.Free(handle);
+                            LoadError = $"{LibraryPath} does not export {name}.";
+                            return false;
+                        }
+                    }
+                    if (NativeLibrary.TryGetExport(handle, GtCoreNative.HostLogExport, out var log))
+                        s_gtLog = (delegate* unmanaged[Cdecl]<int, byte*, void>)log;
+                    s_libraryHandle = handle;
+                }
+            }
+            Version = PtrToString(GtCoreNative.GtVersion()) ?? "";
+            LoadError = null;
+            LogLoaded(LibraryPath, Version);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            LoadError = ex.Message;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Starts the core with callbacks into <paramref name="host"/>; returns gt_start's code. The host
+    /// handle lives until Stop, and is freed again when the start fails.
+    /// </summary>
+    public unsafe int Start(string configJson, ICoreHost host)
+    {
+        EnsureLoaded();
+        _hostHandle = GCHandle.Alloc(host);
+        var callbacks = new GtCoreNative.GtHostCallbacks
+        {
+            Ctx = GCHandle.ToIntPtr(_hostHandle),
+            PacketOut = &PacketOutThunk,
+            ProtectSocket = &ProtectSocketThunk,
+            ResolveApp = &ResolveAppThunk,
+            OnEvent = &OnEventThunk,
+            OnLog = &OnLogThunk,
+        };
+        // No TUN descriptor is handed over: the core opens its adapter itself.
+        var res = GtCoreNative.GtStart(configJson, -1, &callbacks);
+        if (res != GtCoreNative.GtOk)
+            _hostHandle.Free();
+        return res;
+    }
+
+    /// <summary>
+    /// Writes one service log line into the core's log; t_inHostLog marks the echo that OnCoreLog
+    /// drops. Never throws.
+    /// </summary>
+    public static unsafe void HostLog(int level, string message)
+    {
+        var log = s_gtLog;
+        if (log == null)
+            return;
+        t_inHostLog = true;
+        var text = (byte*)Marshal.StringToCoTaskMemUTF8(message);
+        try
+        {
+            log(level, text);
+        }
+        catch { /* журнал не должен бросать */ }
+        finally
+        {
+            Marshal.FreeCoTaskMem((nint)text);
+            t_inHostLog = false;
+        }
+    }
+
+    /// <summary>
     /// Stops the core before freeing the handle, since callbacks that arrive until gt_stop returns
     /// still dereference it.
     /// </summary>
@@ -218,6 +312,29 @@ internal sealed partial class NativeCore : IDisposable
             }
         }
         catch { /* обратный вызов не должен бросать */ }
+    }
+
+    /// <summary>Packets are written to the adapter by the core itself; nothing to do here.</summary>
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static unsafe void PacketOutThunk(nint ctx, byte* packet, nuint length, byte ipVersion)
+    {
+    }
+
+    /// <summary>Sockets need no protecting from the adapter here; reports success.</summary>
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static byte ProtectSocketThunk(nint ctx, int socket) => 1;
+
+    /// <summary>Writes the flow's app identity as UTF-8 into the buffer; 0 when there is none or it does not fit.</summary>
+    [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+    private static unsafe nuint ResolveAppThunk(nint ctx, GtCoreNative.GtFlowKey* key, byte* buffer, nuint capacity)
+    {
+        try
+        {
+            if (key == null || buffer == null || AppResolver.Resolve(*key) is not { } app)
+                return 0;
+            return (nuint)System.Text.Encoding.UTF8.GetBytes(app, new Span<byte>(buffer, (int)capacity));
+        }
+        catch { return 0; /* обратный вызов не должен бросать */ }
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Loaded {Path}, core version {Version}")]
