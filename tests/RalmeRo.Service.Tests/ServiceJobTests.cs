@@ -83,6 +83,23 @@ public class ServiceJobTests
     }
 
     [Fact]
+    public async Task The_clients_desync_list_marks_only_its_hosts_as_desync()
+    {
+        await using var service = await ServiceHost.StartAsync();
+        await using var client = await PipeClient.ConnectAsync();
+        await client.AskAsync<ConfigAppliedMessage>(new SetConfigRequest
+        {
+            Config = Json("""{"flowlog":true,"strategy":{"apply_to":"listed","quic":"allow","steps":[]},"routing":{"desync_domains":["desync.test"]}}"""),
+        });
+        await client.AskAsync<StatusMessage>(new StartRequest());
+
+        await Socks.CurlAsync("http://desync.test/");
+        await Socks.CurlAsync("http://direct.test/");
+        Assert.Equal("desync", (await FlowAsync(client, f => f.Host == "desync.test")).Action);
+        Assert.Equal("direct", (await FlowAsync(client, f => f.Host == "direct.test")).Action);
+    }
+
+    [Fact]
     public async Task Set_config_is_saved_while_stopped_and_reload_applies_it_while_running()
     {
         await using var service = await ServiceHost.StartAsync();
