@@ -4,7 +4,8 @@ namespace App.Theming
 
     [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower, WriteIndented = true)]
     [JsonSerializable(typeof(global::RalmeRo.App.Services.AppStateData))]
-    internal sealed partial class AppStateJsonContext : JsonSerializerContext
+    [JsonSerializable(typeof(ProbeRequest2), TypeInfoPropertyName = "ProbeRequestBody")]
+    internal sealed partial class AppJsonContext : JsonSerializerContext
     {
     }
 }

@@ -1,5 +1,4 @@
 using RalmeRo.App.ViewModels;
-using RalmeRo.Contracts.Sessions;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -178,7 +177,7 @@ public sealed class AppPrompts
     public void OnInspectResult(bool opensWithout, bool opensWith)
     {
         if (ReviewRules.BypassWorked(opensWithout, opensWith))
-            _ = TryShowReviewPromptAsync(ReviewTrigger.Inspect);
+            _ = TryShowReviewPromptAsync(ReviewTrigger.Manual);
     }
 
     private bool IsDialogBlocked(MainWindow? window, XamlRoot? dialogRoot) =>
@@ -202,7 +201,7 @@ public sealed class AppPrompts
             _state.Data.ReviewLastPromptMs,
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             _reviewPromptedThisLaunch,
-            trigger == ReviewTrigger.Inspect || _home.State == HomeState.On,
+            trigger == ReviewTrigger.Manual || _home.State == HomeState.On,
             blocked);
     }
 
@@ -272,7 +271,7 @@ public sealed class AppPrompts
         _state.Data.ShareLastPromptMs = input.NowMs;
         _state.Data.ShareShows++;
         _state.Save();
-        Analytics.Log("share_prompt", ("trigger", ReviewRules.Param(ReviewTrigger.Days)));
+        Analytics.Log("share_prompt", ("trigger", ReviewRules.Param(ReviewTrigger.Auto)));
 
         var dialog = new ContentDialog
         {
@@ -381,10 +380,10 @@ public sealed class AppPrompts
         {
             // Whether a review was due is captured before trying it, so the share rule can keep
             // the share ask from taking a review's slot when the review was blocked.
-            var reviewDue = ReviewRules.ShouldPrompt(BuildReviewInput(ReviewTrigger.Days));
+            var reviewDue = ReviewRules.ShouldPrompt(BuildReviewInput(ReviewTrigger.Auto));
             // The share suggestion is tried only when no review dialog was shown, so one turn-on
             // never produces both asks.
-            if (!await TryShowReviewPromptAsync(ReviewTrigger.Days))
+            if (!await TryShowReviewPromptAsync(ReviewTrigger.Auto))
                 await TryShowShareSuggestionAsync(reviewDue);
         }
     }

@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 using RalmeRo.App.Services.Account;
+using RalmeRo.App.Services.Routing;
 using RalmeRo.Contracts;
-using RalmeRo.Shared.Config;
 
 namespace RalmeRo.App.Services;
 

@@ -27,3 +27,8 @@ public sealed record UpdateManifest(
     [property: JsonPropertyName("share_min_days")] long? ShareMinDays = null,
     [property: JsonPropertyName("share_cooldown_days")] long? ShareCooldownDays = null,
     [property: JsonPropertyName("share_max_shows")] long? ShareMaxShows = null);
+
+/// <summary>One architecture's installer: where to download it and its SHA-256.</summary>
+public sealed record UpdatePackage(
+    [property: JsonPropertyName("url")] string Url,
+    [property: JsonPropertyName("sha256")] string Sha256);

@@ -1,4 +1,3 @@
-using RalmeRo.App.Models;
 using RalmeRo.App.Services;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

@@ -1,5 +1,4 @@
 using App.Theming;
-using RalmeRo.App.Models;
 using RalmeRo.App.Services;
 using RalmeRo.Contracts;
 using Microsoft.UI.Dispatching;

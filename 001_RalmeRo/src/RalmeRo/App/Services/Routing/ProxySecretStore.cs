@@ -4,21 +4,6 @@ using RalmeRo.App.Services.Account;
 
 namespace RalmeRo.App.Services.Routing;
 
-/// <summary>Holds what a remote proxy server needs to authenticate, and nothing else.</summary>
-/// <param name="Password">SOCKS5 / HTTP password.</param>
-/// <param name="PrivateKey">WireGuard client private key (Base64).</param>
-/// <param name="PresharedKey">WireGuard preshared key (Base64, optional).</param>
-/// <param name="Uuid">VLESS / VMess user id.</param>
-public sealed record ProxySecrets(string? Password, string? PrivateKey,
-    string? PresharedKey, string? Uuid)
-{
-    /// <summary>All absent. What a server with nothing to authenticate looks like.</summary>
-    public static ProxySecrets None { get; } = new(null, null, null, null);
-
-    /// <summary>True when no field is set — the one an entry is dropped at, not stored.</summary>
-    public bool IsEmpty => Password is null && PrivateKey is null && PresharedKey is null && Uuid is null;
-}
-
 /// <summary>
 /// The authentication a remote proxy server needs, kept per server card in a DPAPI-protected
 /// JSON file of its own. Deleting the file puts every server back at "no authentication required".

@@ -2,7 +2,7 @@ namespace RalmeRo.App.Services.Routing;
 
 /// <summary>
 /// Carrier of the sensitive fields used by proxy kinds, held in
-/// <see cref="ProxyCredentialVault"/> rather than persisted in plaintext
+/// <see cref="ProxySecretStore"/> rather than persisted in plaintext
 /// <c>routing.json</c>.
 /// </summary>
 public sealed record ProxySecrets(

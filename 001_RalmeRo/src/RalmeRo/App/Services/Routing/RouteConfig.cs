@@ -512,3 +512,10 @@ public static class RouteConfig
             ? p : null;
     }
 }
+
+/// <summary>Keys of the tunnel config's top-level sections.</summary>
+public static class EngineConfigKeys
+{
+    /// <summary>The section <see cref="RouteConfig.Apply"/> writes.</summary>
+    public const string Route = "route";
+}
