@@ -18,7 +18,7 @@ namespace App.Native;
 /// to the block list.</summary>
 internal static class HostDialogs
 {
-    public static async Task ShowAsync(FrameworkElement anchor, HostEntry? existing)
+    public static async Task EditHostAsync(FrameworkElement anchor, HostEntry? existing)
     {
         // Without a XamlRoot the dialog cannot be shown, and without settings there is nothing to
         // edit.

@@ -91,7 +91,7 @@ internal static class Onboarding
         foreach (var state2 in new[] { "", "PointerOver", "Pressed" })
         {
             dialog.Resources["ContentDialogButtonBackground" + state2] = PremiumUi.Brush(ThemeTokens.Surface);
-            dialog.Resources["ContentDialogButtonForeground" + state2] = PremiumUi.Brush(ThemeTokens.TextMuted);
+            dialog.Resources["ContentDialogButtonForeground" + state2] = PremiumUi.Brush("GmOnSurface");
             // The border uses the same surface brush as the background, so no separate edge shows.
             dialog.Resources["ContentDialogButtonBorderBrush" + state2] = PremiumUi.Brush(ThemeTokens.Surface);
         }
@@ -268,7 +268,7 @@ internal static class Onboarding
         if (index == 1)
         {
             panel.Children.Add(Row(Paths.ShowPlugins, ThemeTokens.Surface, Strings.Get("OnboardingTogglesGreen")));
-            panel.Children.Add(Row(Paths.GraphicRefresh, ThemeTokens.TextMuted, Strings.Get("OnboardingTogglesRestart")));
+            panel.Children.Add(Row(Paths.GraphicRefresh, UiColors.TextMuted, Strings.Get("OnboardingTogglesRestart")));
         }
         else
         {

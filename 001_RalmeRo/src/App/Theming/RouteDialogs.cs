@@ -57,7 +57,7 @@ internal static class RouteDialogs
         foreach (var name in new[] { "PrimaryButton", "SecondaryButton", "CloseButton" })
         {
             dialog.Resources["Background" + name] = PremiumUi.Brush(PremiumUi.Surface);
-            dialog.Resources["Foreground" + name] = PremiumUi.Brush(PremiumUi.TextMain);
+            dialog.Resources["Foreground" + name] = PremiumUi.Brush("GmOnSurface");
             dialog.Resources["BorderBrush" + name] = PremiumUi.Brush(PremiumUi.Surface);
         }
 

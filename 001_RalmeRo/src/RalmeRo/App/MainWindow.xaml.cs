@@ -14,6 +14,7 @@ using App.Theming;
 using Windows.Graphics;
 using WinRT;
 using WinRT.Interop;
+using Hosts = RalmeRo.App.Services.Hosts;
 
 namespace RalmeRo.App;
 

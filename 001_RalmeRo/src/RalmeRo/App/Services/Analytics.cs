@@ -127,11 +127,11 @@ public static partial class Analytics
         }
     }
 
-    public static void Screen(string name, bool force = false)
+    public static void Screen(string name, bool force = false, bool focus = false, bool confirmed = false)
     {
         // Repeated calls for the screen already shown are dropped unless forced, for example to
-        // re-log after a restart of tracking.
-        if (!force && name == s_lastScreen) return;
+        // re-log after a restart of tracking, or when a screen gets the focus back or is confirmed.
+        if (!(force || focus || confirmed) && name == s_lastScreen) return;
 
         s_lastScreen = name;
         Log(ResourceKeys.iQ(), (ResourceKeys.iq(), name), (ResourceKeys.iR(), name));

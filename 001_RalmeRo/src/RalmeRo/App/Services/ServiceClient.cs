@@ -201,7 +201,7 @@ public sealed class ServiceClient : IAsyncDisposable {
     public Task<PipeMessage> ClearDebugLogAsync(CancellationToken ct = default) =>
         SendAsync(id => new DebugLogClearRequest { Id = id }, EngineRequestTimeout, ct);
 
-    public Task<PipeMessage> OutboundTestAsync(JsonObject outbound, string target, CancellationToken ct = default) {
+    public Task<PipeMessage> OutboundTestAsync(JsonObject outbound, string? target = null, CancellationToken ct = default) {
         using var document = JsonDocument.Parse(outbound.ToJsonString());
         var element = document.RootElement.Clone();
         return SendAsync(id => new OutboundTestRequest { Id = id, Outbound = element, Target = target }, OutboundTestTimeout, ct);

@@ -89,7 +89,7 @@ public sealed class PaywallDialog
         }
     }
 
-    public static async Task ShowAsync(XamlRoot? root, ElementTheme theme, string source)
+    public static async Task ShowAsync(XamlRoot? root, ElementTheme theme, string source = PremiumGate.SourceNav)
     {
         // The check and the set of s_open have no await between them, so on the UI thread two
         // callers cannot both pass. A missing root or account returns quietly without logging

@@ -48,11 +48,30 @@ public static class PremiumUi
         return badge;
     }
 
-    /// <summary>A wrapping body TextBlock with a named text style.</summary>
-    public static TextBlock Text(string text, string style, bool wrap = true) => new()
+    /// <summary>Text styles, brushes and the dialog width key the premium surfaces and dialogs share.</summary>
+    public const string TextMain = "GmBody", TextSoft = "GmCaption", HeroSubtitle = "BodySmall", RowTitle = "StrongBodyTextBlockStyle",
+        Surface = "GmSurfaceLiftedBrush", Accent = "AccentBrush", PremiumDialogWidthKey = "ContentDialogMaxWidth";
+
+    /// <summary>A wrapping body TextBlock with a named text style; strong sets it semibold, center centres it.</summary>
+    public static TextBlock Text(string text, string style, bool wrap = true, bool strong = false, bool center = false)
+    {
+        var block = new TextBlock
+        {
+            Text = text,
+            Style = (Style)Application.Current.Resources[style],
+            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap
+        };
+        if (strong) block.FontWeight = FontWeights.SemiBold;
+        if (center) block.TextAlignment = TextAlignment.Center;
+        return block;
+    }
+
+    /// <summary>A TextBlock of the given size in the default text style.</summary>
+    public static TextBlock Text(string text, double size, bool wrap = true, bool semibold = false) => new()
     {
         Text = text,
-        Style = (Style)Application.Current.Resources[style],
+        FontSize = size,
+        FontWeight = semibold ? FontWeights.SemiBold : FontWeights.Normal,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap
     };
 
@@ -62,8 +81,9 @@ public static class PremiumUi
     /// </summary>
     public static Brush Brush(string key) => (Brush)Application.Current.Resources[key];
 
-    /// <summary>Premium pill button; pass a glyph for the leading symbol.</summary>
-    public static Button Pill(string text, bool mint = false, string? glyph = null)
+    /// <summary>Premium pill button; pass a glyph for the leading symbol. Muted keeps the plain button
+    /// look unless accent asks for the accent style; tooltip is a string key.</summary>
+    public static Button Pill(string text, bool mint = false, string? glyph = null, bool accent = false, bool muted = false, string? tooltip = null)
     {
         // Without a glyph the string itself is the content, so the button style formats the text
         // directly.
@@ -81,16 +101,20 @@ public static class PremiumUi
         }
         var b = new Button { Content = content };
         // Mint selects the primary style; otherwise the accent style is used.
-        b.Style = (Style)Application.Current.Resources[mint ? "GmPrimaryButtonStyle" : "GmAccentButtonStyle"];
+        if (mint || accent || !muted)
+            b.Style = (Style)Application.Current.Resources[mint ? "GmPrimaryButtonStyle" : "GmAccentButtonStyle"];
+        if (tooltip is not null) ToolTipService.SetToolTip(b, Get(tooltip));
         // The accessible name is set to the plain text because, with a glyph, the content is a
         // panel rather than a string.
         AutomationProperties.SetName(b, text);
         return b;
     }
 
-    /// <summary>Centered pill on the elevated-surface ink (non-mint actions).</summary>
-    public static Button Soft(string text, string? glyph = null) =>
-        Soft(text, glyph is null ? null : new FontIcon { Glyph = glyph, FontSize = 15 });
+    /// <summary>Centered pill on the elevated-surface ink (non-mint actions); an accent glyph is drawn in
+    /// the mint accent.</summary>
+    public static Button Soft(string text, string? glyph = null, string? accent = null) =>
+        Soft(text, accent is not null ? new FontIcon { Glyph = accent, FontSize = 15, Foreground = Brush("GmMint") }
+            : glyph is null ? null : new FontIcon { Glyph = glyph, FontSize = 15 });
 
     /// <summary>Soft pill with a custom leading icon element.</summary>
     public static Button Soft(string text, FrameworkElement? icon)

@@ -51,7 +51,7 @@ public sealed partial class RoutePage : Page
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // Back to the dashboard home.
         var back = UiFactory.CreateIconButton(
-            Glyphs.ChevronLeft, Strings.Get("home.page.back"), 16, UiType.BodyStrong);
+            Glyphs.ChevronLeft, Strings.Get("home.page.back"), 16);
         // The chevron points back, so it is flipped in right-to-left layouts to keep pointing
         // toward the start edge.
         if (back.Content is FontIcon backIcon)
