@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Microsoft.Windows.AppLifecycle;
 using RalmeRo.App.Services;
 using RalmeRo.App.Services.Hosts;
 using RalmeRo.App.Services.Links;
@@ -55,8 +56,18 @@ namespace RalmeRo.App
         /// Gets whether the shutdown sequence has started.
         public bool IsQuitting { get; private set; }
         /// Builds the services and view models, wires the window, tray and service events, then shows the window unless started minimized.
-        protected override void OnLaunched(LaunchActivatedEventArgs args)
+        protected override async void OnLaunched(LaunchActivatedEventArgs args)
         {
+            // One instance runs: a second launch (a deep link, a toast) hands its arguments to it
+            // through the Windows App SDK and quits.
+            var main = AppInstance.FindOrRegisterForKey("main");
+            if (!main.IsCurrent)
+            {
+                await main.RedirectActivationToAsync(AppInstance.GetCurrent().GetActivatedEventArgs());
+                Exit();
+                return;
+            }
+            main.Activated += OnRedirected;
             _dispatcher = DispatcherQueue.GetForCurrentThread();
             Account = new AccountService(State, _dispatcher);
             // Settings sync reads the lock state through a delegate, so it always sees the current
@@ -108,7 +119,9 @@ namespace RalmeRo.App
             Account.Start();
             // Skip(1) drops the executable path.
             var launchArgs = Environment.GetCommandLineArgs().Skip(1).ToList();
-            var startMinimized = launchArgs.Any(a => a.Equals(global::App.Theming.StartupRegistration.BackgroundArgument, StringComparison.OrdinalIgnoreCase));
+            // A toast's launch leaves the window to the toast's own activation.
+            var startMinimized = launchArgs.Any(a => a.Equals(global::App.Theming.StartupRegistration.BackgroundArgument, StringComparison.OrdinalIgnoreCase)
+                || a == global::App.Theming.ToastActivation.ActivatedArgument);
             var launchLink = DeepLink.FindInArguments(launchArgs);
             if (!startMinimized) ShowMainWindow();
             // A minimized launch skips both the window and onboarding; a deep link still opens the
@@ -116,6 +129,15 @@ namespace RalmeRo.App
             if (!startMinimized)
                 _window.ShowOnboardingIfNeeded();
             if (launchLink != null) OpenLink(launchLink);
+        }
+
+        /// A later launch's command line, handed over on a platform thread: a link in it opens its page,
+        /// anything else shows the window.
+        void OnRedirected(object sender, AppActivationArguments e)
+        {
+            var commandLine = (e.Data as global::Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs)?.Arguments ?? "";
+            var link = DeepLink.FindInArguments(commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            if (link == null) ShowMainWindowFromAnyThread(); else OpenLinkFromAnyThread(link);
         }
 
         /// Routes a deep link raised on a platform thread through the window's dispatcher. Null just shows the main window.
