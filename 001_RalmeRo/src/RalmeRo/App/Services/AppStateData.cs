@@ -42,4 +42,7 @@ public sealed class AppStateData
     public string? PremiumStore { get; set; }
     public string? PremiumPlanPackage { get; set; }
     public string? RevenueCatAnonymousId { get; set; }
+    public string? AccountUid { get; set; }
+    public string? AccountEmail { get; set; }
+    public string? AccountProvider { get; set; }
 }
