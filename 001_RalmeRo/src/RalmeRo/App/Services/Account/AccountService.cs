@@ -230,7 +230,8 @@ public sealed class AccountService
                 _session = root.GetProperty("token").GetString();
                 _state.Save();
                 Notify();
-                await RefreshAsync();
+                // The browser's answer doesn't wait for RevenueCat.
+                _ = RefreshAsync();
                 return true;
             }
             failure = Failure(response.StatusCode);
