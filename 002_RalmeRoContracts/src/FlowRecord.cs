@@ -11,6 +11,9 @@ namespace RalmeRo.Contracts
     /// (a page of <c>id &gt; since_id</c> resumes exactly after a backwards clock step).</summary>
     public sealed record FlowRecord
     {
+        /// <summary>The <see cref="Action"/> of a flow the engine desynced (the DPI bypass).</summary>
+        public const string ActionBypass = "desync";
+
         /// <summary>Gap-free, monotonic, AUTOINCREMENT id.</summary>
         public ulong Id { get; init; }
 
@@ -38,7 +41,7 @@ namespace RalmeRo.Contracts
         /// <summary>Best-effort TLS SNI extracted from the first client bytes, or <c>""</c> when unavailable at close.</summary>
         public string Sni { get; init; }
 
-        /// <summary>One of <c>direct</c> / <c>block</c> / <c>dpi_required</c>.</summary>
+        /// <summary>One of <c>direct</c> / <c>block</c> / <c>desync</c>.</summary>
         public string Action { get; init; } = "";
 
         /// <summary>Chain name when engaged; <c>""</c> otherwise.</summary>

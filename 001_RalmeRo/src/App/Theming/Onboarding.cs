@@ -53,7 +53,7 @@ internal static class Onboarding
                 // The status query is capped at two seconds so opening the walkthrough is not held
                 // up. A timeout or I/O failure leaves the toggle off.
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                if (await service.PluginStatusAsync(CopilotShield.Id, timeout.Token) is PluginStatusMessage current)
+                if (await service.PluginStatusAsync(PluginIds.Scam, timeout.Token) is PluginStatusMessage current)
                 {
                     scamShieldOn = current.Enabled;
                 }
@@ -192,7 +192,7 @@ internal static class Onboarding
         try
         {
             // Any reply other than a PluginStatusMessage leaves succeeded false.
-            var status = await client!.PluginSetAsync(CopilotShield.Id, on);
+            var status = await client!.PluginSetAsync(PluginIds.Scam, on);
             if (status is PluginStatusMessage applied)
             {
                 // An enable counts only if the plugin reports enabled and its compile succeeded. A
@@ -206,7 +206,7 @@ internal static class Onboarding
         if (succeeded)
         {
             Analytics.Log(TelEvents.PluginEvent, (TelEvents.PluginIdentifier,
-                PluginCatalog.AnalyticsName(CopilotShield.Id) ?? TelEvents.AddonScamShield),
+                PluginCatalog.AnalyticsName(PluginIds.Scam) ?? TelEvents.AddonScamShield),
                 (TelEvents.Sub, on ? TelEvents.Enable : TelEvents.Disable));
         }
         else if (on)

@@ -30,6 +30,9 @@ public static partial class AppCatalog
     /// </summary>
     public const string SystemId = "System";
 
+    /// <summary>Between names listed on one line.</summary>
+    public const string Separator = ", ";
+
     private sealed class CatalogEntry(string name)
     {
         public string Name { get; set; } = name;

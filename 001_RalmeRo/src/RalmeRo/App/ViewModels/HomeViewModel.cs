@@ -460,12 +460,12 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
         _pausedUntil = status.Paused == true ? status.PausedUntil : null;
         // The condition is meaningful only while running, and is cleared in every other engine
         // state.
-        _condition = status.State == EngineState.On ? status.Condition : null;
+        _condition = status.State == EngineState.Running ? status.Condition : null;
         // Any engine state not listed here counts as Paused or Off, decided by the Paused flag
         // alone.
         var state = status.State switch
         {
-            EngineState.On => HomeState.On,
+            EngineState.Running => HomeState.On,
             EngineState.Starting => HomeState.Connecting,
             EngineState.Stopping => HomeState.Stopping,
             EngineState.Error => HomeState.Error,

@@ -305,6 +305,11 @@ public sealed partial class RequesterViewModel : ObservableObject
         }
     }
 
+    /// <summary>How many of the parts ActiveFilterText lists are set.</summary>
+    public int ActiveFilterCount =>
+        (_status is null ? 0 : 1) + (_query.Trim().Length > 0 ? 1 : 0) + (_app is null ? 0 : 1)
+        + (_domain is null ? 0 : 1) + (_proto != FlowProto.Any ? 1 : 0) + (_sort != FlowSort.Newest ? 1 : 0);
+
     public Visibility ActiveFilterVisibility => ActiveFilterCount > 0 ? Visibility.Visible : Visibility.Collapsed;
 
     public void SelectStatus(FlowKind? kind) { _status = kind; Recompute(); }

@@ -37,7 +37,7 @@ public sealed class SettingsViewModel : ObservableObject
         _dispatcher = dispatcher;
         // Resetting only replaces StepsJson; the resulting property change drives the description
         // and the reset button's visibility through the handler below.
-        ResetTechniqueCommand = new RelayCommand(() => { Settings.StepsJson = DesyncCatalog.Defaults.Json; });
+        ResetTechniqueCommand = new RelayCommand(() => { Settings.StepsJson = AppSettings.DefaultStepsJson; });
         Settings.PropertyChanged += OnSettingOrComposedChanged;
         Settings.Changed += OnSettingChanged;
         _home.PropertyChanged += OnHomePropertyChanged;

@@ -48,7 +48,7 @@ public sealed partial class PluginsPage
         }
         try {
             // A reply of another message type leaves the previous state in place.
-            var message = (await _client.PluginStatusAsync(PluginCatalog.Scam!.Name)) as PluginStatusMessage;
+            var message = (await _client.PluginStatusAsync(PluginIds.Scam)) as PluginStatusMessage;
             if (message is not null) _state = PluginState.From(message);
         } catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException) {
             // keep
@@ -88,7 +88,7 @@ public sealed partial class PluginsPage
         Render();
         var changed = false;
         try {
-            var message = (await _client.PluginSetAsync(PluginCatalog.Scam!.Name, on)) as PluginStatusMessage;
+            var message = (await _client.PluginSetAsync(PluginIds.Scam, on)) as PluginStatusMessage;
             if (message is not null) {
                 _state = PluginState.From(message);
                 // Turning on counts as done only if the plugin reports enabled and its list
@@ -103,7 +103,7 @@ public sealed partial class PluginsPage
         }
         if (changed) {
             Analytics.Log(AnalyticsEvents.PluginToggled,
-                (AnalyticsParams.Plugin, PluginCatalog.AnalyticsName(PluginCatalog.Scam!.Name) ?? PluginCatalog.Scam!.Name),
+                (AnalyticsParams.Plugin, PluginCatalog.AnalyticsName(PluginIds.Scam) ?? PluginIds.Scam),
                 (AnalyticsParams.State, on ? AnalyticsParams.StateOn : AnalyticsParams.StateOff));
         } else if (on) {
             _retry = TurnOnAsync;
@@ -119,7 +119,7 @@ public sealed partial class PluginsPage
         Render();
         var succeeded = false;
         try {
-            var message = (await _client.PluginUpdateAsync(PluginCatalog.Scam!.Name)) as PluginStatusMessage;
+            var message = (await _client.PluginUpdateAsync(PluginIds.Scam)) as PluginStatusMessage;
             if (message is not null) {
                 _state = PluginState.From(message);
                 succeeded = PluginState.CompileSucceeded(message.Compile);
@@ -238,7 +238,7 @@ public sealed partial class PluginsPage
     /// </summary>
     private void OnStatusChanged(object? sender, PluginStatusMessage message)
         => _ui.TryEnqueue(() => {
-            if (message.Plugin == PluginCatalog.Scam!.Name) {
+            if (message.Plugin == PluginIds.Scam) {
                 _state = PluginState.From(message);
                 Render();
             }

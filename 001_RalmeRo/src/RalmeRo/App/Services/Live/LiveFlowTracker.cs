@@ -85,16 +85,16 @@ public sealed class LiveFlowTracker(bool animate)
                 Connections++;
                 Tally(k);
                 // Mark reported so the background path doesn't toast it twice.
-                if (k != FlowOutcome.None) Remember(f.Id);
+                if (k != FlowOutcome.Ok) Remember(f.Id);
                 var ex = exit(f);
                 if (Animate)
                     _queue.Add(new LivePacket(
                         f.Id, label(f), f.App, ex,
                         f.Action == FlowRecord.ActionBypass, k, now));
-                else if (k != FlowOutcome.None)
+                else if (k != FlowOutcome.Ok)
                     toasts.Add(Post(new(k, ex.Lane, label(f), f.App, now)));
             }
-            else if ((long)f.Id > _baseline && k != FlowOutcome.None && !_reported.Contains(f.Id))
+            else if ((long)f.Id > _baseline && k != FlowOutcome.Ok && !_reported.Contains(f.Id))
             {
                 // Error flows above the baseline that show up late, under
                 // ids already seen, and haven't been reported yet.
@@ -122,7 +122,7 @@ public sealed class LiveFlowTracker(bool animate)
             if (!p.Arrived && Progress(p, now) >= FlowPhases.GetProgress(FlowOutcomes.Stop(p.Outcome)))
             {
                 p.Arrived = true;
-                if (p.Outcome != FlowOutcome.None)
+                if (p.Outcome != FlowOutcome.Ok)
                     toasts.Add(Post(new(p.Outcome, p.Exit.Lane, p.Label, p.App, now)));
             }
         }
@@ -172,7 +172,7 @@ public sealed class LiveFlowTracker(bool animate)
                 // it fades out linearly over LingerMs.
                 var fade = since <= 0 ? DemoCycle.EdgeFade(u) :
                     Math.Max(0, 1 - since / (double)LingerMs);
-                var stuck = p.Arrived && p.Outcome != FlowOutcome.None;
+                var stuck = p.Arrived && p.Outcome != FlowOutcome.Ok;
                 return new PacketFrame(
                     u, p.Exit.Lane, p.Split, p.Exit.Lock,
                     stuck ? FlowOutcomes.IsError(p.Outcome) ? 1 : 2 : 0,
@@ -204,7 +204,7 @@ public sealed class LiveFlowTracker(bool animate)
     {
         // A dropped or expired packet still posts its alert, but its toast isn't returned to the
         // caller.
-        if (p.Outcome != FlowOutcome.None)
+        if (p.Outcome != FlowOutcome.Ok)
             Post(new(p.Outcome, p.Exit.Lane, p.Label, p.App, now));
     }
     private void ExpireQueue(long now)
@@ -225,7 +225,7 @@ public sealed class LiveFlowTracker(bool animate)
         // Over the cap: keep blocked/error flows, then the newest — those
         // are what the user wants to see on a crowded bridge.
         var keep = _queue
-            .OrderByDescending(p => p.Outcome != FlowOutcome.None)
+            .OrderByDescending(p => p.Outcome != FlowOutcome.Ok)
             .ThenByDescending(p => p.Id)
             .Take(MaxQueue)
             .Select(p => p.Id).ToHashSet();
