@@ -45,7 +45,7 @@ public sealed class ServiceClient : IAsyncDisposable {
     private async Task LoopAsync(CancellationToken ct) {
         while (!ct.IsCancellationRequested) {
             var pipe = new NamedPipeClientStream(
-                ".", PipeContract.PipeName,
+                ".", Identifiers.PipeName,
                 PipeDirection.InOut, PipeOptions.Asynchronous,
                 System.Security.Principal.TokenImpersonationLevel.Identification);
             Exception? fault = null;
@@ -90,7 +90,7 @@ public sealed class ServiceClient : IAsyncDisposable {
     private static bool IsFromGreenTunnelService(NamedPipeClientStream pipe) {
         var serverPid = PipePeer.ServerProcessId(pipe);
         if (serverPid == null) return false;
-        var servicePid = PipePeer.ServiceProcessId(Protocol.Instance.ServiceName, out _);
+        var servicePid = PipePeer.ServiceProcessId(Identifiers.ServiceName, out _);
         return servicePid != null && servicePid == serverPid;
     }
 

@@ -20,7 +20,7 @@ public sealed record ProfileDraft
     public string Port { get; init; } = string.Empty;
     public string Username { get; init; } = string.Empty;
     public string Password { get; init; } = string.Empty;
-    public string Method { get; init; } = ProxyKinds.DefaultMethod;
+    public string Method { get; init; } = ProxyKinds.DefaultShadowsocksMethod;
     public bool Udp { get; init; }
 
     /// <summary>Master DPI override for this proxy profile.</summary>
@@ -111,7 +111,7 @@ public sealed record ProfileDraft
             Port = p.Port.ToString(CultureInfo.InvariantCulture),
             Username = p.Username ?? string.Empty,
             Password = s.Password ?? string.Empty,
-            Method = p.Method ?? ProxyKinds.DefaultMethod,
+            Method = p.Method ?? ProxyKinds.DefaultShadowsocksMethod,
             Udp = p.Udp ?? ProxyKinds.DefaultUdp(kind),
             Dpi = p.DpiEnabled,
             Uuid = s.Uuid ?? string.Empty,

@@ -36,6 +36,11 @@ namespace RalmeRo.App.Services.Routing
         public const string SecurityTls = "tls";
         public const string SecurityNone = "none";
 
+        // Значения нового профиля в редакторе (ProfileDraft).
+        public const string DefaultTransport = TransportWs;
+        public const string DefaultWsPath = "/";
+        public const int DefaultMtu = 1280;
+
         /// <summary>
         /// WireGuard falls into the default arm and shares its code with any unlisted value. Parse
         /// maps that code back to WireGuard.

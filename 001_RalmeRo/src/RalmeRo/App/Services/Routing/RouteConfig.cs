@@ -91,7 +91,7 @@ public static class RouteConfig
                 o["method"] = profile.Method ?? "chacha20-ietf-poly1305";
                 o["udp"] = profile.Udp ?? true;
                 break;
-            case ProxyKind.Socks:
+            case ProxyKind.Socks5:
                 o["udp"] = profile.Udp ?? false;
                 break;
             case ProxyKind.Vless:
@@ -275,7 +275,7 @@ public static class RouteConfig
             Port = Int(o, "server_port") ?? ProxyKinds.DefaultPort(kind),
             Username = Str(o, "username"),
             Method = kind == ProxyKind.Shadowsocks ? Str(o, "method") ?? "chacha20-ietf-poly1305" : null,
-            Udp = Bool(o, "udp") ?? (kind == ProxyKind.Shadowsocks ? true : kind == ProxyKind.Socks ? false : (bool?)null),
+            Udp = Bool(o, "udp") ?? (kind == ProxyKind.Shadowsocks ? true : kind == ProxyKind.Socks5 ? false : (bool?)null),
             Dpi = ProxyKinds.HasDpiSwitch(kind) ? Bool(o, "dpi") ?? true : null,
         };
         var secrets = new ProxySecrets(Str(o, "password"), null, null, null);

@@ -19,7 +19,7 @@ public sealed class RouteRule
     /// <summary>
     /// A rule built without an outbound goes direct rather than through a proxy.
     /// </summary>
-    public string Outbound { get; init; } = RoutingProfile.DirectProfileId;
+    public string Outbound { get; init; } = RouteConfig.Direct;
 
     /// <summary>True when neither matcher carries a value — the rule itself is empty.</summary>
     [JsonIgnore]
