@@ -17,6 +17,12 @@ public static class Identifiers
     public const string AppExecutableName = "RalmeRo.exe";
     public const string NativeLibraryName = "gtcore";
     public const string DataFolderName = "RalmeRo";
+    /// <summary>The process value of a service crash report (crash.json).</summary>
+    public const string ServiceProcess = CrashReport.ProcessService;
+    /// <summary>Conversation id of the debug-log mail drafts, so a mail client threads them together.</summary>
+    public const string DebugLogSubject = "ralmero-debug-log";
+    /// <summary>Start of the debug-log attachment's file name.</summary>
+    public const string DebugLogAttachmentPrefix = "RalmeRo-debug-";
 
     /// <summary>Rotate debug.log once it exceeds this many bytes (one .1 kept).</summary>
     public const long DebugLogMaxBytes = 8 * 1024 * 1024;
