@@ -8,7 +8,7 @@ namespace RalmeRo.Client.Tests;
 /// text in Strings/en-US/Resources.resw, with exactly the placeholders its Format callers fill.</summary>
 public class StringResourcesTests
 {
-    static readonly string Root = FindRoot(new DirectoryInfo(AppContext.BaseDirectory));
+    internal static readonly string Root = FindRoot(new DirectoryInfo(AppContext.BaseDirectory));
 
     static readonly Dictionary<string, string> Resw =
         XDocument.Load(Path.Combine(Root, "001_RalmeRo", "Strings", "en-US", "Resources.resw")).Root!
