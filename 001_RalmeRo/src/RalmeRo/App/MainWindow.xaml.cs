@@ -342,22 +342,25 @@ public sealed partial class MainWindow : Window
             await PaywallDialog.ShowAsync(RootGrid.XamlRoot!, RootGrid.ActualTheme);
     }
 
+    /// <summary>The page a tab's tag opens.</summary>
+    internal static Type PageFor(string? tag) => tag switch
+    {
+        InspectTag => typeof(InspectPage),
+        RequesterTag => typeof(RequesterPage),
+        RulesTag => typeof(RulesPage),
+        PluginsTag => typeof(PluginsPage),
+        AccountTag => typeof(AccountPage),
+        SettingsTag => typeof(SettingsPage),
+        _ => typeof(HomePage),
+    };
+
     private void OnSelectionChanged(NavigationView sender,
         NavigationViewSelectionChangedEventArgs args)
     {
         // Items without a string Tag fall through to HomePage and the "home" screen.
         var tag = (args.SelectedItem as NavigationViewItem)?.Tag as string;
 
-        var targetType = tag switch
-        {
-            InspectTag => typeof(InspectPage),
-            RequesterTag => typeof(RequesterPage),
-            RulesTag => typeof(RulesPage),
-            PluginsTag => typeof(PluginsPage),
-            AccountTag => typeof(AccountPage),
-            SettingsTag => typeof(SettingsPage),
-            _ => typeof(HomePage),
-        };
+        var targetType = PageFor(tag);
         // Navigation and the screen report happen only when the page type changes, so selecting
         // the current page's tab reports nothing.
         if (ContentFrame.CurrentSourcePageType != targetType)

@@ -1,0 +1,19 @@
+using System.Xml.Linq;
+using RalmeRo.App;
+
+namespace RalmeRo.Client.Tests;
+
+public class NavigationTests
+{
+    /// <summary>Every tab of the main window opens the page named after its tag; the Requester tab's
+    /// tag is <c>InternalNames.HomeRelativePageUri</c>.</summary>
+    [Fact]
+    public void EveryTabTagOpensThePageItNames()
+    {
+        var window = XDocument.Load(Path.Combine(StringResourcesTests.Root, "001_RalmeRo", "src", "RalmeRo", "App", "MainWindow.xaml"));
+        var tags = window.Descendants().Select(e => (string?)e.Attribute("Tag")).OfType<string>().ToList();
+
+        Assert.Contains("requester", tags);
+        Assert.All(tags, tag => Assert.Equal(tag + "Page", MainWindow.PageFor(tag).Name, ignoreCase: true));
+    }
+}
