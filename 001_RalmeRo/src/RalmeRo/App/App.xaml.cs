@@ -133,7 +133,7 @@ namespace RalmeRo.App
 
         /// A later launch's command line, handed over on a platform thread: a link in it opens its page,
         /// anything else shows the window.
-        void OnRedirected(object sender, AppActivationArguments e)
+        void OnRedirected(object? sender, AppActivationArguments e)
         {
             var commandLine = (e.Data as global::Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs)?.Arguments ?? "";
             var link = DeepLink.FindInArguments(commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries));
