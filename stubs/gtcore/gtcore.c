@@ -5,8 +5,8 @@
  * stand-in exports the same C entry points (003_RalmeRoService/src/Native/GtCoreNative.cs) so the
  * service's own code runs for real on Linux. It does no packet work and no desync: tun mode is
  * unsupported (-5); socks mode runs a plain SOCKS5 proxy (no auth, CONNECT) that applies the
- * config's block/allow/desync lists, relays bytes as they are and records each connection as a
- * flow. Probes use the system resolver and a TCP connect; plugin lists come from a domain list
+ * config's block/allow/desync lists and host overrides, relays bytes as they are and records each
+ * connection as a flow. Probes use the system resolver and a TCP connect; plugin lists come from a domain list
  * shipped beside the library (gtcore-scam.txt). Built as gtcore.dll (an ELF shared library) by the
  * Makefile beside this file. JSON through libcjson, threads through pthreads.
  */
@@ -72,6 +72,7 @@ typedef struct {
     int level;
     char *listen;
     list_t block, allow, desync;
+    cJSON *hosts; /* user_rules.hosts: {name: [ip, ...]}, the client's local overrides */
     int desync_all, desync_tls;
     plugin_t *plugins;
     int nplugins;
@@ -411,6 +412,7 @@ static void config_free(config_t *c)
     list_free(&c->block);
     list_free(&c->allow);
     list_free(&c->desync);
+    cJSON_Delete(c->hosts);
     for (int i = 0; i < c->nplugins; i++) {
         free(c->plugins[i].id);
         list_free(&c->plugins[i].doms);
@@ -450,6 +452,7 @@ static int config_parse(const char *json, config_t *c)
     const cJSON *user = cJSON_GetObjectItemCaseSensitive(root, "user_rules");
     c->block = rules_of(cJSON_GetObjectItemCaseSensitive(user, "block"));
     c->allow = rules_of(cJSON_GetObjectItemCaseSensitive(user, "allow"));
+    c->hosts = cJSON_Duplicate(cJSON_GetObjectItemCaseSensitive(user, "hosts"), 1);
     c->desync = rules_of(cJSON_GetObjectItemCaseSensitive(
         cJSON_GetObjectItemCaseSensitive(root, "routing"), "desync_domains"));
     /* strategy.apply_to: "all-tls" (the service's default) takes every flow that opens with a TLS
@@ -740,7 +743,12 @@ static void serve(conn_t *c)
 
     const char *name = numeric ? f.dst_ip : f.host, *plugin;
     int notify;
+    char over[INET6_ADDRSTRLEN] = "";
     pthread_mutex_lock(&g_mu);
+    /* A host override answers for its exact name with its first address. */
+    const cJSON *ips = numeric ? NULL : cJSON_GetObjectItemCaseSensitive(g_cfg.hosts, name);
+    if (cJSON_IsString(cJSON_GetArrayItem(ips, 0)))
+        snprintf(over, sizeof over, "%s", cJSON_GetArrayItem(ips, 0)->valuestring);
     g_st.flows_active++;
     g_st.flows_total++;
     f.action = decide(name, &plugin, &notify);
@@ -763,7 +771,7 @@ static void serve(conn_t *c)
     }
 
     struct addrinfo *ai = NULL;
-    int gai = resolve(name, f.dst_port, numeric, &ai), err = 0, fd = -1;
+    int gai = resolve(over[0] ? over : name, f.dst_port, numeric || over[0], &ai), err = 0, fd = -1;
     if (gai != 0) {
         fail(&f, "dns", "resolve", gai_strerror(gai));
         socks_reply(cfd, 4);

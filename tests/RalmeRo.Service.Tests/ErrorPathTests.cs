@@ -40,6 +40,7 @@ public class ErrorPathTests
         {
             RedirectStandardOutput = true,
         })!;
+        program.BeginOutputReadLine(); // drained, so its console log can't fill the pipe and stall it
         try
         {
             await using var client = await PipeClient.ConnectAsync();

@@ -83,18 +83,23 @@ public class ServiceJobTests
     }
 
     [Fact]
-    public async Task The_clients_desync_list_marks_only_its_hosts_as_desync()
+    public async Task The_clients_desync_list_and_host_overrides_take_effect()
     {
+        using var http = new HttpStub();
         await using var service = await ServiceHost.StartAsync();
         await using var client = await PipeClient.ConnectAsync();
         await client.AskAsync<ConfigAppliedMessage>(new SetConfigRequest
         {
-            Config = Json("""{"flowlog":true,"strategy":{"apply_to":"listed","quic":"allow","steps":[]},"routing":{"desync_domains":["desync.test"]}}"""),
+            Config = Json("""
+                {"flowlog":true,"strategy":{"apply_to":"listed","quic":"allow","steps":[]},
+                 "routing":{"desync_domains":["desync.test"]},
+                 "user_rules":{"block":[],"allow":[],"hosts":{"desync.test":["127.0.0.1"],"direct.test":["127.0.0.1"]}}}
+                """),
         });
         await client.AskAsync<StatusMessage>(new StartRequest());
 
-        await Socks.CurlAsync("http://desync.test/");
-        await Socks.CurlAsync("http://direct.test/");
+        Assert.Equal((0, "hello"), await Socks.CurlAsync($"http://desync.test:{http.Port}/"));
+        Assert.Equal((0, "hello"), await Socks.CurlAsync($"http://direct.test:{http.Port}/"));
         Assert.Equal("desync", (await FlowAsync(client, f => f.Host == "desync.test")).Action);
         Assert.Equal("direct", (await FlowAsync(client, f => f.Host == "direct.test")).Action);
     }

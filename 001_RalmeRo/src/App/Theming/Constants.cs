@@ -4,6 +4,7 @@ namespace App.Theming;
 internal static class Constants
 {
     /// <summary>The folder of settings.json (AppSettings.DefaultPath).</summary>
-    public const string SettingsFolder = "GreenTunnel";
+    public static readonly string SettingsFolder =
+        Path.GetFileName(Path.GetDirectoryName(RalmeRo.App.Services.AppSettings.DefaultPath))!;
     public const string ProxySecretsFileName = "proxy-secrets.dat";
 }

@@ -67,7 +67,7 @@ sealed class LatencyTestPanel : UserControl
         TextBlock block = new()
         {
             Text = text, FontSize = 13, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = failed ? ThemePalette.Danger : ThemePalette.MintDeep, VerticalAlignment = VerticalAlignment.Center,
+            Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(failed ? Microsoft.UI.ColorHelper.FromArgb(0xFF, 0xFF, 0x3B, 0x30) : Microsoft.UI.ColorHelper.FromArgb(0xFF, 0x00, 0x7A, 0xFF)), VerticalAlignment = VerticalAlignment.Center,
         };
         if (failed && _compact)
         {
