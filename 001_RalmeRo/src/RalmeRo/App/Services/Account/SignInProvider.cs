@@ -10,7 +10,8 @@ public static class SignInProvider
 }
 
 /// <summary>The account server on the other side of the handoff: the account site, whose pages
-/// (<see cref="WebLinks.SignInDone"/>) may post the callback too, and which redeems the grant.</summary>
+/// (<see cref="WebLinks.SignInDone"/>) may post the callback too, and which redeems the grant.
+/// The two API paths are placeholders: nothing in this source names the server's endpoints.</summary>
 public static class SignInBridgeServer
 {
     public static readonly string AllowedOrigin = new Uri(WebLinks.Site).GetLeftPart(UriPartial.Authority);
