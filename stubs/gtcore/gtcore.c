@@ -1400,7 +1400,6 @@ static char *compile_result(const char *id, const char *error, int entries, int 
 {
     cJSON *o = cJSON_CreateObject();
     cJSON_AddBoolToObject(o, "ok", !error);
-    cJSON_AddBoolToObject(o, "succeeded", !error); /* the client's PluginState reads this name */
     cJSON_AddStringToObject(o, "id", id ? id : "");
     if (error) {
         cJSON_AddStringToObject(o, "error", error);
@@ -1494,7 +1493,6 @@ EXPORT char *gt_plugin_info_json(const char *rules_dir, const char *id)
     list_t doms = load_fst(rules_dir, id);
     cJSON_DeleteItemFromObjectCaseSensitive(meta, "entries");
     cJSON_AddBoolToObject(meta, "ok", 1);
-    cJSON_AddBoolToObject(meta, "succeeded", 1);
     cJSON_AddNumberToObject(meta, "entries", doms.n);
     list_free(&doms);
     return finish(meta);

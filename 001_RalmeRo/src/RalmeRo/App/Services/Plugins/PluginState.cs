@@ -67,7 +67,7 @@ public sealed record PluginState(
         compile is { ValueKind: System.Text.Json.JsonValueKind.Object } result && Succeeded(result);
 
     private static bool Succeeded(System.Text.Json.JsonElement result) =>
-        result.TryGetProperty("succeeded", out var value)
+        result.TryGetProperty("ok", out var value)
         && value.ValueKind == System.Text.Json.JsonValueKind.True;
 
     /// <summary>
