@@ -23,6 +23,8 @@ namespace RalmeRo.App
         public App()
         {
             s_instance = this;
+            // The saved language applies before any string or resource is read.
+            AppLanguage.ApplyAtStartup();
             CrashReporter.Install(this);
             InitializeComponent();
         }

@@ -62,10 +62,11 @@ public sealed class RouteSelection
 
     private void OnSettingsChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Other settings changes are not forwarded, so listeners only refresh when the route or the
-        // list may differ; the lock comes through OnLockChanged.
+        // Other settings changes are not forwarded, so listeners only refresh when the route, the
+        // list or its rules may differ; the lock comes through OnLockChanged.
         if (e.PropertyName == nameof(AppSettings.ActiveRouteId)
-            || e.PropertyName == nameof(AppSettings.Proxies))
+            || e.PropertyName == nameof(AppSettings.Proxies)
+            || e.PropertyName == nameof(AppSettings.RouteRules))
         {
             Changed?.Invoke(this, EventArgs.Empty);
         }

@@ -58,6 +58,9 @@ public sealed class ServiceClient : IAsyncDisposable {
                 if (!IsFromGreenTunnelService(pipe)) throw new UnauthorizedAccessException(Strings.PipeServerFailed);
                 _pipe = pipe;
                 ConnectionChanged?.Invoke(this, true);
+                // The service sends nothing when a client attaches, so the status is asked for
+                // once; its reply raises StatusChanged like a push.
+                _ = RequestStatusAsync(ct);
                 await ReadLoopAsync(pipe, ct).ConfigureAwait(false);
             } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
                 cancelled = true;
@@ -121,6 +124,12 @@ public sealed class ServiceClient : IAsyncDisposable {
                     break;
             }
         }
+    }
+
+    private async Task RequestStatusAsync(CancellationToken ct) {
+        // A failed or timed-out request is left to the next connect.
+        try { await GetStatusAsync(ct).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException) { }
     }
 
     private void FailPending() {

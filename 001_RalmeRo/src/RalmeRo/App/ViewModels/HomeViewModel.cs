@@ -629,8 +629,8 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
         {
             if (!connected)
             {
-                // Only a loss is handled here. After the pipe comes back, the screen stays in
-                // ServiceUnavailable until the next status arrives.
+                // Only a loss is handled here. After the pipe comes back, the status the client asks
+                // for on connecting sets the state.
                 SetState(HomeState.ServiceUnavailable, null);
             }
         });

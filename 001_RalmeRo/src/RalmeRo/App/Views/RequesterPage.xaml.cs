@@ -256,10 +256,10 @@ public sealed partial class RequesterPage : Page
             why.Foreground = ThemeBrushes.GetForeground(FlowKind.Error);
             overview.Children.Add(why);
         }
-        // Fallback "dns" gets its own note, and any other non-null fallback gets the split note.
+        // Fallback "dns" gets its own note, and any other non-empty fallback gets the split note.
         // The KnownSafe note shows only when there is no fallback at all.
         var note = flow.Fallback == "dns" ? "requester.what.fallbackDns"
-            : flow.Fallback is not null ? "requester.what.fallbackSplit"
+            : !string.IsNullOrEmpty(flow.Fallback) ? "requester.what.fallbackSplit"
             : FlowInfo.KnownSafe(flow) ? "requester.what.mayAffectOthers" : null;
         if (note is not null) overview.Children.Add(Body(Strings.Get(note), "Caption"));
         panel.Children.Add(Card(overview));
