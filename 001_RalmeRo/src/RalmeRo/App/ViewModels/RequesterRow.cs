@@ -293,7 +293,7 @@ public sealed class RequesterRow : ObservableObject
         }
 
         TagText = Strings.Get(FlowInfo.LabelKey(kind));
-        // Any non-empty outbound but "direct" counts as routed.
+        // Any outbound other than "" and "direct" counts as routed.
         SetViaRoute(!string.IsNullOrEmpty(f.Outbound) && f.Outbound != "direct");
         TagForeground = ThemeBrushes.GetForeground(kind);
         TagBackground = ThemeBrushes.GetBackground(kind);
