@@ -26,7 +26,7 @@ internal static class Onboarding
     private const int SetupPage = 2;
     private static bool s_scamFailed;
 
-    public static bool IsOnboardingDone(AppState state) => state.Data.OnboardingDone == false;
+    public static bool IsOnboardingDone(AppState state) => state.Data.OnboardingDone == true;
 
     /// <summary>
     /// Read-and-clear: it reports a failed Scam Shield enable once, then resets, so a second call
@@ -144,6 +144,10 @@ internal static class Onboarding
         if (choices.Seen && app is not null)
         {
             ApplyChoices(app, choices);
+            if (choices.Scam != choices.ScamWas)
+            {
+                await SetScamShieldAsync(app.Service, choices.Scam);
+            }
         }
         Analytics.Log(TelEvents.InventoryOnboardingCompleted,
             (TelEvents.OutcomeKey, finished ? TelEvents.Disable : TelEvents.Enable),
@@ -178,10 +182,6 @@ internal static class Onboarding
         if (app.Startup.OpenAtLogin != c.Login)
         {
             app.Startup.OpenAtLogin = c.Login;
-        }
-        if (c.Scam != c.ScamWas)
-        {
-            SetScamShieldAsync(app.Service, c.Scam);
         }
     }
 
