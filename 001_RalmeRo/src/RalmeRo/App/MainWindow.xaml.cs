@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Window
 
     public async void ShowOnboardingIfNeeded()
     {
-        if (App.Current?.State is not { } state || !Onboarding.IsOnboardingDone(state)) return;
+        if (App.Current?.State is not { } state || Onboarding.IsOnboardingDone(state)) return;
         // Dialogs need a loaded XamlRoot. Waiting on Loaded is capped at 5 seconds, after which
         // the code proceeds anyway.
         if (!RootGrid.IsLoaded)
