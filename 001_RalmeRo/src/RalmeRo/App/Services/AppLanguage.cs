@@ -51,21 +51,20 @@ public static class AppLanguage
     public static void ApplyAtStartup()
     {
         Selected = ReadChoice();
-        // With no saved choice, no override is set, so resources follow the system languages.
-        if (Selected == null)
-            return;
-
         try
         {
             // This drives Windows App SDK resource lookup, while the culture below drives .NET
-            // formatting, so both are set.
-            ApplicationLanguages.PrimaryLanguageOverride = Selected.Tag;
+            // formatting, so both are set. With no saved choice, the empty override clears any
+            // earlier one, so resources follow the system languages.
+            ApplicationLanguages.PrimaryLanguageOverride = Selected?.Tag ?? string.Empty;
         }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException
             || ex is ArgumentException
             || ex is InvalidOperationException)
         {
         }
+        if (Selected == null)
+            return;
 
         try
         {
