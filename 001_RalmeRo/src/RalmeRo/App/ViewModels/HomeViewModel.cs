@@ -654,5 +654,8 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
         _statsTimer.Stop();
         _settings.PropertyChanged -= OnSettingsChanged;
         _route.Changed -= OnRouteChanged;
+        _client.StatusChanged -= OnStatus;
+        _client.CoreEventReceived -= OnCoreEvent;
+        _client.ConnectionChanged -= OnConnectionChanged;
     }
 }
