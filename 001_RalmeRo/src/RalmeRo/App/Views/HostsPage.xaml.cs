@@ -84,6 +84,7 @@ public sealed partial class HostsPage : Page
     private void Build()
     {
         Column.Children.Clear();
+        (_rows.Parent as Panel)?.Children.Remove(_rows);
         _rows.Children.Clear();
         _texts.Clear();
 
