@@ -24,6 +24,14 @@ public class ErrorPathTests
         Assert.Equal(EngineState.Stopped, (await good.AskAsync<StatusMessage>(new StatusRequest())).State);
     }
 
+    [Fact]
+    public void A_failed_flow_without_a_numeric_port_counts_with_port_0()
+    {
+        var sample = Engine.StallWatchdog.Count("""{"flows":[{"error_kind":"dns","proto":"udp","dst_ip":"9.9.9.9","dst_port":null,"error":"no answer"}],"last_id":7}""");
+        Assert.Equal((1, 7UL), (sample.Failures, sample.LastId));
+        Assert.Equal("dns udp 9.9.9.9:0: no answer", Assert.Single(sample.Failed!));
+    }
+
     [DllImport("libc", EntryPoint = "kill")]
     private static extern int Kill(int pid, int signal);
 

@@ -274,7 +274,7 @@ internal sealed class StallWatchdog
                         var host = Str(flow, "host");
                         // A missing or non-integer port shows as 0 rather than failing the whole
                         // sample.
-                        var port = flow.TryGetProperty("dst_port", out var port_) && port_.TryGetInt32(out var v) ? v : 0;
+                        var port = flow.TryGetProperty("dst_port", out var port_) && port_.ValueKind == System.Text.Json.JsonValueKind.Number && port_.TryGetInt32(out var v) ? v : 0;
                         failed.Add($"{kind} {Str(flow, "proto")} {Str(flow, "dst_ip")}:{port}{(host is null ? "" : " (" + host + ")")}: {details}");
                         continue;
                     }
