@@ -229,9 +229,11 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
         if (!File.Exists(installed))
         {
             // No installed desktop exe beside the service: the build layout
-            // (dev work straight from the build output). The caller logs the
-            // identity it then serves without the path check.
+            // (dev work straight from the build output). In debug builds the
+            // caller logs the identity it then serves without the path check.
+#if DEBUG
             devLayout = true;
+#endif
             return false;
         }
         // The running client must live at the installed desktop exe path, not
