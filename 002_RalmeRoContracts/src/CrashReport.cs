@@ -212,8 +212,9 @@ public static class CrashReport
             var process = processElement.GetString() == ProcessService
                 ? ProcessService
                 : ProcessApp;
-            // time_ms мягко: нет поля или число не помещается в Int64 — 0.
+            // time_ms мягко: нет поля, не число или число не помещается в Int64 — 0.
             var timeMs = root.TryGetProperty("time_ms", out var timeElement)
+                && timeElement.ValueKind == System.Text.Json.JsonValueKind.Number
                 && timeElement.TryGetInt64(out var time)
                 ? time
                 : 0L;

@@ -1628,13 +1628,13 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         // The manifest interval is used only when it is a positive number, so 0, a negative value
         // or a non-number falls back to 24 hours.
         if (manifest.TryGetProperty("update", out var update) && update.ValueKind == JsonValueKind.Object
-            && update.TryGetProperty("interval_hours", out var hours) && hours.TryGetDouble(out var value) && value > 0)
+            && update.TryGetProperty("interval_hours", out var hours) && hours.ValueKind == JsonValueKind.Number && hours.TryGetDouble(out var value) && value > 0)
         {
             interval = value;
         }
 
         if (PluginInfo(id) is not { } info || !info.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True
-            || !info.TryGetProperty("updated_at", out var whenElement) || !whenElement.TryGetInt64(out var when))
+            || !info.TryGetProperty("updated_at", out var whenElement) || whenElement.ValueKind != JsonValueKind.Number || !whenElement.TryGetInt64(out var when))
         {
             return true;
         }
@@ -1685,7 +1685,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         if (ok)
         {
             // Entries is -1 when the core gave no count.
-            var entries = parsed.TryGetProperty("entries", out var count)
+            var entries = parsed.TryGetProperty("entries", out var count) && count.ValueKind == JsonValueKind.Number
                           && count.TryGetInt64(out var value) ? value : -1;
             LogPluginCompiled(id, entries, unchanged);
         }
