@@ -171,7 +171,7 @@ public sealed class InspectViewModel : ObservableObject
         try
         {
             // One domain with a 5,000 ms timeout; only Results[0] of the report is read.
-            var body = JsonSerializer.Serialize(new ProbeRequest2([domain], 5_000),
+            var body = JsonSerializer.Serialize(new ProbeRequestBody([domain], 5_000),
                 AppJsonContext.Default.ProbeRequestBody);
             var reply = await _client.ProbeAsync(body);
             switch (reply)

@@ -4,7 +4,7 @@ namespace App.Theming
 
     [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower, WriteIndented = true)]
     [JsonSerializable(typeof(global::RalmeRo.App.Services.AppStateData))]
-    [JsonSerializable(typeof(ProbeRequest2), TypeInfoPropertyName = "ProbeRequestBody")]
+    [JsonSerializable(typeof(ProbeRequestBody))]
     internal sealed partial class AppJsonContext : JsonSerializerContext
     {
     }

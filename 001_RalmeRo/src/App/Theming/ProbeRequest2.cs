@@ -1,6 +1,0 @@
-namespace App.Theming;
-
-/// <summary>
-/// Timeout is in milliseconds.
-/// </summary>
-internal sealed record ProbeRequest2(IReadOnlyList<string> Domains, int TimeoutMs);

@@ -1,0 +1,6 @@
+namespace App.Theming;
+
+/// <summary>
+/// Timeout is in milliseconds.
+/// </summary>
+internal sealed record ProbeRequestBody(IReadOnlyList<string> Domains, int TimeoutMs);
