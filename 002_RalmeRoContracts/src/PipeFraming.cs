@@ -46,9 +46,9 @@ public static class PipeFraming
         ArgumentNullException.ThrowIfNull(stream);
         // The same 4 MiB cap is checked on read. Writing beyond it would send a frame the peer
         // rejects, so it fails here before any byte is written.
-        if (payload.Length > 4 * 1024 * 1024)
+        if (payload.Length > PipeLimits.MaxFrameBytes)
         {
-            throw new InvalidDataException($"Frame of {payload.Length} bytes exceeds {4 * 1024 * 1024}.");
+            throw new InvalidDataException($"Frame of {payload.Length} bytes exceeds {PipeLimits.MaxFrameBytes}.");
         }
         // The header and payload go out in one buffer with a single write, so a reader never sees
         // a header without its body. For example, a 10-byte payload gives 14 bytes with the header
@@ -83,7 +83,7 @@ public static class PipeFraming
         var length = BinaryPrimitives.ReadInt32LittleEndian(header);
         // Checked before allocating, so a corrupt or negative length can't force a huge or invalid
         // allocation.
-        if (length < 0 || length > 4 * 1024 * 1024)
+        if (length < 0 || length > PipeLimits.MaxFrameBytes)
         {
             throw new InvalidDataException($"Invalid frame length {length}.");
         }

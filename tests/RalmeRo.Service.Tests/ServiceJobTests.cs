@@ -16,7 +16,7 @@ public class ServiceJobTests
     {
         for (var tries = 0; ; tries++)
         {
-            var flow = (await client.AskAsync<FlowsMessage>(new FlowsRequest { Max = 1000 })).Page.Flows.FirstOrDefault(match);
+            var flow = (await client.AskAsync<FlowsMessage>(new FlowsRequest { Max = PipeLimits.MaxFlowsPerRequest })).Page.Flows.FirstOrDefault(match);
             if (flow is not null || tries == 50) return Assert.IsType<FlowRecord>(flow);
             await Task.Delay(100);
         }

@@ -87,7 +87,7 @@ internal static class EngineConfigFactory
         return new JsonObject
         {
             ["path"] = Identifiers.DebugLogPath,
-            ["max_bytes"] = 8L * 1024 * 1024, // 8 MiB
+            ["max_bytes"] = Identifiers.DebugLogMaxBytes,
         };
     }
 

@@ -168,8 +168,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
 
             // Start is idempotent: a start that arrives while one is already Starting or Running
             // returns the current status without touching the core.
-            var current = GetStatus().State;
-            if (current is EngineState.Starting or EngineState.Running)
+            if (GetStatus().State is EngineState.Starting or EngineState.Running)
                 return GetStatus();
 
             if (!_core.TryLoad())
@@ -412,10 +411,9 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var current = GetStatus().State;
             // Reconnect acts only on a running engine. Stopped, Error, Starting and Stopping states
             // return the status unchanged.
-            if (current is not EngineState.Running)
+            if (GetStatus().State is not EngineState.Running)
             {
                 return GetStatus();
             }
@@ -853,7 +851,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
 
         // The page size is clamped to between 1 and 1000. For example, a max of 0 asks for one
         // item and 5000 asks for 1000.
-        max = Math.Clamp(max, 1, 1000);
+        max = Math.Clamp(max, 1, PipeLimits.MaxFlowsPerRequest);
         var json = _core.FlowsSinceJson(afterId, max);
         var page = json == null ? null : JsonSerializer.Deserialize(json, ContractsJsonContext.Default.FlowsPage);
         if (page != null)
@@ -877,8 +875,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         }
         // With no physical network at start, the engine is reported as waiting for one, matching
         // what OnNetworkChanged would have set.
-        var condition = _network.NetworkPresent ? null : "waiting_network";
-        SetCondition(condition);
+        SetCondition(_network.NetworkPresent ? null : "waiting_network");
     }
 
     private void SetCondition(string? condition)
@@ -932,8 +929,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         // current network when it next starts.
         if (GetStatus().State == EngineState.Running && _core.IsStarted)
         {
-            var rebinding = _core.NetworkChanged();
-            LogNetworkChanged(rebinding);
+            LogNetworkChanged(_core.NetworkChanged());
         }
     }
 
@@ -966,12 +962,12 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         }
 
         var json = _core.StatsJson();
-        var status = json == null ? null : JsonSerializer.Deserialize(json, ContractsJsonContext.Default.CoreStats);
+        var stats = json == null ? null : JsonSerializer.Deserialize(json, ContractsJsonContext.Default.CoreStats);
 
         ulong from;
         lock (_watchdogLock)
         {
-            if (status != null && status.LastFlowId < _watchdogAfter)
+            if (stats != null && stats.LastFlowId < _watchdogAfter)
             {
                 // Flow ids restart with each engine; the engine this watermark was taken
                 // from is gone.
@@ -990,7 +986,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
         {
             // The core's counters are cumulative since gt_start; the outcome counters turn them
             // into this interval's counts.
-            if (status is { FlowsOk: { } totalOk, FlowsFailed: { } totalFailed })
+            if (stats is { FlowsOk: { } totalOk, FlowsFailed: { } totalFailed })
             {
                 (sample.Successes, sample.Failures) = _outcomes.Next(totalOk, totalFailed);
             }
@@ -1028,8 +1024,7 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
                 break;
             case StallWatchdog.Action.NetworkChanged:
                 LogStall("connections keep failing on a working network: resetting the core's network state");
-                var recentFailures = string.Join(Environment.NewLine, _recentFailures);
-                LogStallFlows(recentFailures);
+                LogStallFlows(string.Join(Environment.NewLine, _recentFailures));
                 _core.NetworkChanged();
                 break;
             case StallWatchdog.Action.Restart:
@@ -1088,10 +1083,10 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
             return;
         }
 
-        var (bytesSent, packetsReceived) = counters;
+        var (packetsSent, packetsReceived) = counters;
         // The tick count is passed as a TimeSpan of milliseconds. It is monotonic, so a change to
         // the wall clock cannot shorten or stretch TunHealth.Window.
-        if (_tunHealth.OnSample(bytesSent, packetsReceived, TimeSpan.FromMilliseconds(Environment.TickCount64)))
+        if (_tunHealth.OnSample(packetsSent, packetsReceived, TimeSpan.FromMilliseconds(Environment.TickCount64)))
         {
             Trip($"Windows sent packets into the adapter for {TunHealth.Window.TotalSeconds:0} s and the core answered none");
         }
@@ -1223,16 +1218,15 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
             _gate.Release();
         }
 
-        // Three is the trip limit, and the same literal appears in the log call and in the error
-        // text below; change all three together. The check applies only when the engine would
-        // start on its own, so an engine meant to be off is never put into Error by it.
-        if (_wantOn && TunHealth.RecentTrips() >= 3)
+        // The check applies only when the engine would start on its own, so an engine meant to be
+        // off is never put into Error by it.
+        if (_wantOn && TunHealth.RecentTrips() >= TunHealth.MaxTrips)
         {
             // Repeated liveness trips: staying off is the recoverable outcome, and the Start
             // button still starts the engine (which clears the record).
-            LogLivenessGaveUp(3, TunHealth.TripWindow.TotalMinutes);
+            LogLivenessGaveUp(TunHealth.MaxTrips, TunHealth.TripWindow.TotalMinutes);
             SetState(EngineState.Error, new EngineError("engine_stalled",
-                $"The engine stopped answering {3} times in {TunHealth.TripWindow.TotalMinutes:0} minutes."));
+                $"The engine stopped answering {TunHealth.MaxTrips} times in {TunHealth.TripWindow.TotalMinutes:0} minutes."));
         }
         else if (_wantOn)
         {
@@ -1847,17 +1841,17 @@ internal sealed partial class EngineController : BackgroundService, ICoreHost
                     foreach (var entry in plugins.EnumerateArray())
                     {
                         if (entry.ValueKind != JsonValueKind.Object
-                            || !entry.TryGetProperty("id", out var id))
+                            || !entry.TryGetProperty("id", out var idElement))
                         {
                             continue;
                         }
 
-                        var name = id.GetString();
+                        var id = idElement.GetString();
                         // The disable path deletes files named after the ids, so nothing outside
                         // the plain identifier alphabet is accepted.
-                        if (!string.IsNullOrEmpty(name) && IsSafeId(name))
+                        if (!string.IsNullOrEmpty(id) && IsSafeId(id))
                         {
-                            result[name] = entry.Clone();
+                            result[id] = entry.Clone();
                         }
                     }
                 }
