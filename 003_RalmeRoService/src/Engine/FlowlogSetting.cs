@@ -31,13 +31,13 @@ internal static class FlowlogSetting
         // A scalar that is not a bool, such as a string, reads as off rather than throwing.
         if (config["flowlog"] is JsonValue scalar)
             return scalar.TryGetValue<bool>(out var on) && on;
-        if (config["flowlog"] is JsonObject object_ && object_["enabled"] is JsonValue e
-                && e.TryGetValue<bool>(out var enabled))
+        if (config["flowlog"] is JsonObject flowlog && flowlog["enabled"] is JsonValue enabledValue
+                && enabledValue.TryGetValue<bool>(out var enabled))
         {
             if (!enabled) return false;
             // A dict with enabled true but capacity equal to LegacyCapacity reads as off; a
             // non-numeric capacity counts as on.
-            return object_["capacity"] is not JsonValue capacity
+            return flowlog["capacity"] is not JsonValue capacity
                 || !(capacity.TryGetValue<long>(out var value) && value == LegacyCapacity);
         }
         return false;

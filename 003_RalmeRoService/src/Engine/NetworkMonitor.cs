@@ -81,8 +81,7 @@ internal sealed class NetworkMonitor : IDisposable
         // without deadlocking.
         if (changed)
         {
-            var passes = Changed;
-            passes?.Invoke(this, present);
+            Changed?.Invoke(this, present);
         }
     }
 

@@ -114,9 +114,9 @@ internal sealed class StallWatchdog
         if (sample.Successes > 0)
         {
             // Read the stage before Reset, because Reset puts it back to Watching.
-            var acted = _stage == Stage.Unstable;
+            var wasUnstable = _stage == Stage.Unstable;
             Reset();
-            return acted ? Action.Recovered : Action.None;
+            return wasUnstable ? Action.Recovered : Action.None;
         }
 
         // No interface means the machine is asleep or mid-hand-over: the core's
@@ -274,7 +274,7 @@ internal sealed class StallWatchdog
                         var host = Str(flow, "host");
                         // A missing or non-integer port shows as 0 rather than failing the whole
                         // sample.
-                        var port = flow.TryGetProperty("dst_port", out var port_) && port_.ValueKind == System.Text.Json.JsonValueKind.Number && port_.TryGetInt32(out var v) ? v : 0;
+                        var port = flow.TryGetProperty("dst_port", out var portElement) && portElement.ValueKind == System.Text.Json.JsonValueKind.Number && portElement.TryGetInt32(out var v) ? v : 0;
                         failed.Add($"{kind} {Str(flow, "proto")} {Str(flow, "dst_ip")}:{port}{(host is null ? "" : " (" + host + ")")}: {details}");
                         continue;
                     }

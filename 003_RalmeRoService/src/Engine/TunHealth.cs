@@ -66,11 +66,11 @@ internal sealed class TunHealth
     public const int MaxTrips = 3;
 
     /// <summary>
-    /// The previous sample's counters, valid only once _have is set.
+    /// The previous sample's counters, valid only once _hasPrevious is set.
     /// </summary>
     private long _sent;
     private long _received;
-    private bool _have;
+    private bool _hasPrevious;
     /// <summary>
     /// When the current no-reply run started; null while packets are coming back or nothing is
     /// going out.
@@ -93,7 +93,7 @@ internal sealed class TunHealth
     /// </summary>
     public void Reset()
     {
-        _have = false;
+        _hasPrevious = false;
         _since = null;
     }
 
@@ -104,18 +104,18 @@ internal sealed class TunHealth
     {
         // The earlier values are captured before they are overwritten, because the checks below
         // compare against them.
-        var prevSeen = _have;
+        var hadPrevious = _hasPrevious;
         var prevSent = _sent;
         var prevReceived = _received;
 
-        _have = true;
+        _hasPrevious = true;
         _sent = sent;
         _received = received;
 
         // The first sample only establishes a baseline. Counting from zero
         // would read a fresh connection's outbound burst as a wedge before it
         // has been given a chance to be answered.
-        if (!prevSeen || received != prevReceived || sent < prevSent)
+        if (!hadPrevious || received != prevReceived || sent < prevSent)
         {
             _since = null;
             return false;

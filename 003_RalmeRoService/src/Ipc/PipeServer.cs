@@ -120,9 +120,9 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
                 SingleWriter = false,
                 FullMode = BoundedChannelFullMode.Wait
             });
-        void OnStateChanged(object? sender, PipeMessage message) => outbox.Writer.TryWrite(message);
-        var writer = WriteLoopAsync(pipe, outbox.Reader, ct);
-        engine.Pushed += OnStateChanged;
+        void OnPushed(object? sender, PipeMessage message) => outbox.Writer.TryWrite(message);
+        var writeLoop = WriteLoopAsync(pipe, outbox.Reader, ct);
+        engine.Pushed += OnPushed;
         var detached = new List<Task>();
         try
         {
@@ -179,15 +179,15 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
         }
         finally
         {
-            engine.Pushed -= OnStateChanged;
+            engine.Pushed -= OnPushed;
             // Replies already queued still go out: complete the outbox and give
-            // the writer a bounded time to drain it.
+            // the write loop a bounded time to drain it.
             outbox.Writer.TryComplete();
             if (pipe.IsConnected)
             {
                 try
                 {
-                    await writer.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
+                    await writeLoop.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
                 }
                 catch (Exception e) when (e is TimeoutException or OperationCanceledException or IOException)
                 {
@@ -208,7 +208,7 @@ internal sealed partial class PipeServer(EngineController engine, ILogger<PipeSe
         await Task.WhenAll(detached).ConfigureAwait(false);
         try
         {
-            await writer.ConfigureAwait(false);
+            await writeLoop.ConfigureAwait(false);
         }
         catch (Exception e) when (e is OperationCanceledException or IOException)
         {

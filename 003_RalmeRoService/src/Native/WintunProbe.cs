@@ -39,8 +39,7 @@ internal static class WintunProbe
         }
 
         // Проверяем экспорт API, чтобы не принять чужую DLL за wintun.
-        var valid = NativeLibrary.TryGetExport(handle, "WintunCreateAdapter", out _);
-        if (!valid)
+        if (!NativeLibrary.TryGetExport(handle, "WintunCreateAdapter", out _))
         {
             reason = $"{path} is not a Wintun library.";
             return false;
