@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace RalmeRo.Contracts
 {
-    /// <summary>One flow-log row as returned by <c>GET /api/flows</c> (SDK-readiness pass-3 A6).
+    /// <summary>One flow-log row as returned by <c>GET /api/flows</c>.
     /// Mirrors the SQL columns of the GUI's flow log (gui/flow_log.py#FlowLog._SCHEMA — the SQLite
     /// format is UNCHANGED; only the producer moved): one row per completed SOCKS CONNECT, recorded
     /// AT CONNECTION CLOSE (a connection still open when the proxy stops — e.g. an SSE stream — may
@@ -90,7 +90,7 @@ namespace RalmeRo.Contracts
         public string Reason { get; init; }
     }
 
-    /// <summary>One page of <c>GET /api/flows</c> (SDK-readiness pass-3 A6): <c>Flows</c> = rows strictly
+    /// <summary>One page of <c>GET /api/flows</c>: <c>Flows</c> = rows strictly
     /// newer than the querying cursor, <c>LastId</c> = the highest row id in the database, or <c>0</c>
     /// on an empty database.</summary>
     public sealed record FlowsPage

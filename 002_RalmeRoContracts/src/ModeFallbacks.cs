@@ -9,7 +9,7 @@ namespace RalmeRo.Contracts;
 /// </summary>
 public static class ModeFallbacks
 {
-    /// <summary>The auto-selected WinDivert -> wintun switch (MODE_PLAN.md).</summary>
+    /// <summary>The auto-selected WinDivert -> wintun switch.</summary>
     public const string WintunUnavailable = "wintun_unavailable";
 
     /// <summary>
