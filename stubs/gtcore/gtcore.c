@@ -227,7 +227,7 @@ static void dbg_write(int level, const char *tag, const char *msg)
         gmtime_r(&t.tv_sec, &tm);
         strftime(ts, sizeof ts, "%Y-%m-%dT%H:%M:%S", &tm);
         fprintf(g_dbg, "%s.%03ldZ %-5s [%s] %s\n", ts, t.tv_nsec / 1000000L,
-                names[level < 0 ? 0 : level > 4 ? 4 : level], tag, msg);
+                names[level < LOG_ERROR ? LOG_ERROR : level > LOG_TRACE ? LOG_TRACE : level], tag, msg);
         fflush(g_dbg);
         if (g_dbg_max > 0 && ftell(g_dbg) >= g_dbg_max) {
             char old[4096];
@@ -446,7 +446,7 @@ static int config_parse(const char *json, config_t *c)
     static const char *const levels[] = { "error", "warn", "info", "debug", "trace" };
     const char *level = jstr(root, "log_level");
     c->level = LOG_INFO;
-    for (int i = 0; level && i < 5; i++)
+    for (int i = 0; level && i <= LOG_TRACE; i++)
         if (strncmp(level, levels[i], 4) == 0) c->level = i;
 
     const cJSON *user = cJSON_GetObjectItemCaseSensitive(root, "user_rules");
@@ -647,7 +647,7 @@ static void resolve_app(conn_t *c, flow_t *f)
     int v6 = dst.ss_family == AF_INET6;
     const struct sockaddr_in *s4 = (const void *)&c->peer, *d4 = (const void *)&dst;
     const struct sockaddr_in6 *s6 = (const void *)&c->peer, *d6 = (const void *)&dst;
-    gt_flow_key key = { .proto = 6, .ip_version = v6 ? 6 : 4,   /* TCP; ports in host order */
+    gt_flow_key key = { .proto = IPPROTO_TCP, .ip_version = v6 ? 6 : 4,   /* ports in host order */
                         .src_port = ntohs(v6 ? s6->sin6_port : s4->sin_port),
                         .dst_port = ntohs(v6 ? d6->sin6_port : d4->sin_port) };
     memcpy(key.src_ip, v6 ? (const void *)&s6->sin6_addr : (const void *)&s4->sin_addr, v6 ? 16 : 4);
