@@ -251,9 +251,8 @@ public sealed partial class RouteFlowDiagram : UserControl
 		// The route geometry uses absolute X positions, so the control is forced left to right
 		// even in right-to-left languages.
 		base.FlowDirection = FlowDirection.LeftToRight;
-		Border demoTag = new Border { Padding = new Thickness(8.0, 2.0, 8.0, 2.0), CornerRadius = new CornerRadius(10.0), BorderThickness = new Thickness(1.0), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
-		demoTag.Child = new TextBlock { Text = Strings.Get(Resources2.ResourceKeys.qK(), null), FontSize = 11.0, FontWeight = FontWeights.Bold };
-		this._demoTag = demoTag;
+		this._demoTag = new Border { Padding = new Thickness(8.0, 2.0, 8.0, 2.0), CornerRadius = new CornerRadius(10.0), BorderThickness = new Thickness(1.0), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
+		this._demoTag.Child = new TextBlock { Text = Strings.Get(Resources2.ResourceKeys.qK(), null), FontSize = 11.0, FontWeight = FontWeights.Bold };
 		AutomationProperties.SetAccessibilityView(this._demoTag, AccessibilityView.Raw);
 		this._stage.Children.Add(this._wires);
 		this._stage.Children.Add(this._boxes);
@@ -265,13 +264,12 @@ public sealed partial class RouteFlowDiagram : UserControl
 		AutomationProperties.SetAccessibilityView(this._caption, AccessibilityView.Raw);
 		this._hint = HintText(Strings.Get(Resources2.ResourceKeys.qk(), null));
 		this._counts = HintText(Resources2.ResourceKeys.Ew());
-		Button lastIssue = new Button { Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new Thickness(0.0), HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(4.0), Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4.0, Children = { new FontIcon
+		this._lastIssue = new Button { Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent), BorderThickness = new Thickness(0.0), HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(4.0), Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4.0, Children = { new FontIcon
 		{
 			Glyph = Resources2.ResourceKeys.EP(),
 			FontSize = 12.0
 		},
 		this._lastIssueText } } };
-		this._lastIssue = lastIssue;
 		AutomationProperties.SetHelpText(this._lastIssue, Strings.Get(Resources2.ResourceKeys.qL(), null));
 		this._lastIssue.Click += OnLastIssueClick;
 		StackPanel content = new StackPanel { Spacing = 8.0, MaxWidth = 520.0, HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -395,8 +393,8 @@ public sealed partial class RouteFlowDiagram : UserControl
 			if (await service.GetFlowsAsync(from, 300u) is FlowsMessage { Page: FlowsPage page } && tracker == this._tracker && RouteFlowDiagram.On)
 			{
 				IReadOnlyList<ProxyProfile> profiles = App.Current?.Settings.Proxies ?? Array.Empty<ProxyProfile>();
-				List<LiveAlert> cycle = tracker.Ingest(page.Flows, LiveFlowTracker.NowMs(), (FlowRecord t) => FlowExit.Of(t.Outbound, t.ErrorKind, profiles), (FlowRecord t) => DemoCycle.ShortLabel(FlowLabel(t), 22));
-				Announce(cycle);
+				List<LiveAlert> alerts = tracker.Ingest(page.Flows, LiveFlowTracker.NowMs(), (FlowRecord flow) => FlowExit.Of(flow.Outbound, flow.ErrorKind, profiles), (FlowRecord flow) => DemoCycle.ShortLabel(FlowLabel(flow), 22));
+				Announce(alerts);
 			}
 		}
 		catch (Exception ex) when (ex is IOException || ex is TimeoutException)
@@ -412,19 +410,19 @@ public sealed partial class RouteFlowDiagram : UserControl
 	/// The label falls back in order: the domain, then the executable name without extension, then
 	/// the raw path, then the destination IP, then a generic text.
 	/// </summary>
-	private static string FlowLabel(FlowRecord t)
+	private static string FlowLabel(FlowRecord flow)
 	{
-		string? domain = FlowInfo.Domain(t);
+		string? domain = FlowInfo.Domain(flow);
 		if (domain != null)
 		{
 			return domain;
 		}
-		if (!string.IsNullOrEmpty(t.App))
+		if (!string.IsNullOrEmpty(flow.App))
 		{
-			string? name = System.IO.Path.GetFileNameWithoutExtension(t.App);
-			return string.IsNullOrEmpty(name) ? t.App : name;
+			string? name = System.IO.Path.GetFileNameWithoutExtension(flow.App);
+			return string.IsNullOrEmpty(name) ? flow.App : name;
 		}
-		return string.IsNullOrEmpty(t.DstIp) ? Strings.Get(Resources2.ResourceKeys.qo(), null) : t.DstIp;
+		return string.IsNullOrEmpty(flow.DstIp) ? Strings.Get(Resources2.ResourceKeys.qo(), null) : flow.DstIp;
 	}
 
 	private void UpdateDemo()
@@ -432,15 +430,15 @@ public sealed partial class RouteFlowDiagram : UserControl
 		long now = LiveFlowTracker.NowMs();
 		// The demo runs only when DemoCycle decides it should, from on/off state, tracker activity
 		// and the time of the last real flow. Entering the demo restarts it at lane 0.
-		bool flag = DemoCycle.Active(RouteFlowDiagram.On, this._tracker.Busy, this._tracker.LastFlowMs, now);
-		if (flag != this._demo)
+		bool demoActive = DemoCycle.Active(RouteFlowDiagram.On, this._tracker.Busy, this._tracker.LastFlowMs, now);
+		if (demoActive != this._demo)
 		{
-			if (flag)
+			if (demoActive)
 			{
 				this._demoStart = now;
 				this._demoLane = 0;
 			}
-			this._demo = flag;
+			this._demo = demoActive;
 		}
 		if (this._demo)
 		{
@@ -453,9 +451,9 @@ public sealed partial class RouteFlowDiagram : UserControl
 	/// reader notices are limited to one every 5 seconds, and later alerts inside that window are
 	/// dropped, not queued.
 	/// </summary>
-	private void Announce(List<LiveAlert> cycle)
+	private void Announce(List<LiveAlert> alerts)
 	{
-		LiveAlert? liveAlert = cycle.LastOrDefault((LiveAlert a) => FlowOutcomes.IsError(a.Outcome)) ?? cycle.LastOrDefault();
+		LiveAlert? liveAlert = alerts.LastOrDefault((LiveAlert a) => FlowOutcomes.IsError(a.Outcome)) ?? alerts.LastOrDefault();
 		if (liveAlert == null)
 		{
 			return;
@@ -487,11 +485,11 @@ public sealed partial class RouteFlowDiagram : UserControl
 		IReadOnlyDictionary<FlowStop, LiveAlert> alerts = (on ? this._tracker.Alerts : new Dictionary<FlowStop, LiveAlert>());
 		// This key covers every input that changes the boxes or the wires, so these are rebuilt
 		// only when the key changes. Other ticks redraw only the overlay and the text lines.
-		string text2 = string.Join(Resources2.ResourceKeys.qP(), this.ShownLane, this._demo, on, Colored, base.ActualTheme, RouteFlowDiagram.Route?.Id, RouteFlowDiagram.Route?.Name, actualWidth,
+		string boxesKey = string.Join(Resources2.ResourceKeys.qP(), this.ShownLane, this._demo, on, Colored, base.ActualTheme, RouteFlowDiagram.Route?.Id, RouteFlowDiagram.Route?.Name, actualWidth,
 			string.Join(Resources2.ResourceKeys.lQ(), alerts.Select((KeyValuePair<FlowStop, LiveAlert> a) => $"{a.Key}{a.Value.Lane}{(FlowOutcomes.IsError(a.Value.Outcome) ? 1 : 2)}")));
-		if (forceRepaint || text2 != this._boxesKey)
+		if (forceRepaint || boxesKey != this._boxesKey)
 		{
-			this._boxesKey = text2;
+			this._boxesKey = boxesKey;
 			BuildBoxes(colors, alerts);
 			DrawWires(actualWidth, colors);
 			AutomationProperties.SetName(this._stage, this.DescribeRoute());
@@ -564,11 +562,10 @@ public sealed partial class RouteFlowDiagram : UserControl
 	}
 
 	/// <summary>
-	/// Despite its name, lane here selects a stretch of the route, not a lane. 0 is points 0–1
-	/// (device to engine), 1 is points 2–5 (engine to exit box) and 2 is points 6–9 (exit box to
-	/// website).
+	/// <paramref name="stretch"/> selects a stretch of the route. 0 is points 0–1 (device to
+	/// engine), 1 is points 2–5 (engine to exit box) and 2 is points 6–9 (exit box to website).
 	/// </summary>
-	private static Polyline MakeSegment(RoutePath geometry, int lane, Color color, double thickness, double opacity)
+	private static Polyline MakeSegment(RoutePath geometry, int stretch, Color color, double thickness, double opacity)
 	{
 		Polyline polyline = new Polyline
 		{
@@ -579,15 +576,15 @@ public sealed partial class RouteFlowDiagram : UserControl
 			StrokeEndLineCap = PenLineCap.Round,
 			Opacity = opacity
 		};
-		(int, int) tuple = lane switch
+		(int, int) tuple = stretch switch
 		{
 			0 => (0, 1),
 			1 => (2, 5),
 			_ => (6, 9),
 		};
-		int item = tuple.Item1;
-		int item2 = tuple.Item2;
-		for (int i = item; i <= item2; i++)
+		int first = tuple.Item1;
+		int last = tuple.Item2;
+		for (int i = first; i <= last; i++)
 		{
 			polyline.Points.Add(geometry.Points[i]);
 		}
@@ -602,7 +599,7 @@ public sealed partial class RouteFlowDiagram : UserControl
 			return;
 		}
 		long now = LiveFlowTracker.NowMs();
-		RoutePath[] array = new RoutePath[3]
+		RoutePath[] paths = new RoutePath[3]
 		{
 			new RoutePath(w, 0),
 			new RoutePath(w, 1),
@@ -612,30 +609,30 @@ public sealed partial class RouteFlowDiagram : UserControl
 		{
 			// An alert colours only the stretch that leads into the stop where it happened. Gt,
 			// Dns and Block alerts map to stretch 0, and alerts with no stop are skipped.
-			int num = FlowOutcomes.Stop(item.Outcome) switch
+			int stretch = FlowOutcomes.Stop(item.Outcome) switch
 			{
 				FlowStop.Exit => 1,
 				FlowStop.Website => 2,
 				FlowStop.None => -1,
 				_ => 0,
 			};
-			if (num >= 0)
+			if (stretch >= 0)
 			{
 				Color color = (FlowOutcomes.IsError(item.Outcome) ? colors.Error : colors.Warn);
-				this._overlay.Children.Add(RouteFlowDiagram.MakeSegment(array[item.Lane], num, color, 2.8, this._animate ? LiveFlowTracker.AlertAlpha(item, now) : 1.0));
+				this._overlay.Children.Add(RouteFlowDiagram.MakeSegment(paths[item.Lane], stretch, color, 2.8, this._animate ? LiveFlowTracker.AlertAlpha(item, now) : 1.0));
 			}
 		}
-		PacketRenderer geometryPainter = new PacketRenderer(this._overlay, colors, Secondary);
+		PacketRenderer painter = new PacketRenderer(this._overlay, colors, Secondary);
 		if (this._animate)
 		{
-			foreach (PacketFrame item2 in (this._demo ? RouteFlowDiagram.DemoFrames(now - this._demoStart, this._demoLane) : this._tracker.Frames(now)))
+			foreach (PacketFrame frame in (this._demo ? RouteFlowDiagram.DemoFrames(now - this._demoStart, this._demoLane) : this._tracker.Frames(now)))
 			{
-				geometryPainter.DrawPacket(array[item2.Lane], item2, w);
+				painter.DrawPacket(paths[frame.Lane], frame, w);
 			}
 			return;
 		}
 		// Without animation, fixed marks show whether the shown lane splits and encrypts.
-		geometryPainter.DrawInspectionMarks(array[this._demo ? this._demoLane : RouteFlowDiagram.RouteLane], this.ShownDpi, this.ShownLock);
+		painter.DrawInspectionMarks(paths[this._demo ? this._demoLane : RouteFlowDiagram.RouteLane], this.ShownDpi, this.ShownLock);
 	}
 
 	private static List<PacketFrame> DemoFrames(long time, int lane)
@@ -645,10 +642,10 @@ public sealed partial class RouteFlowDiagram : UserControl
 		{
 			// Up to three demo packets at a time. DemoCycle returns null for a slot that has no
 			// packet at this moment.
-			double? num = DemoCycle.PacketU(time, i);
-			if (num.HasValue)
+			double? progress = DemoCycle.PacketProgress(time, i);
+			if (progress.HasValue)
 			{
-				double value = num.GetValueOrDefault();
+				double value = progress.GetValueOrDefault();
 				list.Add(new PacketFrame(value, lane, DemoCycle.Split(lane), DemoCycle.Lock(lane), 0, DemoCycle.EdgeFade(value), null));
 			}
 		}
@@ -660,12 +657,12 @@ public sealed partial class RouteFlowDiagram : UserControl
 		// Bubbles are rebuilt only when the alert set, the width or the theme changes, so their
 		// buttons stay stable and clickable between ticks. AtMs in the key makes a repeat alert at
 		// the same place count as new.
-		string text = string.Join(Resources2.ResourceKeys.lQ(), alerts.Values.Select((LiveAlert a) => $"{a.Outcome}{a.Lane}{a.AtMs}")) + w + base.ActualTheme.ToString();
-		if (text == this._bubblesKey)
+		string bubblesKey = string.Join(Resources2.ResourceKeys.lQ(), alerts.Values.Select((LiveAlert a) => $"{a.Outcome}{a.Lane}{a.AtMs}")) + w + base.ActualTheme.ToString();
+		if (bubblesKey == this._bubblesKey)
 		{
 			return;
 		}
-		this._bubblesKey = text;
+		this._bubblesKey = bubblesKey;
 		this._bubbles.Children.Clear();
 		foreach (LiveAlert alert in alerts.Values)
 		{
@@ -711,11 +708,11 @@ public sealed partial class RouteFlowDiagram : UserControl
 	/// </summary>
 	private static Point BubblePoint(LiveAlert alert, double w)
 	{
-		double num = (w - 16.0) / 3.0 * (alert.Lane + 0.5) + alert.Lane * 8.0;
-		double num2 = Math.Min(80.0, w / 2.0);
+		double laneX = (w - 2 * LaneGap) / 3.0 * (alert.Lane + 0.5) + alert.Lane * LaneGap;
+		double edgeInset = Math.Min(80.0, w / 2.0);
 		return FlowOutcomes.Stop(alert.Outcome) switch
 		{
-			FlowStop.Exit => new Point(Math.Min(Math.Max(num, num2), w - num2), 183.0),
+			FlowStop.Exit => new Point(Math.Min(Math.Max(laneX, edgeInset), w - edgeInset), 183.0),
 			FlowStop.Website => new Point(w / 2.0, 299.0),
 			_ => new Point(w / 2.0, 51.0),
 		};
@@ -823,14 +820,13 @@ public sealed partial class RouteFlowDiagram : UserControl
 			Spacing = 8.0,
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		UIElementCollection children = stackPanel.Children;
 		FontIcon fontIcon = new FontIcon
 		{
 			Glyph = icon,
 			FontSize = 15.0
 		};
 		fontIcon.Foreground = TextBrush;
-		children.Add(fontIcon);
+		stackPanel.Children.Add(fontIcon);
 		stackPanel.Children.Add(new TextBlock { Text = title, FontSize = 15.0, FontWeight = FontWeights.SemiBold, Foreground = TextBrush, VerticalAlignment = VerticalAlignment.Center });
 		border.Child = stackPanel;
 		return border;
@@ -842,22 +838,22 @@ public sealed partial class RouteFlowDiagram : UserControl
 		{
 			Spacing = 6.0
 		};
-		StackPanel stackPanel2 = new StackPanel
+		StackPanel titleRow = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = 6.0,
 			Margin = new Thickness(0.0, 0.0, 0.0, 2.0)
 		};
-		stackPanel2.Children.Add(new TextBlock { Text = Resources2.ResourceKeys.qr(), FontSize = 15.0, FontWeight = FontWeights.ExtraBold, Foreground = TextBrush });
-		stackPanel2.Children.Add(new TextBlock { Text = Strings.Get(Resources2.ResourceKeys.qS(), null), FontSize = 12.5, Foreground = Secondary, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-		stackPanel.Children.Add(stackPanel2);
+		titleRow.Children.Add(new TextBlock { Text = Resources2.ResourceKeys.qr(), FontSize = 15.0, FontWeight = FontWeights.ExtraBold, Foreground = TextBrush });
+		titleRow.Children.Add(new TextBlock { Text = Strings.Get(Resources2.ResourceKeys.qS(), null), FontSize = 12.5, Foreground = Secondary, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+		stackPanel.Children.Add(titleRow);
 		stackPanel.Children.Add(ChipRow(Chip(Strings.Get(Resources2.ResourceKeys.qE(), null), colors, true, false, dnsColor), Chip(Strings.Get(Resources2.ResourceKeys.qG(), null), colors, true, false, blockColor)));
 		// This chip is always active. The DPI chip next to it is dimmed when the shown route does
 		// not split.
 		Border torSplit = Chip(Strings.Get(Resources2.ResourceKeys.qs(), null), colors);
-		Border encrypted = Chip(Strings.Get(Resources2.ResourceKeys.qH(), null), colors, ShownDpi, true);
-		stackPanel.Children.Add(ChipRow(torSplit, encrypted));
-		Border border = new Border
+		Border dpiChip = Chip(Strings.Get(Resources2.ResourceKeys.qH(), null), colors, ShownDpi, true);
+		stackPanel.Children.Add(ChipRow(torSplit, dpiChip));
+		return new Border
 		{
 			Height = GtH,
 			Padding = new Thickness(10.0),
@@ -867,10 +863,9 @@ public sealed partial class RouteFlowDiagram : UserControl
 			BorderThickness = new Thickness(gtColor.HasValue ? 2.2 : 1.8),
 			Child = stackPanel
 		};
-		return border;
 	}
 
-	private static Grid ChipRow(Border split, Border encrypt)
+	private static Grid ChipRow(Border left, Border right)
 	{
 		Grid grid = new Grid
 		{
@@ -880,15 +875,15 @@ public sealed partial class RouteFlowDiagram : UserControl
 		grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
 		grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
 		// The first chip stays in column 0 by default.
-		Grid.SetColumn(encrypt, 1);
-		grid.Children.Add(split);
-		grid.Children.Add(encrypt);
+		Grid.SetColumn(right, 1);
+		grid.Children.Add(left);
+		grid.Children.Add(right);
 		return grid;
 	}
 
 	private static Border Chip(string text, RouteColors colors, bool active = true, bool dpi = false, Color? issueColor = null)
 	{
-		Border border = new Border
+		return new Border
 		{
 			CornerRadius = new CornerRadius(13.0),
 			Background = new SolidColorBrush((!issueColor.HasValue) ? colors.Chip : RouteFlowDiagram.Blend(colors.Chip, issueColor.Value, 0.16)),
@@ -907,58 +902,54 @@ public sealed partial class RouteFlowDiagram : UserControl
 				TextTrimming = TextTrimming.CharacterEllipsis
 			}
 		};
-		return border;
 	}
 
 	private Border LaneBox(int lane, Color? routeColor, RouteColors colors)
 	{
-		bool flag = lane == this.ShownLane;
+		bool isShown = lane == this.ShownLane;
 		ProxyProfile? route = RouteFlowDiagram.Route;
 		// In the demo, lane 1 gets its own subtitle. Outside the demo, the shown lane gets the
 		// proxy kind of the route in effect.
-		string text = (this._demo ? ((lane == 1) ? Strings.Get(Resources2.ResourceKeys.qT(), null) : RouteFlowDiagram.LaneSubs[lane]) : ((flag && route != null) ? ProxyKinds.Label(route.KindValue) : RouteFlowDiagram.LaneSubs[lane]));
-		string text2;
+		string subtitle = (this._demo ? ((lane == 1) ? Strings.Get(Resources2.ResourceKeys.qT(), null) : RouteFlowDiagram.LaneSubs[lane]) : ((isShown && route != null) ? ProxyKinds.Label(route.KindValue) : RouteFlowDiagram.LaneSubs[lane]));
+		string routeLabel;
 		if (!this._demo)
 		{
-			if (!flag)
+			if (!isShown)
 			{
-				text2 = Resources2.ResourceKeys.Ew();
+				routeLabel = Resources2.ResourceKeys.Ew();
 			}
 			else
 			{
-				text2 = route?.Name ?? Resources2.ResourceKeys.Ew();
+				routeLabel = route?.Name ?? Resources2.ResourceKeys.Ew();
 			}
 		}
 		else
 		{
 			// In the demo, the lane that matches the real route is marked. Outside it, only the
 			// shown lane names its route.
-			text2 = ((lane == RouteFlowDiagram.RouteLane) ? Strings.Get(Resources2.ResourceKeys.qt(), null) : Resources2.ResourceKeys.Ew());
+			routeLabel = ((lane == RouteFlowDiagram.RouteLane) ? Strings.Get(Resources2.ResourceKeys.qt(), null) : Resources2.ResourceKeys.Ew());
 		}
-		string text3 = text2;
 		StackPanel content = new StackPanel { Spacing = 2.0, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(4.0, 0.0, 4.0, 0.0) };
-		UIElementCollection children = content.Children;
 		FontIcon fontIcon = new FontIcon
 		{
 			Glyph = RouteFlowDiagram.LaneGlyphs[lane],
 			FontSize = 15.0,
 			Height = 20.0
 		};
-		fontIcon.Foreground = ((flag && Colored) ? new SolidColorBrush((base.ActualTheme == ElementTheme.Dark) ? global::App.Theming.ThemePalette.MintColor : global::App.Theming.ThemePalette.MintDeepColor) : Secondary);
-		children.Add(fontIcon);
+		fontIcon.Foreground = ((isShown && Colored) ? new SolidColorBrush((base.ActualTheme == ElementTheme.Dark) ? global::App.Theming.ThemePalette.MintColor : global::App.Theming.ThemePalette.MintDeepColor) : Secondary);
+		content.Children.Add(fontIcon);
 		content.Children.Add(RouteFlowDiagram.LaneText(RouteFlowDiagram.LaneTitles[lane], 13.0, FontWeights.Bold, TextBrush));
-		content.Children.Add(RouteFlowDiagram.LaneText(text, 11.0, FontWeights.Medium, Secondary));
-		content.Children.Add(RouteFlowDiagram.LaneText(text3, 11.0, FontWeights.Medium, Secondary));
-		Border border = new Border
+		content.Children.Add(RouteFlowDiagram.LaneText(subtitle, 11.0, FontWeights.Medium, Secondary));
+		content.Children.Add(RouteFlowDiagram.LaneText(routeLabel, 11.0, FontWeights.Medium, Secondary));
+		return new Border
 		{
 			CornerRadius = new CornerRadius(14.0),
-			Background = new SolidColorBrush((flag && Colored) ? RouteFlowDiagram.WithAlpha(global::App.Theming.ThemePalette.MintColor, (base.ActualTheme == ElementTheme.Dark) ? 0.2 : 0.12) : colors.Box),
-			BorderBrush = new SolidColorBrush(routeColor ?? (flag ? colors.Active : colors.Border)),
-			BorderThickness = new Thickness((flag || routeColor.HasValue) ? 2.0 : 1.4),
-			Opacity = ((flag || routeColor.HasValue) ? 1.0 : 0.45),
+			Background = new SolidColorBrush((isShown && Colored) ? RouteFlowDiagram.WithAlpha(global::App.Theming.ThemePalette.MintColor, (base.ActualTheme == ElementTheme.Dark) ? 0.2 : 0.12) : colors.Box),
+			BorderBrush = new SolidColorBrush(routeColor ?? (isShown ? colors.Active : colors.Border)),
+			BorderThickness = new Thickness((isShown || routeColor.HasValue) ? 2.0 : 1.4),
+			Opacity = ((isShown || routeColor.HasValue) ? 1.0 : 0.45),
 			Child = content
 		};
-		return border;
 	}
 
 	private static TextBlock LaneText(string text, double size, Windows.UI.Text.FontWeight weight, Brush foreground)
@@ -978,10 +969,9 @@ public sealed partial class RouteFlowDiagram : UserControl
 
 	private string DescribeRoute()
 	{
-		string[] array = RouteFlowDiagram.LaneTitles;
 		// Describes the real route even while the demo is running, then adds the demo captions as
 		// extra text.
-		string text = Strings.Get(Resources2.ResourceKeys.qR(), null) + Resources2.ResourceKeys.qU() + array[RouteFlowDiagram.RouteLane];
+		string text = Strings.Get(Resources2.ResourceKeys.qR(), null) + Resources2.ResourceKeys.qU() + RouteFlowDiagram.LaneTitles[RouteFlowDiagram.RouteLane];
 		ProxyProfile? route = RouteFlowDiagram.Route;
 		if (route != null)
 		{
@@ -1071,33 +1061,33 @@ public sealed partial class RouteFlowDiagram : UserControl
 		/// </summary>
 		public RoutePath(double w, int lane)
 		{
-			double num = w / 2.0;
+			double centerX = w / 2.0;
 			// The lane centre matches a three-column star grid with 8 px spacing. For example, w =
 			// 400 gives a column width of (400 − 16) / 3 = 128, so the lane centres are at 64, 200
 			// and 336.
-			double num2 = (w - 16.0) / 3.0 * (lane + 0.5) + lane * 8.0;
+			double laneX = (w - 2 * LaneGap) / 3.0 * (lane + 0.5) + lane * LaneGap;
 			Points = new Point[10]
 			{
-				new Point(num, PillH),
-				new Point(num, 62.0),
-				new Point(num, 168.0),
-				new Point(num, 183.0),
-				new Point(num2, 183.0),
-				new Point(num2, 198.0),
-				new Point(num2, 284.0),
-				new Point(num2, 299.0),
-				new Point(num, 299.0),
-				new Point(num, 314.0)
+				new Point(centerX, PillH),
+				new Point(centerX, 62.0),
+				new Point(centerX, 168.0),
+				new Point(centerX, 183.0),
+				new Point(laneX, 183.0),
+				new Point(laneX, 198.0),
+				new Point(laneX, 284.0),
+				new Point(laneX, 299.0),
+				new Point(centerX, 299.0),
+				new Point(centerX, 314.0)
 			};
 			CumulativeLengths = new double[10];
-			double num3 = 0.0;
+			double distance = 0.0;
 			for (int i = 1; i < 10; i++)
 			{
 				// Every segment is either horizontal or vertical, so the sum of |dx| and |dy| is
 				// its exact length.
-				double num4 = Math.Abs(Points[i].X - Points[i - 1].X) + Math.Abs(Points[i].Y - Points[i - 1].Y);
-				num3 += (IsSlowSegment(i - 1) ? (num4 * 0.3) : num4);
-				CumulativeLengths[i] = num3;
+				double length = Math.Abs(Points[i].X - Points[i - 1].X) + Math.Abs(Points[i].Y - Points[i - 1].Y);
+				distance += (IsSlowSegment(i - 1) ? (length * 0.3) : length);
+				CumulativeLengths[i] = distance;
 			}
 		}
 
@@ -1135,16 +1125,16 @@ public sealed partial class RouteFlowDiagram : UserControl
 		/// </summary>
 		public double DistanceAtProgress(double t)
 		{
-			double[] array = new double[6] { 0.0, 0.22, 0.3, 0.55, 0.62, 1.0 };
-			int[] array2 = new int[6] { 0, 1, 2, 5, 6, 9 };
-			for (int i = 1; i < array.Length; i++)
+			double[] progressStops = new double[6] { 0.0, 0.22, 0.3, 0.55, 0.62, 1.0 };
+			int[] pointStops = new int[6] { 0, 1, 2, 5, 6, 9 };
+			for (int i = 1; i < progressStops.Length; i++)
 			{
 				// The last bracket also takes any t above 1, and the clamp then pins the result to
 				// the end of the route.
-				if (t <= array[i] || i == array.Length - 1)
+				if (t <= progressStops[i] || i == progressStops.Length - 1)
 				{
-					double num = Math.Clamp((t - array[i - 1]) / (array[i] - array[i - 1]), 0.0, 1.0);
-					return CumulativeLengths[array2[i - 1]] + (CumulativeLengths[array2[i]] - CumulativeLengths[array2[i - 1]]) * num;
+					double fraction = Math.Clamp((t - progressStops[i - 1]) / (progressStops[i] - progressStops[i - 1]), 0.0, 1.0);
+					return CumulativeLengths[pointStops[i - 1]] + (CumulativeLengths[pointStops[i]] - CumulativeLengths[pointStops[i - 1]]) * fraction;
 				}
 			}
 			return CumulativeLengths[9];
@@ -1167,14 +1157,14 @@ public sealed partial class RouteFlowDiagram : UserControl
 
 		private const double Gap = 5.0;
 
-		public PacketRenderer(Canvas overlay, RouteColors colors, Brush text)
+		public PacketRenderer(Canvas overlay, RouteColors colors, Brush labelBrush)
 		{
 			_canvas = overlay;
 			_colors = colors;
-			_labelBrush = text;
+			_labelBrush = labelBrush;
 		}
 
-		public void DrawPacket(RoutePath g, PacketFrame frame, double w)
+		public void DrawPacket(RoutePath path, PacketFrame frame, double w)
 		{
 			if (frame.Alpha <= 0.0)
 			{
@@ -1186,12 +1176,12 @@ public sealed partial class RouteFlowDiagram : UserControl
 				2 => new Color?(_colors.Warn),
 				_ => null,
 			};
-			(double X, double Y, bool Horizontal)? anchor = DrawMarker(g, g.DistanceAtProgress(frame.Progress), frame.Alpha, frame.Split, frame.Lock, color);
-			if (anchor is not { } then || frame.Label is not string label)
+			(double X, double Y, bool Horizontal)? anchor = DrawMarker(path, path.DistanceAtProgress(frame.Progress), frame.Alpha, frame.Split, frame.Lock, color);
+			if (anchor is not { } anchorPoint || frame.Label is not string label)
 			{
 				return;
 			}
-			TextBlock element = new TextBlock
+			TextBlock labelBlock = new TextBlock
 			{
 				Text = label,
 				FontSize = 10.0,
@@ -1201,27 +1191,27 @@ public sealed partial class RouteFlowDiagram : UserControl
 			};
 			// The label is measured at no more than 220 × 20 so that it stays one short line
 			// before it is positioned.
-			element.Measure(new Size(220.0, 20.0));
-			Size desiredSize = element.DesiredSize;
+			labelBlock.Measure(new Size(220.0, 20.0));
+			Size desiredSize = labelBlock.DesiredSize;
 			double left;
 			double top;
-			if (then.Horizontal)
+			if (anchorPoint.Horizontal)
 			{
-				left = then.X - desiredSize.Width / 2.0;
-				top = then.Y - desiredSize.Height - 6.0;
+				left = anchorPoint.X - desiredSize.Width / 2.0;
+				top = anchorPoint.Y - desiredSize.Height - 6.0;
 			}
 			else
 			{
 				// On vertical segments the label is placed to the right of the packet, and shifted
 				// 9 px further when a lock icon sits there.
-				left = then.X + 12.0 + (frame.Lock ? 9 : 0);
-				top = then.Y - desiredSize.Height / 2.0;
+				left = anchorPoint.X + 12.0 + (frame.Lock ? 9 : 0);
+				top = anchorPoint.Y - desiredSize.Height / 2.0;
 			}
 			// The label is clamped to stay within the stage width. If the label is wider than the
 			// stage, its left edge is pinned to 0.
-			Canvas.SetLeft(element, Math.Clamp(left, 0.0, Math.Max(0.0, w - desiredSize.Width)));
-			Canvas.SetTop(element, top);
-			_canvas.Children.Add(element);
+			Canvas.SetLeft(labelBlock, Math.Clamp(left, 0.0, Math.Max(0.0, w - desiredSize.Width)));
+			Canvas.SetTop(labelBlock, top);
+			_canvas.Children.Add(labelBlock);
 		}
 
 		public void DrawInspectionMarks(RoutePath geometry, bool split, bool encrypt)
@@ -1236,43 +1226,43 @@ public sealed partial class RouteFlowDiagram : UserControl
 			}
 		}
 
-		private (double X, double Y, bool Horizontal)? DrawMarker(RoutePath g, double u, double alpha, bool split, bool encrypt, Color? color)
+		private (double X, double Y, bool Horizontal)? DrawMarker(RoutePath path, double u, double alpha, bool split, bool encrypt, Color? color)
 		{
-			int seg = g.SegmentAt(u);
+			int seg = path.SegmentAt(u);
 			if (RoutePath.IsSlowSegment(seg))
 			{
 				return null;
 			}
 			// Split and lock marks appear only from segment 2 onward, after the packet has passed
 			// through the engine. The leg from the device is always shown as a plain packet.
-			bool flag = seg >= 2;
-			Point point = g.Points[seg];
-			Point point2 = g.Points[seg + 1];
-			double num = g.CumulativeLengths[seg + 1] - g.CumulativeLengths[seg];
+			bool pastEngine = seg >= 2;
+			Point start = path.Points[seg];
+			Point end = path.Points[seg + 1];
+			double segmentLength = path.CumulativeLengths[seg + 1] - path.CumulativeLengths[seg];
 			// Guards against dividing by zero when two consecutive points coincide, which happens
 			// when the lane centre equals w / 2.
-			double num2 = ((num <= 0.0) ? 0.0 : ((u - g.CumulativeLengths[seg]) / num));
-			double num3 = point.X + (point2.X - point.X) * num2;
-			double num4 = point.Y + (point2.Y - point.Y) * num2;
-			bool flag2 = point.Y == point2.Y;
+			double fraction = ((segmentLength <= 0.0) ? 0.0 : ((u - path.CumulativeLengths[seg]) / segmentLength));
+			double x = start.X + (end.X - start.X) * fraction;
+			double y = start.Y + (end.Y - start.Y) * fraction;
+			bool horizontal = start.Y == end.Y;
 			// These are unit vectors along the segment. On a split packet the second half is
 			// placed 11 px behind the first, against the direction of travel.
-			double num5 = (flag2 ? ((point2.X >= point.X) ? 1 : (-1)) : 0);
-			double num6 = ((!flag2) ? 1 : 0);
-			if (split && flag)
+			double dirX = (horizontal ? ((end.X >= start.X) ? 1 : (-1)) : 0);
+			double dirY = ((!horizontal) ? 1 : 0);
+			if (split && pastEngine)
 			{
-				DrawBar(num3, num4, 6.0, flag2, color, alpha);
-				DrawBar(num3 - num5 * 11.0, num4 - num6 * 11.0, 6.0, flag2, color, alpha);
+				DrawBar(x, y, Half, horizontal, color, alpha);
+				DrawBar(x - dirX * (Half + Gap), y - dirY * (Half + Gap), Half, horizontal, color, alpha);
 			}
 			else
 			{
-				DrawBar(num3, num4, Long, flag2, color, alpha);
+				DrawBar(x, y, Long, horizontal, color, alpha);
 			}
-			if (encrypt && flag)
+			if (encrypt && pastEngine)
 			{
-				DrawLock(num3 + 9.0, num4 - 4.0, alpha);
+				DrawLock(x + 9.0, y - 4.0, alpha);
 			}
-			return (num3, num4, flag2);
+			return (x, y, horizontal);
 		}
 
 		private void DrawBar(double cx, double cy, double length, bool horizontal, Color? color, double alpha)
@@ -1288,9 +1278,9 @@ public sealed partial class RouteFlowDiagram : UserControl
 				Fill = new SolidColorBrush(color ?? _colors.Packet),
 				Opacity = alpha
 			};
-			if (!color.HasValue && _colors.PacketEdge is Color color2)
+			if (!color.HasValue && _colors.PacketEdge is Color edge)
 			{
-				rectangle.Stroke = new SolidColorBrush(color2);
+				rectangle.Stroke = new SolidColorBrush(edge);
 				rectangle.StrokeThickness = 1.0;
 			}
 			Canvas.SetLeft(rectangle, cx - width / 2.0);
@@ -1322,7 +1312,6 @@ public sealed partial class RouteFlowDiagram : UserControl
 				Opacity = alpha
 			};
 			PathGeometry pathGeometry = new PathGeometry();
-			PathFigureCollection figures = pathGeometry.Figures;
 			PathFigure pathFigure = new PathFigure
 			{
 				StartPoint = new Point(x + 1.3, y),
@@ -1334,10 +1323,9 @@ public sealed partial class RouteFlowDiagram : UserControl
 				Size = new Size(2.2, 2.2),
 				SweepDirection = SweepDirection.Clockwise
 			});
-			figures.Add(pathFigure);
+			pathGeometry.Figures.Add(pathFigure);
 			path.Data = pathGeometry;
-			Microsoft.UI.Xaml.Shapes.Path element = path;
-			_canvas.Children.Add(element);
+			_canvas.Children.Add(path);
 		}
 	}
 }

@@ -22,7 +22,7 @@ public static class DemoCycle
     public static int Lane(long elapsed) => (int)(Math.Max(elapsed, 0) / StepMs % Packets);
     /// <summary>Normalised progress for packet <paramref name="k"/> (0..<see cref="Packets"/>),
     /// or null when that slot isn't in flight.</summary>
-    public static double? PacketU(long elapsed, int k)
+    public static double? PacketProgress(long elapsed, int k)
     {
         // Slot k starts FirstMs plus k·SpacingMs into each step. For example, k=2 starts at 2300
         // ms and flies until 4300 ms, which is inside the 4500 ms step.
