@@ -132,11 +132,11 @@ public static partial class AppCatalog
     {
         if (IsPath(id))
         {
-            string? fileName = null;
+            string? displayName = null;
             try
             {
                 var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(id);
-                fileName = !string.IsNullOrWhiteSpace(info.FileDescription)
+                displayName = !string.IsNullOrWhiteSpace(info.FileDescription)
                     ? info.FileDescription
                     : !string.IsNullOrWhiteSpace(info.ProductName)
                         ? info.ProductName
@@ -147,7 +147,7 @@ public static partial class AppCatalog
             byte[]? pixels = null;
             try { pixels = ExeIcon(id); } catch (Exception) { }
 
-            return (fileName, null, pixels);
+            return (displayName, null, pixels);
         }
 
         var package = new PackageManager()
@@ -156,7 +156,7 @@ public static partial class AppCatalog
         // An unknown or uninstalled package keeps the fallback name.
         if (package is null) return (null, null, null);
 
-        IRandomAccessStream? fileStream = null;
+        IRandomAccessStream? logoStream = null;
         try
         {
             // Checks whether GetLogoAsRandomAccessStreamReference is available on this system;
@@ -164,7 +164,7 @@ public static partial class AppCatalog
             if (ApiInformation.IsMethodPresent(
                 "Windows.ApplicationModel.Package", "GetLogoAsRandomAccessStreamReference"))
             {
-                fileStream = await package
+                logoStream = await package
                     .GetLogoAsRandomAccessStreamReference(new Windows.Foundation.Size(32, 32))
                     .OpenReadAsync();
             }
@@ -174,13 +174,13 @@ public static partial class AppCatalog
                 if (logo is { IsFile: true })
                 {
                     var file = await StorageFile.GetFileFromPathAsync(logo.LocalPath);
-                    fileStream = await file.OpenReadAsync();
+                    logoStream = await file.OpenReadAsync();
                 }
             }
         }
         catch (Exception) { } // best effort; keep the name
 
-        return (package.DisplayName, fileStream, null);
+        return (package.DisplayName, logoStream, null);
     }
 
     const uint IconSize = 32;

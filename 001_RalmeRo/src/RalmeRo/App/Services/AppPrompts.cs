@@ -164,11 +164,11 @@ public sealed class AppPrompts
         Analytics.Log("review_open_store",
             ("source", source));
 
-        var uri = Uri.EscapeDataString(productId);
+        var escapedId = Uri.EscapeDataString(productId);
         // The review page link is tried first and the product page is the fallback when that
         // launch fails; true is returned either way once a product id exists.
-        if (!await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://review/?ProductId=" + uri)))
-            await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://pdp/" + uri));
+        if (!await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://review/?ProductId=" + escapedId)))
+            await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://pdp/" + escapedId));
         return true;
     }
 

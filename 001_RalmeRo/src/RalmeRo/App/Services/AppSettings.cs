@@ -8,6 +8,7 @@ using RalmeRo.App.Services.Domains;
 using RalmeRo.App.Services.Hosts;
 using RalmeRo.App.Services.Routing;
 using RalmeRo.App.ViewModels;
+using RalmeRo.Contracts;
 
 namespace RalmeRo.App.Services;
 
@@ -259,7 +260,7 @@ public sealed class AppSettings : ObservableObject
     /// <summary>
     /// At most 512 apps. SetAppBlocked refuses to add past this.
     /// </summary>
-    public bool BlockedAppsFull => _blockApps.Count >= 512;
+    public bool BlockedAppsFull => _blockApps.Count >= AppBlockList.MaxEntries;
 
     /// <summary>Adds or removes an executable from the block-by-app list. Returns false when there is nothing to apply
     /// (an invalid id, a no-op, or a full list).</summary>
@@ -388,7 +389,7 @@ public sealed class AppSettings : ObservableObject
         if (secrets is not null)
             Secrets.Set(profile.Id, secrets);
         // An existing id keeps its position in the list. A new id goes last.
-        int index = _proxies.FindIndex(P => P.Id == profile.Id);
+        int index = _proxies.FindIndex(p => p.Id == profile.Id);
         if (index >= 0)
             _proxies[index] = profile;
         else
@@ -404,7 +405,7 @@ public sealed class AppSettings : ObservableObject
     public void DeleteProxy(string id)
     {
         // An unknown id returns here, before secrets are touched or anything is saved.
-        if (_proxies.RemoveAll(P => P.Id == id) == 0)
+        if (_proxies.RemoveAll(p => p.Id == id) == 0)
             return;
         Secrets.Remove(id);
         if (_activeRouteId == id)
@@ -423,7 +424,7 @@ public sealed class AppSettings : ObservableObject
     public void SaveRule(RouteRule rule)
     {
         ArgumentNullException.ThrowIfNull(rule);
-        int index = _routeRules.FindIndex(R => R.Id == rule.Id);
+        int index = _routeRules.FindIndex(r => r.Id == rule.Id);
         if (index >= 0)
             _routeRules[index] = rule;
         else
@@ -434,7 +435,7 @@ public sealed class AppSettings : ObservableObject
 
     public void DeleteRule(string id)
     {
-        if (_routeRules.RemoveAll(R => R.Id == id) > 0)
+        if (_routeRules.RemoveAll(r => r.Id == id) > 0)
         {
             OnPropertyChanged(nameof(RouteRules));
             Save();
@@ -444,7 +445,7 @@ public sealed class AppSettings : ObservableObject
     /// <summary>Moves a rule up (<c>-1</c>) or down (<c>+1</c>).</summary>
     public void MoveRule(string id, int delta)
     {
-        int from = _routeRules.FindIndex(R => R.Id == id), to = from + delta;
+        int from = _routeRules.FindIndex(r => r.Id == id), to = from + delta;
         // Out-of-range moves, such as the first rule up or the last rule down, and unknown ids are
         // ignored.
         if (from < 0 || to < 0 || to >= _routeRules.Count)
@@ -494,7 +495,7 @@ public sealed class AppSettings : ObservableObject
             cfg["user_rules"]!["hosts"] = hosts;
 
         if (_debugLog)
-            cfg["debug_log"] = new JsonObject { ["capacity_bytes"] = 8L * 1024 * 1024 };
+            cfg["debug_log"] = new JsonObject { ["capacity_bytes"] = Identifiers.DebugLogMaxBytes };
         cfg["flowlog"] = FlowlogConfig(_requesterLog);
 
         // Routing is added last and may write into the config built above. Secrets are fetched per
@@ -625,7 +626,7 @@ public sealed class AppSettings : ObservableObject
         }
     }
 
-    private bool IsActiveProxy(ProxyProfile h) => h.Id == _activeRouteId;
+    private bool IsActiveProxy(ProxyProfile profile) => profile.Id == _activeRouteId;
 
     private static JsonArray ToArray(IEnumerable<string> list) => new(list.Select(h => (JsonNode)h).ToArray());
 

@@ -73,11 +73,11 @@ public sealed class AppState
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // Writing a sibling temp file and then moving it over the real one means a crash
             // mid-write leaves the old state intact rather than a truncated file.
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(Data, AppJsonContext.Default.AppStateData));
+            var tempPath = _path + ".tmp";
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(Data, AppJsonContext.Default.AppStateData));
             // overwrite: true replaces an existing state file in one step; without it the second
             // save would throw IOException and be swallowed.
-            File.Move(tmp, _path, overwrite: true);
+            File.Move(tempPath, _path, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

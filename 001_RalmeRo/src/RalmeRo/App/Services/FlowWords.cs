@@ -55,14 +55,14 @@ public static class FlowErrors
 }
 
 /// <summary>CoreEvent.Type values the Home banner reads.</summary>
-public static class WindowEventType
+public static class CoreEventType
 {
     public const string Sni = "sni";
     public const string Dns = "dns";
 }
 
 /// <summary>CoreEvent.Change values of a dns event.</summary>
-public static class WindowEventChange
+public static class CoreEventChange
 {
     public const string AllFail = "all_fail";
     public const string Recovered = "recovered";

@@ -55,5 +55,5 @@ public sealed class SettingsData
     public bool AlertsUnreachable { get; set; }
 
     /// <summary>Pause duration in minutes; 15 by default.</summary>
-    public int PauseMinutes { get; set; } = 15;
+    public int PauseMinutes { get; set; } = AppSettings.DefaultPauseMinutes;
 }

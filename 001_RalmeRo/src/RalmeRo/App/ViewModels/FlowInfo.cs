@@ -181,7 +181,7 @@ public static class FlowInfo
         return value.ToString(format, CultureInfo.CurrentCulture) + "\u00a0" + units[unit];
     }
 
-    /// <summary>A flow's own clock (Unix milliseconds), in this user's time, in the given format; empty when the time is missing or out of range.</summary>
+    /// <summary>A flow's own clock (Unix seconds), in this user's time, in the given format; empty when the time is missing or out of range.</summary>
     public static string Clock(long unixSeconds, string format)
     {
         // Zero or negative means the worker sent no time. It shows as empty rather than as 1970.
@@ -224,7 +224,7 @@ public static class FlowInfo
     /// <summary>Splits a chain on its <c>+</c>, but only the top-level ones: a <c>+</c> inside parentheses belongs to a step's argument, not to the chain.</summary>
     private static List<string> Steps(string chain)
     {
-        var bounds = new List<string>();
+        var steps = new List<string>();
         var depth = 0;
         var start = 0;
         for (var i = 0; i < chain.Length; i++)
@@ -236,14 +236,14 @@ public static class FlowInfo
                 // after it rather than swallowing the rest of the chain.
                 case ')': depth--; break;
                 case '+' when depth <= 0:
-                    bounds.Add(chain[start..i]);
+                    steps.Add(chain[start..i]);
                     start = i + 1;
                     break;
             }
         }
         // The tail after the last "+" is always added. An empty chain therefore yields one empty
         // step, which the caller skips.
-        bounds.Add(chain[start..]);
-        return bounds;
+        steps.Add(chain[start..]);
+        return steps;
     }
 }

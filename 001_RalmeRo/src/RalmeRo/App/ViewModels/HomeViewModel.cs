@@ -396,8 +396,7 @@ public sealed class HomeViewModel : ObservableObject, IDisposable
 
         try
         {
-            PipeMessage reply = await _client.StopEngineAsync();
-            Apply(reply);
+            Apply(await _client.StopEngineAsync());
         }
         catch (Exception ex) when (ex is System.IO.IOException or TimeoutException)
         {

@@ -392,10 +392,10 @@ public sealed partial class RequesterViewModel : ObservableObject
         AppFilter = app;
     }
 
-    public void ShowOnlyDomain(string title)
+    public void ShowOnlyDomain(string domain)
     {
         ShowTimelineView();
-        Domain = title;
+        Domain = domain;
     }
 
     /// <summary>Switches to the timeline without a pass of its own; the caller's filter change runs it.</summary>

@@ -119,7 +119,7 @@ public sealed class AccountService
         if (DateTimeOffset.UtcNow - _lastRefresh >= RefreshSpacing) _ = RefreshAsync();
     }
 
-    public async Task SignInAsync(string method)
+    public async Task SignInAsync(string provider)
     {
         if (_signIn is not null) return;
         var language = AppLanguage.Current.Tag;
@@ -128,7 +128,7 @@ public sealed class AccountService
         {
             DoneUri = WebLinks.SignInDone(language),
             ErrorUri = WebLinks.SignInError(language),
-            Accept = callback => RedeemAsync(callback, method),
+            Accept = callback => RedeemAsync(callback, provider),
         };
         _signIn = cancel;
         ErrorKey = null;

@@ -132,7 +132,7 @@ public sealed class LoopbackSignIn : IDisposable
         string? result;
         try
         {
-            (status, result) = await ReadRequestHeadAsync(stream, io.Token).ConfigureAwait(false);
+            (status, result) = await ReadRequestAsync(stream, io.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when ((ex is IOException or OperationCanceledException) && !ct.IsCancellationRequested)
         {
@@ -183,11 +183,11 @@ public sealed class LoopbackSignIn : IDisposable
     /// response is only written once the request is complete. On an error
     /// outcome <c>status</c> carries it.
     /// </summary>
-    private async Task<(int status, string? head)> ReadRequestHeadAsync(NetworkStream stream, CancellationToken ct)
+    private async Task<(int status, string? body)> ReadRequestAsync(NetworkStream stream, CancellationToken ct)
     {
         // The worst case fits exactly: the head may take all 16384 bytes, so the body starts at
         // most at 16384, and the largest allowed body adds 8192, giving 24576.
-        var buffer = new byte[MaxHeadBytes + 8 * 1024];
+        var buffer = new byte[MaxHeadBytes + SignInBridge.MaxBodyBytes];
         var length = 0;
         var headEnd = -1;
 
@@ -365,6 +365,6 @@ public sealed class LoopbackSignIn : IDisposable
         }
 
         // The 8192 limit matches the body room reserved in the read buffer; 8193 gets 413.
-        return contentLength <= 8 * 1024 ? (0, contentLength) : (413, 0);
+        return contentLength <= SignInBridge.MaxBodyBytes ? (0, contentLength) : (413, 0);
     }
 }

@@ -35,8 +35,8 @@ public sealed class RevenueCatClient
     {
         // The user id is escaped so that characters such as '/' or '?' stay inside one path
         // segment and cannot change the endpoint.
-        string body = await GetAsync(Uri.EscapeDataString(appUserId), ct).ConfigureAwait(false);
-        return Parse.Subscriber(body, DateTimeOffset.UtcNow);
+        return Parse.Subscriber(
+            await GetAsync(Uri.EscapeDataString(appUserId), ct).ConfigureAwait(false), DateTimeOffset.UtcNow);
     }
 
     /// <summary>The subscriber's <b>current</b> offering's packages in configured order.
@@ -222,16 +222,16 @@ public sealed class RevenueCatClient
                 && subs.TryGetProperty(productId, out var rec) && rec.ValueKind == JsonValueKind.Object
                 && rec.TryGetProperty("store", out var s) && s.ValueKind == JsonValueKind.String)
                 return s.GetString();
-            if (subscriber.TryGetProperty("non_subscriptions", out var ns2)
-                && ns2.ValueKind == JsonValueKind.Object
-                && ns2.TryGetProperty(productId, out var one2) && one2.ValueKind == JsonValueKind.Array)
+            if (subscriber.TryGetProperty("non_subscriptions", out var nonSubscriptions)
+                && nonSubscriptions.ValueKind == JsonValueKind.Object
+                && nonSubscriptions.TryGetProperty(productId, out var purchases) && purchases.ValueKind == JsonValueKind.Array)
             {
-                int n = one2.GetArrayLength();
+                int n = purchases.GetArrayLength();
                 // The last array element is taken as the latest purchase. An empty array gives no
                 // store.
-                if (n > 0 && one2[n - 1].TryGetProperty("store", out var s2)
-                    && s2.ValueKind == JsonValueKind.String)
-                    return s2.GetString();
+                if (n > 0 && purchases[n - 1].TryGetProperty("store", out var lastStore)
+                    && lastStore.ValueKind == JsonValueKind.String)
+                    return lastStore.GetString();
             }
             return null;
         }

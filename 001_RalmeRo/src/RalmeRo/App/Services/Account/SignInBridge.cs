@@ -85,10 +85,10 @@ public static class SignInBridge
         foreach (var pair in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var i = pair.IndexOf('=', StringComparison.Ordinal);
-            var k = Dec(i < 0 ? pair : pair[..i]);
+            var k = FormDecode(i < 0 ? pair : pair[..i]);
             // TryAdd keeps the first occurrence of a repeated key, so a later duplicate "state" or
             // "grant" in the same body cannot override the earlier one.
-            d.TryAdd(k, i < 0 ? "" : Dec(pair[(i + 1)..]));
+            d.TryAdd(k, i < 0 ? "" : FormDecode(pair[(i + 1)..]));
         }
         return d;
     }
@@ -97,5 +97,5 @@ public static class SignInBridge
     /// '+' becomes a space first, as form encoding requires; a malformed percent sequence decodes
     /// to "" instead of throwing.
     /// </summary>
-    private static string Dec(string s) { try { return Uri.UnescapeDataString(s.Replace('+', ' ')); } catch (UriFormatException) { return ""; } }
+    private static string FormDecode(string s) { try { return Uri.UnescapeDataString(s.Replace('+', ' ')); } catch (UriFormatException) { return ""; } }
 }

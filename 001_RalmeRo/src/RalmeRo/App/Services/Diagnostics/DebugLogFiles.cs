@@ -75,10 +75,9 @@ public static class DebugLogFiles
         Directory.CreateDirectory(Path.GetDirectoryName(destination));
         long bytes = 0;
         // Create truncates a bundle left from an earlier send with the same name.
-        using var outCore = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.Read);
+        using var bundle = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.Read);
 
-        var headerBytes = Encoding.UTF8.GetBytes(header);
-        outCore.Write(headerBytes);
+        bundle.Write(Encoding.UTF8.GetBytes(header));
 
         // The rollover is written first so older lines come before newer ones.
         foreach (var current in new[] { path + ".1", path })
@@ -91,12 +90,12 @@ public static class DebugLogFiles
             using var _ = source;
             var notice = Encoding.UTF8.GetBytes(
                 $"-----------------------------------------------------------\nCore log: {Path.GetFileName(current)} ({source.Length} B)\n");
-            outCore.Write(notice);
-            long start = outCore.Position;
-            source.CopyTo(outCore);
+            bundle.Write(notice);
+            long start = bundle.Position;
+            source.CopyTo(bundle);
             // Only log bytes are counted, not the header or notices, so 0 still means no log
             // content.
-            bytes += outCore.Position - start;
+            bytes += bundle.Position - start;
         }
         return bytes;
     }

@@ -46,7 +46,7 @@ public static class DebugLogSender
         var version = typeof(DebugLogSender).Assembly
             .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0] ?? "?";
-        string windows = typeof(DebugLogSender).Assembly
+        string build = typeof(DebugLogSender).Assembly
             .GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "?";
         // View model values are read here, before any await.
         string engineMode = home.EngineMode;
@@ -54,7 +54,7 @@ public static class DebugLogSender
         [
             .. SupportEmail.TechLines(
                 appVersion: version,
-                build: windows,
+                build: build,
                 core: home.CoreVersion,
                 os: $"{Environment.OSVersion.Version}/{Architecture()}",
                 device: SupportEmail.GetWindowsVersionLabel(),
@@ -74,8 +74,8 @@ public static class DebugLogSender
         // The file name uses local time while the header uses UTC. Two sends in the same minute
         // share a name.
         var now = DateTime.Now;
-        string stem = DebugLogFiles.AttachmentName(now);
-        string temp = Path.Combine(TempFolder, stem);
+        string fileName = DebugLogFiles.AttachmentName(now);
+        string temp = Path.Combine(TempFolder, fileName);
         // The sweep swallows its own errors, so it never stops the send.
         DebugLogFiles.PruneOldAttachments(TempFolder, DateTime.UtcNow);
         long bytes;
@@ -108,7 +108,7 @@ public static class DebugLogSender
             // Without a Documents folder the bundle stays in the temp folder.
             if (documents.Length > 0)
             {
-                savedPath = Path.Combine(documents, stem);
+                savedPath = Path.Combine(documents, fileName);
                 // Overwrite is on because a save from the same minute has the same name.
                 File.Move(temp, savedPath, true);
             }

@@ -42,19 +42,19 @@ public static class DomainEntries
         // Anything other than an object with a boolean ok gives null, including ok sent as the
         // string "true".
         if (result.ValueKind != JsonValueKind.Object
-            || !result.TryGetProperty(Json.DomainEntry.Ok, out var okEl)
+            || !result.TryGetProperty(DomainCheckKeys.DomainEntry.Ok, out var okEl)
             || okEl.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
             return null;
         if (okEl.GetBoolean())
         {
             // ok=true without a non-empty string rule gives null, the same as no answer.
-            return result.TryGetProperty(Json.DomainEntry.Rule, out var ruleEl)
+            return result.TryGetProperty(DomainCheckKeys.DomainEntry.Rule, out var ruleEl)
                    && ruleEl.ValueKind == JsonValueKind.String
                    && ruleEl.GetString() is { Length: > 0 } rule
                 ? new(Rule: rule)
                 : null;
         }
-        string reason = result.TryGetProperty(Json.DomainEntry.Reason, out var reasonEl)
+        string reason = result.TryGetProperty(DomainCheckKeys.DomainEntry.Reason, out var reasonEl)
                         && reasonEl.ValueKind == JsonValueKind.String
             ? reasonEl.GetString()
             : null;

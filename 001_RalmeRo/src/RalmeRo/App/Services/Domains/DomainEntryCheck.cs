@@ -8,7 +8,7 @@ public sealed record DomainEntryCheck(string? Rule = null, string? Reason = null
 }
 
 /// <summary>Key names of the core's replies (gt_domain_check_json).</summary>
-public static class Json
+public static class DomainCheckKeys
 {
     public static class DomainEntry
     {

@@ -49,7 +49,7 @@ public static class DomainRules
         // clears it from the other lists.
         if (rule == DomainRule.Block && blockFull && !block.Contains(domain))
             return false;
-        var target = new (ICollection<string> List, DomainRule Rule)[]
+        var lists = new (ICollection<string> List, DomainRule Rule)[]
         {
             (desync, DomainRule.Bypass),
             (allow, DomainRule.Allow),
@@ -57,7 +57,7 @@ public static class DomainRules
         };
         // Afterwards the domain is in at most the target list; Default matches no list, so it is
         // removed from all three.
-        foreach (var (list, listRule) in target)
+        foreach (var (list, listRule) in lists)
         {
             if (listRule == rule)
             {

@@ -165,11 +165,11 @@ public static class HostsRules
 
     /// <summary>The table as a hosts file: the header, then one "address name" line per address;
     /// a switched-off entry is written commented out.</summary>
-    public static string Export(IEnumerable<HostEntry> rules, string header)
+    public static string Export(IEnumerable<HostEntry> hosts, string header)
     {
         var text = new StringBuilder();
         if (header.Length > 0) text.Append(header).Append("\r\n");
-        foreach (var h in rules)
+        foreach (var h in hosts)
             foreach (var ip in h.Ips)
                 text.Append(h.Enabled ? "" : "# ").Append(ip).Append('\t').Append(h.Name).Append("\r\n");
         return text.ToString();

@@ -26,15 +26,15 @@ public sealed class HomeAlerts
         {
             // An SNI event with no host is ignored; a new host always replaces the old one and
             // restarts its hour, and is reported as a change even when the host is the same.
-            case WindowEventType.Sni
+            case CoreEventType.Sni
                 when !string.IsNullOrEmpty(host):
                 _host = host;
                 _hostAt = now;
                 return true;
             // Other DNS changes fall through and report no change.
-            case WindowEventType.Dns when change == WindowEventChange.AllFail:
+            case CoreEventType.Dns when change == CoreEventChange.AllFail:
                 return Set(true);
-            case WindowEventType.Dns when change == WindowEventChange.Recovered:
+            case CoreEventType.Dns when change == CoreEventChange.Recovered:
                 return Set(false);
         }
         return false;

@@ -76,31 +76,31 @@ public sealed class LiveFlowTracker(bool animate)
         // Ascending id order keeps the queue and the toasts in arrival order.
         foreach (var f in flows.OrderBy(f => f.Id))
         {
-            var k = FlowOutcomes.Of(f.Action, f.Error, f.ErrorKind);
+            var outcome = FlowOutcomes.Of(f.Action, f.Error, f.ErrorKind);
             // Ids above the high-water mark are new. Lower ids are only looked at when they sit
             // above the baseline, so flows older than the first ingest never toast.
             if (f.Id > _maxId)
             {
                 LastFlowMs = now;
                 Connections++;
-                Tally(k);
+                Tally(outcome);
                 // Mark reported so the background path doesn't toast it twice.
-                if (k != FlowOutcome.Ok) Remember(f.Id);
-                var ex = exit(f);
+                if (outcome != FlowOutcome.Ok) Remember(f.Id);
+                var flowExit = exit(f);
                 if (Animate)
                     _queue.Add(new LivePacket(
-                        f.Id, label(f), f.App, ex,
-                        f.Action == FlowRecord.ActionBypass, k, now));
-                else if (k != FlowOutcome.Ok)
-                    toasts.Add(Post(new(k, ex.Lane, label(f), f.App, now)));
+                        f.Id, label(f), f.App, flowExit,
+                        f.Action == FlowRecord.ActionBypass, outcome, now));
+                else if (outcome != FlowOutcome.Ok)
+                    toasts.Add(Post(new(outcome, flowExit.Lane, label(f), f.App, now)));
             }
-            else if ((long)f.Id > _baseline && k != FlowOutcome.Ok && !_reported.Contains(f.Id))
+            else if ((long)f.Id > _baseline && outcome != FlowOutcome.Ok && !_reported.Contains(f.Id))
             {
                 // Error flows above the baseline that show up late, under
                 // ids already seen, and haven't been reported yet.
                 Remember(f.Id);
-                Tally(k);
-                toasts.Add(Post(new(k, exit(f).Lane, label(f), f.App, now)));
+                Tally(outcome);
+                toasts.Add(Post(new(outcome, exit(f).Lane, label(f), f.App, now)));
             }
         }
         // Raised after the loop, so every id in this batch is compared against the old mark.
@@ -179,11 +179,11 @@ public sealed class LiveFlowTracker(bool animate)
                     fade, p.Label);
             })
             .ToList();
-    private void Tally(FlowOutcome k)
+    private void Tally(FlowOutcome outcome)
     {
         // Blocked is counted apart from errors, so one flow never raises both counters.
-        if (k == FlowOutcome.Blocked) Blocked++;
-        else if (FlowOutcomes.IsError(k)) Failed++;
+        if (outcome == FlowOutcome.Blocked) Blocked++;
+        else if (FlowOutcomes.IsError(outcome)) Failed++;
     }
     private void Remember(ulong id)
     {

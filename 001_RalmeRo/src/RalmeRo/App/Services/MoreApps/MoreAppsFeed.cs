@@ -41,8 +41,8 @@ public static class MoreAppsFeed
     public static bool IsValidId(string id) =>
         id.Length is >= 1 and <= 32 && id.All(c => c is (>= 'a' and <= 'z') or (>= '0' and <= '9') or '_');
 
-    private static bool AppUrl(string s) => s.StartsWith("https://", StringComparison.Ordinal)
-                                          || s.StartsWith("http://", StringComparison.Ordinal);
+    private static bool IsHttpUrl(string s) => s.StartsWith("https://", StringComparison.Ordinal)
+                                             || s.StartsWith("http://", StringComparison.Ordinal);
 
     /// <summary>
     /// Returns null for malformed JSON, a version below 1 or missing, or no apps array; bad entries
@@ -72,14 +72,14 @@ public static class MoreAppsFeed
             var id   = Str(o["id"])   ?? "";
             var name = (Str(o["name"]) ?? "").Trim();
             // Only the icon for this platform counts; an app without one is dropped.
-            var icon = o["icon"] is JsonObject io ? Str(io[platform]) ?? "" : "";
+            var icon = o["icon"] is JsonObject icons ? Str(icons[platform]) ?? "" : "";
             // The first entry with a given id wins; later duplicates are skipped.
-            if (!IsValidId(id) || name.Length == 0 || !AppUrl(icon)
+            if (!IsValidId(id) || name.Length == 0 || !IsHttpUrl(icon)
                 || apps.Exists(a => a.Id == id)) continue;
 
             var i18n = new Dictionary<string, string>(StringComparer.Ordinal);
-            if (o["i18n"] is JsonObject io2)
-                foreach (var (k, v) in io2)
+            if (o["i18n"] is JsonObject translations)
+                foreach (var (k, v) in translations)
                 {
                     // Keys starting with an underscore are skipped, and blank translations are
                     // dropped so callers fall back to the name.
@@ -128,9 +128,9 @@ public static class MoreAppsFeed
             Directory.CreateDirectory(Dir);
             // Writing to a temp file and then moving it keeps a half-written cache from ever being
             // read by Load.
-            var tmp = CacheFile + ".tmp";
-            await File.WriteAllTextAsync(tmp, raw, Encoding.UTF8).ConfigureAwait(false);
-            File.Move(tmp, CacheFile, overwrite: true);
+            var tempPath = CacheFile + ".tmp";
+            await File.WriteAllTextAsync(tempPath, raw, Encoding.UTF8).ConfigureAwait(false);
+            File.Move(tempPath, CacheFile, overwrite: true);
             return apps;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException

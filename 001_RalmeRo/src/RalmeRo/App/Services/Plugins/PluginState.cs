@@ -39,7 +39,7 @@ public sealed record PluginState(
                 updatedAt = DateTimeOffset.FromUnixTimeSeconds(at);
         }
 
-        string? source_name = null;
+        string? sourceName = null;
         Uri? homepage = null;
         Uri? report = null;
         string? license = null;
@@ -51,7 +51,7 @@ public sealed record PluginState(
                 && sources.ValueKind == System.Text.Json.JsonValueKind.Array
                 && sources.GetArrayLength() > 0
                 && sources[0].ValueKind == System.Text.Json.JsonValueKind.Object)
-                source_name = Text(sources[0], "name");
+                sourceName = Text(sources[0], "name");
 
             homepage = Uri(Text(manifest, "homepage"));
             report = Uri(Text(manifest, "report_url"));
@@ -59,7 +59,7 @@ public sealed record PluginState(
         }
 
         return new PluginState(message.Plugin, message.Enabled, entries, updatedAt,
-            source_name, homepage, license, report, message.Updating);
+            sourceName, homepage, license, report, message.Updating);
     }
 
     /// <summary>True when a compile result reports success.</summary>

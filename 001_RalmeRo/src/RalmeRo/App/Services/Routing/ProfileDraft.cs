@@ -125,7 +125,7 @@ public sealed record ProfileDraft
             Addresses = w is null ? string.Empty : string.Join(", ", w.Addresses),
             Endpoint = w?.Endpoint ?? string.Empty,
             PeerPublicKey = w?.PeerPublicKey ?? string.Empty,
-            Mtu = (w?.Mtu ?? 1280).ToString(CultureInfo.InvariantCulture),
+            Mtu = (w?.Mtu ?? ProxyKinds.DefaultMtu).ToString(CultureInfo.InvariantCulture),
             Keepalive = w?.Keepalive is { } k ? k.ToString(CultureInfo.InvariantCulture) : string.Empty,
             PrivateKey = s.PrivateKey,
             PresharedKey = s.PresharedKey,

@@ -3,7 +3,7 @@ namespace RalmeRo.App.Services.Routing;
 /// <summary>
 /// Carrier of the sensitive fields used by proxy kinds, held in
 /// <see cref="ProxySecretStore"/> rather than persisted in plaintext
-/// <c>routing.json</c>.
+/// <c>settings.json</c> with the profiles.
 /// </summary>
 public sealed record ProxySecrets(
     string? Password = null,

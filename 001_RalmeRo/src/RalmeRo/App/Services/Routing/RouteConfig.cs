@@ -61,7 +61,7 @@ public static class RouteConfig
             o["address"] = new JsonArray(wg.Addresses.Select(a => (JsonNode)a).ToArray());
             // 1280 is the fallback MTU when none is stored; Validate uses the same value when the
             // form's MTU is missing or out of range.
-            o["mtu"] = wg.Mtu ?? 1280;
+            o["mtu"] = wg.Mtu ?? ProxyKinds.DefaultMtu;
             var peer = new JsonObject
             {
                 ["public_key"] = wg.PeerPublicKey,
@@ -239,7 +239,7 @@ public static class RouteConfig
                 null);
             return (wgProfile, wgSecrets);
         }
-        string h = Str(o, "server") ?? "";
+        string serverHost = Str(o, "server") ?? "";
         if (kind == ProxyKind.Vless)
         {
             // Anything other than exactly "none", including a missing field, is read as TLS.
@@ -248,9 +248,9 @@ public static class RouteConfig
             var vless = new ProxyProfile
             {
                 Id = NewProfileId(),
-                Name = name ?? h,
+                Name = name ?? serverHost,
                 Kind = ProxyKinds.Raw(kind),
-                Host = h,
+                Host = serverHost,
                 Port = Int(o, "server_port") ?? ProxyKinds.DefaultPort(kind),
                 Transport = websocket ? "websocket" : "tcp",
                 Security = tls ? "tls" : "none",
@@ -269,9 +269,9 @@ public static class RouteConfig
         var profile = new ProxyProfile
         {
             Id = NewProfileId(),
-            Name = name ?? h,
+            Name = name ?? serverHost,
             Kind = ProxyKinds.Raw(kind),
-            Host = h,
+            Host = serverHost,
             Port = Int(o, "server_port") ?? ProxyKinds.DefaultPort(kind),
             Username = Str(o, "username"),
             Method = kind == ProxyKind.Shadowsocks ? Str(o, "method") ?? "chacha20-ietf-poly1305" : null,
@@ -380,7 +380,7 @@ public static class RouteConfig
                 {
                     Addresses = addresses,
                     Mtu = int.TryParse(d.Mtu.Trim(), System.Globalization.NumberStyles.None,
-                        System.Globalization.CultureInfo.InvariantCulture, out int mtu) && mtu is >= 576 and <= 65535 ? mtu : 1280,
+                        System.Globalization.CultureInfo.InvariantCulture, out int mtu) && mtu is >= 576 and <= 65535 ? mtu : ProxyKinds.DefaultMtu,
                     PeerPublicKey = d.PeerPublicKey,
                     Endpoint = endpoint,
                     Keepalive = int.TryParse(d.Keepalive.Trim(), System.Globalization.NumberStyles.None,
