@@ -6,7 +6,7 @@ namespace RalmeRo.Client.Tests;
 public class NavigationTests
 {
     /// <summary>Every tab of the main window opens the page named after its tag; the Requester tab's
-    /// tag is <c>InternalNames.HomeRelativePageUri</c>.</summary>
+    /// tag is <c>InternalNames.RequesterTag</c>.</summary>
     [Fact]
     public void EveryTabTagOpensThePageItNames()
     {

@@ -28,9 +28,9 @@ internal static class HostRuleHelpers
 
     public static string ListName(RalmeRo.App.Services.Hosts.RuleList list) => Strings.Get(list switch
     {
-        RalmeRo.App.Services.Hosts.RuleList.Allow => Loc.Strings.Txt.PPAEAL,
-        RalmeRo.App.Services.Hosts.RuleList.Hosts => Loc.Strings.Txt.PPAEAA,
-        _ => Loc.Strings.Txt.PPAEAE,
+        RalmeRo.App.Services.Hosts.RuleList.Allow => Loc.Strings.Txt.AllowListName,
+        RalmeRo.App.Services.Hosts.RuleList.Hosts => Loc.Strings.Txt.HostsListName,
+        _ => Loc.Strings.Txt.BlockListName,
     });
 
     /// <summary>
@@ -55,7 +55,7 @@ internal static class HostRuleHelpers
         if (conflict is null) return null;
 
         return Strings.Format(
-            conflict.ThisWins ? Loc.Strings.Txt.PPAEAM : Loc.Strings.Txt.PPAEAS,
+            conflict.ThisWins ? Loc.Strings.Txt.ConflictWins : Loc.Strings.Txt.ConflictLoses,
             conflict.Entry,
             ListName(conflict.List));
     }

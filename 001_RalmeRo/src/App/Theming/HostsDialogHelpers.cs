@@ -14,7 +14,6 @@ using RalmeRo.App;
 using RalmeRo.App.Services;
 using RalmeRo.App.Services.Hosts;
 using RalmeRo.App.Views;
-using Symbol = RalmeRo.App.Symbol;
 
 namespace App.Theming;
 
@@ -38,20 +37,20 @@ internal static class HostsDialogHelpers
         MenuFlyoutItem loadItem = new()
         {
             Text = Strings.Get("CodeLoad"),
-            Icon = new FontIcon { Glyph = Symbol.OpenLocal },
+            Icon = new FontIcon { Glyph = HostsEditorNames.OpenLocal },
         };
         // The anchor is passed on so the dialog can be shown in the anchor's XamlRoot.
         loadItem.Click += async (_, _) => await LoadAsync(anchor);
 
-        MenuFlyoutItem editItem = new()
+        MenuFlyoutItem pasteItem = new()
         {
             Text = Strings.Get("CodeOpenEdit"),
-            Icon = new FontIcon { Glyph = Symbol.Edit },
+            Icon = new FontIcon { Glyph = HostsEditorNames.Edit },
         };
-        editItem.Click += async (_, _) => await PasteAsync(anchor);
+        pasteItem.Click += async (_, _) => await PasteAsync(anchor);
 
         menu.Items.Add(loadItem);
-        menu.Items.Add(editItem);
+        menu.Items.Add(pasteItem);
         return menu;
     }
 
@@ -63,12 +62,12 @@ internal static class HostsDialogHelpers
         {
             DataPackageView view = Clipboard.GetContent();
             // A clipboard without text still opens the editor, starting from the empty hosts text.
-            text = view.Contains(StandardDataFormats.Text) ? await view.GetTextAsync() : Symbol.EmptyHosts;
+            text = view.Contains(StandardDataFormats.Text) ? await view.GetTextAsync() : HostsEditorNames.EmptyHosts;
         }
         catch (Exception ex) when (ex is COMException or UnauthorizedAccessException)
         {
             // Clipboard is busy elsewhere: open the editor rather than fail.
-            text = Symbol.EmptyHosts;
+            text = HostsEditorNames.EmptyHosts;
         }
         await EditAsync(anchor, text, editable: true);
     }
@@ -77,7 +76,7 @@ internal static class HostsDialogHelpers
     private static async Task LoadAsync(FrameworkElement anchor)
     {
         FileOpenPicker picker = new() { SuggestedStartLocation = PickerLocationId.Downloads };
-        picker.FileTypeFilter.Add(Symbol.OpenExt);
+        picker.FileTypeFilter.Add(HostsEditorNames.AnyFileType);
         // A desktop WinUI window must hand its handle to the picker before it is shown; 0 is
         // passed when no window handle is available.
         WinRT.Interop.InitializeWithWindow.Initialize(picker, RalmeRo.App.App.Current?.WindowHandle ?? 0);
@@ -94,13 +93,13 @@ internal static class HostsDialogHelpers
             // A hosts file is a few MB at the outside; refuse anything larger
             // than that rather than read an arbitrary file into memory.
             if (new FileInfo(file.Path).Length > MaxFileBytes)
-                text = Symbol.EmptyHosts;
+                text = HostsEditorNames.EmptyHosts;
             else
                 text = HostsRules.Decode(await File.ReadAllBytesAsync(file.Path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            text = Symbol.EmptyHosts;
+            text = HostsEditorNames.EmptyHosts;
         }
         // A file is shown read-only: the same summary table without a text area.
         await EditAsync(anchor, text, editable: false);
@@ -117,9 +116,9 @@ internal static class HostsDialogHelpers
         FileSavePicker picker = new()
         {
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
-            SuggestedFileName = Symbol.HostsFileName,
+            SuggestedFileName = HostsEditorNames.HostsFileName,
         };
-        picker.FileTypeChoices.Add(Symbol.HostsFileType, [ Symbol.FilterAll ]);
+        picker.FileTypeChoices.Add(HostsEditorNames.HostsFileType, [ HostsEditorNames.NoExtension ]);
         WinRT.Interop.InitializeWithWindow.Initialize(picker, RalmeRo.App.App.Current?.WindowHandle ?? 0);
 
         try
@@ -127,7 +126,7 @@ internal static class HostsDialogHelpers
             StorageFile? file = await picker.PickSaveFileAsync();
             // Null means the save was cancelled; reported as false like a failed write.
             if (file is null) return false;
-            await FileIO.WriteTextAsync(file, HostsRules.Export(rules, Symbol.HostsFileHeader));
+            await FileIO.WriteTextAsync(file, HostsRules.Export(rules, HostsEditorNames.HostsFileHeader));
             return true;
         }
         catch (Exception ex) when (ex is COMException or UnauthorizedAccessException or IOException)
@@ -166,14 +165,14 @@ internal static class HostsDialogHelpers
             summary.Children.Clear();
             if (plan.IsEmpty)
             {
-                summary.Children.Add(Row(Symbol.Spot, Strings.Get("CodeNothingToImport"), Wine.Yellow));
+                summary.Children.Add(Row(HostsEditorNames.Info, Strings.Get("CodeNothingToImport"), ImportSummaryStyle.Yellow));
             }
             else
             {
                 if (plan.Added > 0)
-                    summary.Children.Add(Row(Symbol.Check, Strings.Format("CodeHostsAdded", plan.Added), Wine.Green));
+                    summary.Children.Add(Row(HostsEditorNames.Check, Strings.Format("CodeHostsAdded", plan.Added), ImportSummaryStyle.Green));
                 if (plan.Blocked > 0)
-                    summary.Children.Add(Row(Symbol.Block, Strings.Format("CodeHostsBlocked", plan.Blocked), Wine.Red));
+                    summary.Children.Add(Row(HostsEditorNames.Block, Strings.Format("CodeHostsBlocked", plan.Blocked), ImportSummaryStyle.Red));
                 if (plan.Over > 0)
                     summary.Children.Add(HostRuleHelpers.CreateWarningText(Strings.Format("CodeHostsOver", 99, plan.Over)));
                 if (plan.BlockOver > 0)
@@ -182,7 +181,7 @@ internal static class HostsDialogHelpers
             // Skipped lines are reported even when the plan is empty, so the user can see why
             // nothing would be imported.
             if (plan.Skipped > 0)
-                summary.Children.Add(Row(Symbol.Skip, Strings.Format("CodeHostsSkipped", plan.Skipped), Wine.Yellow));
+                summary.Children.Add(Row(HostsEditorNames.Skip, Strings.Format("CodeHostsSkipped", plan.Skipped), ImportSummaryStyle.Yellow));
 
             // An empty plan leaves nothing to apply, so Create stays disabled until the text
             // yields at least one rule.
@@ -195,7 +194,7 @@ internal static class HostsDialogHelpers
         {
             TextBox box = new()
             {
-                Style = UiFactory.LoadStyle(Symbol.FieldMulti),
+                Style = UiFactory.LoadStyle(HostsEditorNames.FieldMulti),
                 AcceptsReturn = true,
                 TextWrapping = TextWrapping.NoWrap,
                 FontFamily = new FontFamily(Fonts.Mono),
@@ -208,7 +207,7 @@ internal static class HostsDialogHelpers
                 // language is Arabic: RTL shows it backwards.
                 FlowDirection = FlowDirection.LeftToRight,
                 Text = text,
-                PlaceholderText = Symbol.HostsPlaceholder,
+                PlaceholderText = HostsEditorNames.HostsPlaceholder,
             };
             ScrollViewer.SetVerticalScrollBarVisibility(box, ScrollBarVisibility.Auto);
             ScrollViewer.SetHorizontalScrollBarVisibility(box, ScrollBarVisibility.Auto);
@@ -255,7 +254,7 @@ internal static class HostsDialogHelpers
         FontIcon icon = new() { Glyph = glyph, FontSize = 16, Foreground = PremiumUi.Brush(color), VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) };
         grid.Children.Add(icon);
 
-        TextBlock label = PremiumUi.Text(text, Wine.TextXS, true);
+        TextBlock label = PremiumUi.Text(text, ImportSummaryStyle.TextXS, true);
         Grid.SetColumn(label, 1);
         grid.Children.Add(label);
         return grid;

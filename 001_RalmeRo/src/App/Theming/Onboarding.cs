@@ -88,12 +88,12 @@ internal static class Onboarding
         // up.
         dialog.Resources["ContentDialogMaxWidth"] = 520d;
         // The empty suffix covers the resting state key; the other two cover hover and press.
-        foreach (var state2 in new[] { "", "PointerOver", "Pressed" })
+        foreach (var stateSuffix in new[] { "", "PointerOver", "Pressed" })
         {
-            dialog.Resources["ContentDialogButtonBackground" + state2] = PremiumUi.Brush(ThemeTokens.Surface);
-            dialog.Resources["ContentDialogButtonForeground" + state2] = PremiumUi.Brush("GmOnSurface");
+            dialog.Resources["ContentDialogButtonBackground" + stateSuffix] = PremiumUi.Brush(ThemeTokens.Surface);
+            dialog.Resources["ContentDialogButtonForeground" + stateSuffix] = PremiumUi.Brush("GmOnSurface");
             // The border uses the same surface brush as the background, so no separate edge shows.
-            dialog.Resources["ContentDialogButtonBorderBrush" + state2] = PremiumUi.Brush(ThemeTokens.Surface);
+            dialog.Resources["ContentDialogButtonBorderBrush" + stateSuffix] = PremiumUi.Brush(ThemeTokens.Surface);
         }
 
         var finished = false;
@@ -112,7 +112,7 @@ internal static class Onboarding
             // An empty close text hides the Skip button on the last page.
             dialog.CloseButtonText = last ? "" : Strings.Get("OnboardingSkip");
             // Logs the page as 1-based text, for example index 2 logs "3".
-            Analytics.Log(TelEvents.InventoryOnboardingViewed, (TelEvents.InventoryOutcome, (page + 1).ToString(CultureInfo.InvariantCulture)));
+            Analytics.Log(TelEvents.InventoryOnboardingViewed, (TelEvents.PageParam, (page + 1).ToString(CultureInfo.InvariantCulture)));
         }
         dialog.PrimaryButtonClick += (_, e) =>
         {
@@ -207,7 +207,7 @@ internal static class Onboarding
         {
             Analytics.Log(TelEvents.PluginEvent, (TelEvents.PluginIdentifier,
                 PluginCatalog.AnalyticsName(PluginIds.Scam) ?? TelEvents.AddonScamShield),
-                (TelEvents.Sub, on ? TelEvents.Enable : TelEvents.Disable));
+                (TelEvents.State, on ? TelEvents.Enable : TelEvents.Disable));
         }
         else if (on)
         {
@@ -223,16 +223,16 @@ internal static class Onboarding
         title.FontSize = 20;
         panel.Children.Add(title);
         panel.Children.Add(PremiumUi.Text(Strings.Get("OnboardingSetupLead"), ThemeTokens.TextMuted, true));
-        panel.Children.Add(Toggle("OnboardingScamShield", "OnboardingScamShieldBody", c.Scam, v => c.Scam = v, pluginAvailable: true));
-        panel.Children.Add(Toggle("Settings_RecordRequests", "Settings_RecordRequestsBody", c.Record, v => c.Record = v, pluginAvailable: true));
-        panel.Children.Add(Toggle("OnboardingProtectionStartup", "OnboardingProtectionStartupBody", c.Startup, v => c.Startup = v, pluginAvailable: c.StartupKnown));
-        panel.Children.Add(Toggle("SettingsOpenAtLogin", "SettingsOpenAtLoginBody", c.Login, v => c.Login = v, pluginAvailable: true));
+        panel.Children.Add(Toggle("OnboardingScamShield", "OnboardingScamShieldBody", c.Scam, v => c.Scam = v, enabled: true));
+        panel.Children.Add(Toggle("Settings_RecordRequests", "Settings_RecordRequestsBody", c.Record, v => c.Record = v, enabled: true));
+        panel.Children.Add(Toggle("OnboardingProtectionStartup", "OnboardingProtectionStartupBody", c.Startup, v => c.Startup = v, enabled: c.StartupKnown));
+        panel.Children.Add(Toggle("SettingsOpenAtLogin", "SettingsOpenAtLoginBody", c.Login, v => c.Login = v, enabled: true));
         panel.Children.Add(PremiumUi.Text(Strings.Get("OnboardingSetupReplay"), ThemeTokens.TextDim, true));
         panel.Children.Add(Dots(SetupPage));
         return panel;
     }
 
-    private static Grid Toggle(string nameKey, string bodyKey, bool on, Action<bool> changed, bool pluginAvailable = true)
+    private static Grid Toggle(string nameKey, string bodyKey, bool on, Action<bool> changed, bool enabled = true)
     {
         var grid = new Grid { ColumnSpacing = 12 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -243,7 +243,7 @@ internal static class Onboarding
         text.Children.Add(PremiumUi.Text(Strings.Get(bodyKey), ThemeTokens.TextDim, true));
         grid.Children.Add(text);
         // Empty on/off content and MinWidth 0 leave just the switch in the auto-width column.
-        var toggle = new ToggleSwitch { IsOn = on, IsEnabled = pluginAvailable, OnContent = "", OffContent = "", MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
+        var toggle = new ToggleSwitch { IsOn = on, IsEnabled = enabled, OnContent = "", OffContent = "", MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
         // The switch shows no text of its own, so screen readers get the row title as its name.
         AutomationProperties.SetName(toggle, title);
         toggle.Toggled += (_, _) => changed(toggle.IsOn);
@@ -258,17 +258,17 @@ internal static class Onboarding
         var panel = new StackPanel { Spacing = 14, MinHeight = 380 };
         // Any index other than 0 or 1 falls to the final-page graphic; the setup page never
         // reaches here.
-        var graphic = index switch { 0 => Paths.Onboarding_Menu, 1 => Paths.Onboarding_Connect, _ => Paths.Onboarding_Done };
+        var graphic = index switch { 0 => OnboardingGraphics.Onboarding_Menu, 1 => OnboardingGraphics.Onboarding_Connect, _ => OnboardingGraphics.Onboarding_Done };
         // The last page's graphic is held narrower than the others.
         panel.Children.Add(new GraphicView { Graphic = graphic, Zoomable = false, MaxHeight = 200, MaxWidth = index == 3 ? 240 : 460, HorizontalAlignment = HorizontalAlignment.Center });
-        var bodyKey = index switch { 0 => "OnboardingTrayTitle", 1 => "OnboardingTogglesTitle", _ => "OnboardingReadyTitle" };
-        var title = PremiumUi.Text(Strings.Get(bodyKey), ThemeTokens.TextStrong, true);
+        var titleKey = index switch { 0 => "OnboardingTrayTitle", 1 => "OnboardingTogglesTitle", _ => "OnboardingReadyTitle" };
+        var title = PremiumUi.Text(Strings.Get(titleKey), ThemeTokens.TextStrong, true);
         title.FontSize = 20;
         panel.Children.Add(title);
         if (index == 1)
         {
-            panel.Children.Add(Row(Paths.ShowPlugins, ThemeTokens.Surface, Strings.Get("OnboardingTogglesGreen")));
-            panel.Children.Add(Row(Paths.GraphicRefresh, UiColors.TextMuted, Strings.Get("OnboardingTogglesRestart")));
+            panel.Children.Add(Row(OnboardingGraphics.ShowPlugins, ThemeTokens.Surface, Strings.Get("OnboardingTogglesGreen")));
+            panel.Children.Add(Row(OnboardingGraphics.GraphicRefresh, UiColors.TextMuted, Strings.Get("OnboardingTogglesRestart")));
         }
         else
         {

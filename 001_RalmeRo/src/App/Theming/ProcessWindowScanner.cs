@@ -28,7 +28,7 @@ static partial class ProcessWindowScanner
     // Paths (or package family names) of processes that have a visible
     // top-level window, excluding ourselves and the hosts above, one entry
     // per distinct value.
-    public static List<string> GetVisibleAppProcessNames()
+    public static List<string> GetVisibleAppPaths()
     {
         int mine = Environment.ProcessId;
         var names = new List<string>();

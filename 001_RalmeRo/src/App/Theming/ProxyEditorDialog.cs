@@ -33,11 +33,11 @@ internal sealed class ProxyEditorDialog
         var dialog = new ProxyEditorDialog(anchor, existing);
         if (existing is not null)
         {
-            dialog.Apply(existing, settings.Secrets.Get(existing.Id), fromImport: true);
+            dialog.Apply(existing, settings.Secrets.Get(existing.Id), keepProfileId: true);
         }
         else if (imported is { } from)
         {
-            dialog.Apply(from.Profile, from.Secrets, fromImport: false);
+            dialog.Apply(from.Profile, from.Secrets, keepProfileId: false);
         }
         else
         {
@@ -191,7 +191,7 @@ internal sealed class ProxyEditorDialog
         _importError = UiFactory.CreateSubtleText("");
         _importError.Visibility = Visibility.Collapsed;
         var importButton = PremiumUi.Soft(Strings.Get("settings_routing_import"));
-        importButton.Flyout = ProxyImportMenus.BuildImportMenu(importButton, false, ReportMessage, ReportError);
+        importButton.Flyout = ProxyImportMenus.BuildImportMenu(importButton, false, OnImported, ReportError);
         ToolTipService.SetToolTip(importButton, ProxyImportMenus.GetToggleLabel(false));
         var importRow = new StackPanel { Spacing = 6 };
         importRow.Children.Add(importButton);
@@ -285,7 +285,7 @@ internal sealed class ProxyEditorDialog
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        var export = new LatencyTestPanel(() =>
+        var latencyTest = new LatencyTestPanel(() =>
         {
             // Testing latency validates the live draft and shows its errors in the same list Save
             // uses. It returns null, and so tests nothing, while the draft is invalid.
@@ -294,7 +294,7 @@ internal sealed class ProxyEditorDialog
             ReportErrors(errors);
             return profile is null ? null : (profile, draft.Secrets);
         }, false) { HorizontalAlignment = HorizontalAlignment.Left };
-        grid.Children.Add(export);
+        grid.Children.Add(latencyTest);
         // Delete is offered only for a profile that has already been saved, because a new draft
         // has no stored Id to remove.
         if (_existing is not null)
@@ -327,11 +327,11 @@ internal sealed class ProxyEditorDialog
         return grid;
     }
 
-    void Apply(ProxyProfile profile, ProxySecrets secrets, bool fromImport)
+    void Apply(ProxyProfile profile, ProxySecrets secrets, bool keepProfileId)
     {
-        if (fromImport)
+        if (keepProfileId)
         {
-            // When fromImport is true, the dialog's Id is replaced by the profile's, so a save
+            // When keepProfileId is true, the dialog's Id is replaced by the profile's, so a save
             // overwrites that entry. Otherwise the Id from the constructor is kept.
             _id = profile.Id;
         }
@@ -375,10 +375,10 @@ internal sealed class ProxyEditorDialog
         _currentKind = kind;
         foreach (var button in _kindButtons)
         {
-            var mine = button.Tag is ProxyKind tag && tag == kind;
+            var selected = button.Tag is ProxyKind tag && tag == kind;
             // IsChecked is written only on a real change, so no extra Checked event fires and
             // nothing re-enters Apply.
-            if (!Equals(button.IsChecked, mine)) button.IsChecked = mine;
+            if (!Equals(button.IsChecked, selected)) button.IsChecked = selected;
         }
         if (applyAutomatics)
         {
@@ -417,8 +417,8 @@ internal sealed class ProxyEditorDialog
             var reality = vless && _tls.IsOn;
             foreach (var button in _transportButtons)
             {
-                var mine = button.Tag as string == _transport;
-                if (!Equals(button.IsChecked, mine)) button.IsChecked = mine;
+                var selected = button.Tag as string == _transport;
+                if (!Equals(button.IsChecked, selected)) button.IsChecked = selected;
             }
             foreach (var row in _vlessRows) row.Visibility = Show(vless);
             _sniRow.Visibility = Show(reality);
@@ -427,9 +427,9 @@ internal sealed class ProxyEditorDialog
             // The username row shows for every proxy kind except Shadowsocks and VLESS.
             _userRow.Visibility = Show(_currentKind != ProxyKind.Shadowsocks && _currentKind != ProxyKind.Vless);
             _passwordRow.Visibility = Show(!vless);
-            var tPassword = Strings.Get(_currentKind == ProxyKind.Shadowsocks ? "settings_routing_field_method_secret" : "settings_routing_field_password");
-            ((TextBlock)_passwordRow.Children[0]).Text = tPassword;
-            AutomationProperties.SetName(_password, tPassword);
+            var passwordLabel = Strings.Get(_currentKind == ProxyKind.Shadowsocks ? "settings_routing_field_method_secret" : "settings_routing_field_password");
+            ((TextBlock)_passwordRow.Children[0]).Text = passwordLabel;
+            AutomationProperties.SetName(_password, passwordLabel);
             _udpRow.Visibility = Show(ProxyKinds.HasUdpSwitch(_currentKind));
             _dpiRow.Visibility = Show(ProxyKinds.HasDpiSwitch(_currentKind) || reality);
         }
@@ -538,12 +538,12 @@ internal sealed class ProxyEditorDialog
 
     void OnChanged(object _, RoutedEventArgs _2) => Refresh();
 
-    void ReportMessage(ProxyProfile profile, ProxySecrets secrets, string _)
+    void OnImported(ProxyProfile profile, ProxySecrets secrets, string _)
     {
         // A successful import hides any earlier import error, then loads the result as a new
         // profile.
         _importError.Visibility = Visibility.Collapsed;
-        Apply(profile, secrets, fromImport: false);
+        Apply(profile, secrets, keepProfileId: false);
     }
 
     void ReportError(string key)

@@ -23,7 +23,7 @@ internal static class RouteDialogGuard
     }
 
     // A locked route selection leads to the paywall instead of the editor.
-    public static async Task ShowRouteSelector(FrameworkElement anchor)
+    public static async Task ShowNewProxyEditorAsync(FrameworkElement anchor)
     {
         RouteSelection selection = RalmeRo.App.App.Current?.Routing;
         // With no app or routing selection, nothing opens at all.

@@ -48,7 +48,7 @@ internal static class RouteDialogs
             Title = Strings.Get(existing is null ? "domains.new" : "domains.edit"),
             PrimaryButtonText = Strings.Get("common.save"),
             CloseButtonText = Strings.Get("common.cancel"),
-            SecondaryButtonText = existing is null ? Some.Example : Strings.Get("common.delete"),
+            SecondaryButtonText = existing is null ? Some.Empty : Strings.Get("common.delete"),
             DefaultButton = ContentDialogButton.Primary,
         };
         // Caps the dialog's width at 480 pixels through the ContentDialog resource key.
@@ -94,11 +94,11 @@ internal static class RouteDialogs
             MinHeight = 140,
             IsSpellCheckEnabled = false,
             IsTextPredictionEnabled = false,
-            Text = existing is null ? Some.Example : string.Join(Some.Lf, existing.Domains),
+            Text = existing is null ? Some.Empty : string.Join(Some.Lf, existing.Domains),
             PlaceholderText = Strings.Get("domains.hint"),
         };
         AutomationProperties.SetName(domains, Strings.Get("domains.field"));
-        var error = UiFactory.CreateSubtleText(Some.Example);
+        var error = UiFactory.CreateSubtleText(Some.Empty);
         error.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
 
         // APPS --------------------------------------------------------------
@@ -203,9 +203,8 @@ internal static class RouteDialogs
             {
                 // FIELD -----------------------------------------------------
                 var list = new List<string>();
-                foreach (var subEntry in DomainEntries.SplitEntries(domains.Text))
+                foreach (var entry in DomainEntries.SplitEntries(domains.Text))
                 {
-                    var entry = subEntry;
                     string? normalized;
                     string reason;
                     if (!DomainEntries.IsPattern(entry))
@@ -299,7 +298,7 @@ internal static class RouteDialogs
         {
             // The window scan runs on the thread pool to keep the UI responsive. Any failure is
             // ignored, and the running section simply stays empty.
-            running.AddRange(await Task.Run(() => ProcessWindowScanner.GetVisibleAppProcessNames()));
+            running.AddRange(await Task.Run(() => ProcessWindowScanner.GetVisibleAppPaths()));
         }
         catch (Exception) { }
 
@@ -430,11 +429,11 @@ internal static class RouteDialogs
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
 
-        var remove_button = UiFactory.CreateIconButton(Glyphs.Cancel,
+        var removeButton = UiFactory.CreateIconButton(Glyphs.Cancel,
             Strings.Format("domains.apps_remove", AppCatalog.Name(id)), 12, PremiumUi.Accent);
-        remove_button.Click += (_, _) => remove();
-        Grid.SetColumn(remove_button, 2);
-        grid.Children.Add(remove_button);
+        removeButton.Click += (_, _) => remove();
+        Grid.SetColumn(removeButton, 2);
+        grid.Children.Add(removeButton);
 
         return grid;
     }

@@ -119,9 +119,9 @@ internal static class ToastActivation
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [Guid("53E31837-6600-4A81-9395-75CFFE746F94")]
-    private interface IActivationCallback
+    private interface INotificationActivationCallback
     {
-        void Invoke2(
+        void Activate(
             [MarshalAs(UnmanagedType.LPWStr)] string appUserModelId,
             [MarshalAs(UnmanagedType.LPWStr)] string invokedArgs,
             nint dataHandle,
@@ -131,7 +131,7 @@ internal static class ToastActivation
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [Guid("00000001-0000-0000-C000-000000000046")]
-    private interface IComClassFactory
+    private interface IClassFactory
     {
         [PreserveSig] int CreateInstance(nint outer, ref Guid iid, out nint instance);
         [PreserveSig] int LockServer([MarshalAs(UnmanagedType.Bool)] bool fLock);
@@ -139,7 +139,7 @@ internal static class ToastActivation
 
     [ClassInterface(ClassInterfaceType.None)]
     [ComVisible(true)]
-    private sealed class ComClassFactory : IComClassFactory
+    private sealed class ComClassFactory : IClassFactory
     {
         private const int ClassENoAggregation = unchecked((int)0x80040110);
 
@@ -165,13 +165,13 @@ internal static class ToastActivation
 
     [ClassInterface(ClassInterfaceType.None)]
     [ComVisible(true)]
-    private sealed class ActivationCallback : IActivationCallback
+    private sealed class ActivationCallback : INotificationActivationCallback
     {
         /// <summary>
         /// Only the argument string is forwarded, with null mapped to the empty fallback. The AUMID
         /// and any user-input data are ignored.
         /// </summary>
-        public void Invoke2(string appUserModelId, string invokedArgs, nint dataHandle, uint dataCount) =>
+        public void Activate(string appUserModelId, string invokedArgs, nint dataHandle, uint dataCount) =>
             OnActivated(invokedArgs ?? Resources2.ResourceKeys.Ew());
     }
 

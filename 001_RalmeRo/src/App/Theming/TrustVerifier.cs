@@ -23,9 +23,9 @@ namespace App.Theming
                 Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
                 // dwUIChoice 2 turns off all trust UI, and dwUnionChoice 1 selects the file-info
                 // member of the union.
-                var data = new Interop2
+                var data = new WinTrustData
                 {
-                    cbStruct = (uint)Marshal.SizeOf<Interop2>(),
+                    cbStruct = (uint)Marshal.SizeOf<WinTrustData>(),
                     dwUIChoice = 2,
                     fdwRevocationChecks = 0,
                     dwUnionChoice = 1,
@@ -46,7 +46,7 @@ namespace App.Theming
         }
 
         [LibraryImport("wintrust.dll")]
-        private static partial int WinVerifyTrust(nint hwnd, ref Guid actionId, ref Interop2 data);
+        private static partial int WinVerifyTrust(nint hwnd, ref Guid actionId, ref WinTrustData data);
 
         private static readonly Guid GenericVerifyV2 = new Guid(ResourceKeys.mW());
 
@@ -66,7 +66,7 @@ namespace App.Theming
         /// This mirrors the native WINTRUST_DATA layout. Reordering or removing fields breaks the
         /// size and offsets that WinVerifyTrust reads.
         /// </summary>
-        private struct Interop2
+        private struct WinTrustData
         {
             public uint cbStruct;
             public nint pPolicyCallbackData;

@@ -24,7 +24,7 @@ internal static class Icons
 }
 
 /// <summary>Glyphs of the onboarding rows; graphic names for GraphicView.</summary>
-internal static class Paths
+internal static class OnboardingGraphics
 {
     public const string ShowPlugins = "\uE73E", GraphicRefresh = "\uE72C",
         Onboarding_Menu = "Onboarding_Menu", Onboarding_Connect = "Onboarding_Connect", Onboarding_Done = "Onboarding_Done";
@@ -80,7 +80,7 @@ internal static class MaterialSymbol
 }
 
 /// <summary>Brushes and text style of the hosts import summary.</summary>
-internal static class Wine
+internal static class ImportSummaryStyle
 {
     public const string Green = "GtMintDeepBrush", Red = "DestructiveBrush", Yellow = "WarnTextBrush", TextXS = "CaptionSmall";
 }
@@ -94,7 +94,7 @@ internal static class Fonts
 internal static class Some
 {
     /// <summary>Empty: a new rule starts with no domains, no error and no Delete button.</summary>
-    public const string Example = "";
+    public const string Empty = "";
     public const string Direct = RouteConfig.Direct, Lf = "\n", Sep = ": ", Exe = ".exe";
 }
 
@@ -111,8 +111,8 @@ internal static class Loc
     {
         public static class Txt
         {
-            public const string PPAEAL = "domain.section.allow", PPAEAE = "domain.section.block", PPAEAA = "rules.list.hosts",
-                PPAEAM = "rules.conflict.wins", PPAEAS = "rules.conflict.loses";
+            public const string AllowListName = "domain.section.allow", BlockListName = "domain.section.block", HostsListName = "rules.list.hosts",
+                ConflictWins = "rules.conflict.wins", ConflictLoses = "rules.conflict.loses";
         }
     }
 }
@@ -121,8 +121,8 @@ internal static class Loc
 internal static class TelEvents
 {
     public const string InventoryOnboardingViewed = "onboarding_viewed", InventoryOnboardingCompleted = "onboarding_completed",
-        InventoryOutcome = "page", OutcomeKey = "outcome",
+        PageParam = "page", OutcomeKey = "outcome",
         AddonScamShield = "scam_shield", SettingRecord = "record_requests", SettingStartup = "protection_at_startup", SettingLogin = "open_at_login",
-        PluginEvent = AnalyticsEvents.PluginToggled, PluginIdentifier = AnalyticsParams.Plugin, Sub = AnalyticsParams.State,
+        PluginEvent = AnalyticsEvents.PluginToggled, PluginIdentifier = AnalyticsParams.Plugin, State = AnalyticsParams.State,
         Enable = AnalyticsParams.StateOn, Disable = AnalyticsParams.StateOff;
 }

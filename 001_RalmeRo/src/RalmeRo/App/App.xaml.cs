@@ -156,29 +156,29 @@ namespace RalmeRo.App
             // The window is shown before the link is parsed, so even a link that fails to parse
             // still brings the app forward.
             ShowMainWindow();
-            var w = _window;
+            var window = _window;
             var parsed = global::RalmeRo.App.Services.Links.DeepLink.Parse(link);
-            if (w == null || parsed == null) return;
+            if (window == null || parsed == null) return;
             switch (parsed.Target)
             {
                 case global::RalmeRo.App.Services.Links.DeepLinkTarget.Inspect:
-                    w.PrefillInspect(parsed.Host);
+                    window.PrefillInspect(parsed.Host);
                     break;
                 case global::RalmeRo.App.Services.Links.DeepLinkTarget.Requester:
-                    w.ShowTab(Resources2.ResourceKeys.z());
+                    window.ShowTab(Resources2.ResourceKeys.z());
                     break;
                 case global::RalmeRo.App.Services.Links.DeepLinkTarget.Settings:
-                    w.ShowTab(Resources2.ResourceKeys.aA());
+                    window.ShowTab(Resources2.ResourceKeys.aA());
                     break;
                 case global::RalmeRo.App.Services.Links.DeepLinkTarget.Premium:
                     // Premium users land on their own tab. Users offered premium get the paywall
                     // over a base tab; everyone else gets only that tab.
-                    if (Account.IsPremium) { w.ShowTab(Resources2.ResourceKeys.aa()); break; }
-                    if (Account.PremiumOffered) { w.ShowTab(Resources2.ResourceKeys.aB()); w.ShowPaywallAsync(Resources2.ResourceKeys.ab()); break; }
-                    w.ShowTab(Resources2.ResourceKeys.aB());
+                    if (Account.IsPremium) { window.ShowTab(Resources2.ResourceKeys.aa()); break; }
+                    if (Account.PremiumOffered) { window.ShowTab(Resources2.ResourceKeys.aB()); window.ShowPaywallAsync(Resources2.ResourceKeys.ab()); break; }
+                    window.ShowTab(Resources2.ResourceKeys.aB());
                     break;
                 default:
-                    w.ShowTab(Resources2.ResourceKeys.aB());
+                    window.ShowTab(Resources2.ResourceKeys.aB());
                     break;
             }
         }

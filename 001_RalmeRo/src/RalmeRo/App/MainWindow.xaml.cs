@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
     private const int WidthDip = 760;
     private const int HeightDip = 820;
 
-    private const string RequesterTag = InternalNames.HomeRelativePageUri;
+    private const string RequesterTag = InternalNames.RequesterTag;
     private const string PluginsTag = "plugins";
     private const string AccountTag = "account";
     private const string RulesTag = "rules";
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
     {
         var res = Application.Current.Resources;
         var outline = (Brush)res[InternalNames.ThemeResPremiumOutline];
-        var tints = new[] { res[InternalNames.ThemeResBrowseText], res[InternalNames.ThemeResAccent1] }
+        var tints = new[] { res[InternalNames.PremiumBadgeFill], res[InternalNames.AccentFill] }
             .OfType<SolidColorBrush>().Select(b => b.Color).ToArray();
         // The walk is depth-first in visual order and stops at the first match, so only one
         // element is outlined. If no element matches, nothing changes. Theme entries that are not
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
         Nav.SelectedItem = NavHome;
         ContentFrame.Navigate(typeof(RoutePage), null,
             new SuppressNavigationTransitionInfo());
-        Analytics.Screen(InternalNames.HomeRelativeBackslashRouteNoBom);
+        Analytics.Screen(InternalNames.RouteScreen);
     }
 
     /// <summary>
@@ -368,10 +368,10 @@ public sealed partial class MainWindow : Window
             ContentFrame.Navigate(targetType, null, new SuppressNavigationTransitionInfo());
             var screen = tag switch
             {
-                InspectTag => InternalNames.RouteInspectRelativePage,
+                InspectTag => InternalNames.InspectScreen,
                 RequesterTag => RequesterTag,
                 RulesTag => RulesTag,
-                PluginsTag => InternalNames.HomeV4CsRouteRelativePlugins,
+                PluginsTag => InternalNames.PluginsScreen,
                 AccountTag => SettingsTag,
                 SettingsTag => SettingsTag,
                 _ => "home",

@@ -7,10 +7,10 @@ namespace RalmeRo.App;
 internal static class InternalNames
 {
     /// <summary>The Requester tab's tag: the tab opens RequesterPage.</summary>
-    public const string HomeRelativePageUri = "requester";
-    public const string RouteInspectRelativePage = "inspect", HomeV4CsRouteRelativePlugins = "plugins",
-        HomeRelativeBackslashRouteNoBom = "home/route";
-    public const string ThemeResPremiumOutline = "GmGold", ThemeResBrowseText = "GmMint", ThemeResAccent1 = "AccentFillColorDefaultBrush";
+    public const string RequesterTag = "requester";
+    public const string InspectScreen = "inspect", PluginsScreen = "plugins",
+        RouteScreen = "home/route";
+    public const string ThemeResPremiumOutline = "GmGold", PremiumBadgeFill = "GmMint", AccentFill = "AccentFillColorDefaultBrush";
 }
 
 /// <summary>Resource keys of the window title and the navigation items.</summary>
@@ -22,12 +22,12 @@ internal static class StringIds
 }
 
 /// <summary>Glyphs, file names and the text style of the hosts editor.</summary>
-internal static class Symbol
+internal static class HostsEditorNames
 {
-    public const string OpenLocal = "\uE8DA", Edit = "\uE70F", Spot = "\uE946", Check = "\uE73E", Block = "\uE733", Skip = "\uE711";
+    public const string OpenLocal = "\uE8DA", Edit = "\uE70F", Info = "\uE946", Check = "\uE73E", Block = "\uE733", Skip = "\uE711";
     /// <summary>The editor's text when there is nothing to read.</summary>
     public const string EmptyHosts = "";
-    public const string OpenExt = "*", HostsFileName = "hosts", HostsFileType = "Hosts file", FilterAll = ".",
+    public const string AnyFileType = "*", HostsFileName = "hosts", HostsFileType = "Hosts file", NoExtension = ".",
         HostsFileHeader = "# RalmeRo hosts", HostsPlaceholder = "0.0.0.0 example.com", FieldMulti = "TextControlBox";
 }
 

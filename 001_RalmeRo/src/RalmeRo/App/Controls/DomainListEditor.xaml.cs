@@ -96,20 +96,20 @@ public sealed class DomainListEditor : UserControl
             Text = Strings.Get(Resources2.ResourceKeys.Qv()),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
-            Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.Ee(), out var sp1) ? (Style)sp1 : null,
+            Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.Ee(), out var patternsHelpStyle) ? (Style)patternsHelpStyle : null,
         };
 
         _help = new TextBlock
         {
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
-            Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.Ee(), out var sp) ? (Style)sp : null,
+            Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.Ee(), out var helpStyle) ? (Style)helpStyle : null,
         };
 
         _empty = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
-            Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.Ee(), out var sp2) ? (Style)sp2 : null,
+            Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.Ee(), out var emptyStyle) ? (Style)emptyStyle : null,
             Margin = new Thickness(2, 4, 0, 0),
         };
 
@@ -205,13 +205,13 @@ public sealed class DomainListEditor : UserControl
         {
             _checking = true;
             _add.IsEnabled = false;
-            DomainEntryCheck res;
+            DomainEntryCheck check;
             try
             {
                 // With no running service the pattern is checked locally, so the editor still
                 // works without App.Current.
-                res = App.Current?.Service is { } svc
-                    ? await svc.CheckDomainEntryAsync(raw)
+                check = App.Current?.Service is { } service
+                    ? await service.CheckDomainEntryAsync(raw)
                     : DomainEntries.LocalCheck(raw);
             }
             finally
@@ -220,18 +220,18 @@ public sealed class DomainListEditor : UserControl
                 // Re-enabled from the current text, which may have changed during the await.
                 _add.IsEnabled = _input.Text.Trim().Length > 0 && !IsFull;
             }
-            if (res.Entry is not { } entry)
+            if (check.Entry is not { } entry)
             {
                 // A check error is passed into the formatted message; with no error text a generic
                 // message is shown.
-                ShowError(res.Error is { } ex ? Strings.Format(Resources2.ResourceKeys.vt(), ex) : Strings.Get(Resources2.ResourceKeys.vT()));
+                ShowError(check.Error is { } error ? Strings.Format(Resources2.ResourceKeys.vt(), error) : Strings.Get(Resources2.ResourceKeys.vT()));
                 return;
             }
             normalized = entry;
         }
-        else if (AppSettings.NormalizeDomain(raw) is { } d)
+        else if (AppSettings.NormalizeDomain(raw) is { } domain)
         {
-            normalized = d;
+            normalized = domain;
         }
         else
         {
@@ -269,7 +269,7 @@ public sealed class DomainListEditor : UserControl
         // Patterns and text that does not normalize get no hint, and the hint is fed the
         // normalized form, not the raw text.
         var conflict = ConflictHint is { } hint && !DomainEntries.IsPattern(_input.Text)
-            && AppSettings.NormalizeDomain(_input.Text) is { } d ? hint(d) : null;
+            && AppSettings.NormalizeDomain(_input.Text) is { } domain ? hint(domain) : null;
         _conflict.Text = conflict ?? Resources2.ResourceKeys.Ew();
         _conflict.Visibility = conflict == null ? Visibility.Collapsed : Visibility.Visible;
     }
@@ -305,14 +305,14 @@ public sealed class DomainListEditor : UserControl
 
     Grid CreateRow(string value)
     {
-        var g = new Grid { ColumnSpacing = 10, Padding = new Thickness(2, 2, 0, 2) };
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var grid = new Grid { ColumnSpacing = 10, Padding = new Thickness(2, 2, 0, 2) };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        g.Children.Add(new FontIcon { Glyph = Resources2.ResourceKeys.EC(), FontSize = 14, Foreground = ThemePalette.MintDeep, VerticalAlignment = VerticalAlignment.Center });
+        grid.Children.Add(new FontIcon { Glyph = Resources2.ResourceKeys.EC(), FontSize = 14, Foreground = ThemePalette.MintDeep, VerticalAlignment = VerticalAlignment.Center });
 
-        var t = new TextBlock
+        var text = new TextBlock
         {
             Text = value,
             VerticalAlignment = VerticalAlignment.Center,
@@ -320,8 +320,8 @@ public sealed class DomainListEditor : UserControl
             IsTextSelectionEnabled = true,
             Style = Application.Current.Resources.TryGetValue(Resources2.ResourceKeys.eD(), out var style) ? (Style)style : null,
         };
-        Grid.SetColumn(t, 1);
-        g.Children.Add(t);
+        Grid.SetColumn(text, 1);
+        grid.Children.Add(text);
 
         var remove = new Button
         {
@@ -338,9 +338,9 @@ public sealed class DomainListEditor : UserControl
         ToolTipService.SetToolTip(remove, label);
         remove.Click += OnRemoveClick;
         Grid.SetColumn(remove, 2);
-        g.Children.Add(remove);
+        grid.Children.Add(remove);
 
-        return g;
+        return grid;
     }
 
     void OnInputTextChanged(object sender, TextChangedEventArgs e)
@@ -355,9 +355,9 @@ public sealed class DomainListEditor : UserControl
     void OnRemoveClick(object sender, RoutedEventArgs e)
     {
         // Removal uses the value, not the index; entries are kept unique by TryAdd.
-        if (((Button)sender).Tag is string d)
+        if (((Button)sender).Tag is string domain)
         {
-            _items?.Remove(d);
+            _items?.Remove(domain);
         }
     }
 

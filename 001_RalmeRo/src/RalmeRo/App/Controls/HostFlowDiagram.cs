@@ -38,15 +38,15 @@ public sealed class HostFlowDiagram : UserControl
         topology.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         topology.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
 
-        topology.Children.Add(P("\uE968", Strings.Get("Diagram.ThisPC"), null, Muted()));
-        var route = I("\uE72A", 14);
+        topology.Children.Add(Card("\uE968", Strings.Get("Diagram.ThisPC"), null, Muted()));
+        var arrow = Icon("\uE72A", 14);
         // The arrow flips under right-to-left layouts so it still points from the PC toward the
         // internet.
-        route.MirroredWhenRightToLeft = true;
-        route.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(route, 1); topology.Children.Add(route);
-        var www = P("\uE774", Strings.Get("Diagram.Internet"), Strings.Get("Diagram.DirectInternetSubtitle"), Muted(), "\uE818");
-        Grid.SetColumn(www, 2); topology.Children.Add(www);
+        arrow.MirroredWhenRightToLeft = true;
+        arrow.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(arrow, 1); topology.Children.Add(arrow);
+        var internet = Card("\uE774", Strings.Get("Diagram.Internet"), Strings.Get("Diagram.DirectInternetSubtitle"), Muted(), "\uE818");
+        Grid.SetColumn(internet, 2); topology.Children.Add(internet);
         root.Children.Add(topology);
 
         // Wide connector between sections; narrow ones are used inside a section.
@@ -66,7 +66,7 @@ public sealed class HostFlowDiagram : UserControl
         apps.Children.Add(buckets);
         apps.Children.Add(Pill("\uE981", Strings.Get("Diagram.TunnelInterface"), Brush("TextFillColorSecondaryBrush")));
         apps.Children.Add(FlowConnector(true));
-        apps.Children.Add(P("\uE72B", Strings.Get("Diagram.Allowed"), Strings.Get("Diagram.Blocked"), Muted()));
+        apps.Children.Add(Card("\uE72B", Strings.Get("Diagram.Allowed"), Strings.Get("Diagram.Blocked"), Muted()));
         root.Children.Add(Section(Strings.Get("Diagram.AppsTitle"), apps));
 
         root.Children.Add(FlowConnector(false));
@@ -105,10 +105,10 @@ public sealed class HostFlowDiagram : UserControl
         Grid.SetColumn(optionalRow, 1);
         optionalTopology.Children.Add(optionalRow);
         optional.Children.Add(optionalTopology);
-        optional.Children.Add(T(Strings.Get("Diagram.OptionalCaption"), 12, Brush("TextFillColorSecondaryBrush")));
+        optional.Children.Add(Text(Strings.Get("Diagram.OptionalCaption"), 12, Brush("TextFillColorSecondaryBrush")));
         root.Children.Add(Section(Strings.Get("Diagram.OptionalInternetTitle"), optional));
         root.Children.Add(FlowConnector(false));
-        root.Children.Add(P("\uE830", Strings.Get("Diagram.GTProtects"), null, Muted()));
+        root.Children.Add(Card("\uE830", Strings.Get("Diagram.GTProtects"), null, Muted()));
         Content = root;
         // The whole diagram is named as one automation element.
         AutomationProperties.SetName(this, Strings.Get("Diagram.A11yName"));
@@ -117,7 +117,7 @@ public sealed class HostFlowDiagram : UserControl
     /// <summary>
     /// Bold maps to SemiBold, not Bold; all text wraps so localized strings don't clip.
     /// </summary>
-    private static TextBlock T(string text, double size, Brush brush, bool bold = false) =>
+    private static TextBlock Text(string text, double size, Brush brush, bool bold = false) =>
         new() { Text = text, FontSize = size, Foreground = brush,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
             TextWrapping = TextWrapping.Wrap };
@@ -125,7 +125,7 @@ public sealed class HostFlowDiagram : UserControl
     /// <summary>
     /// A null brush falls back to the secondary text brush.
     /// </summary>
-    private static FontIcon I(string glyph, double size, Brush? brush = null) =>
+    private static FontIcon Icon(string glyph, double size, Brush? brush = null) =>
         new() { Glyph = glyph, FontSize = size, Foreground = brush ?? Brush("TextFillColorSecondaryBrush") };
 
     /// <summary>
@@ -139,42 +139,42 @@ public sealed class HostFlowDiagram : UserControl
     /// Card with an icon, a title, an optional subtitle and an optional trailing icon. Null
     /// subtitle or trailing adds no element, leaving that row or column empty.
     /// </summary>
-    private static Border P(string icon, string title, string? subtitle, Brush fill, string? trailing = null)
+    private static Border Card(string icon, string title, string? subtitle, Brush fill, string? trailing = null)
     {
         var grid = new Grid { ColumnSpacing = 8 };
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        var symbol = I(icon, 16, Brush("TextFillColorSecondaryBrush")); symbol.VerticalAlignment = VerticalAlignment.Center;
+        var symbol = Icon(icon, 16, Brush("TextFillColorSecondaryBrush")); symbol.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(symbol);
         var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        stack.Children.Add(T(title, 14, Brush("TextFillColorPrimaryBrush"), true));
-        if (subtitle is not null) stack.Children.Add(T(subtitle, 12, Brush("TextFillColorSecondaryBrush")));
+        stack.Children.Add(Text(title, 14, Brush("TextFillColorPrimaryBrush"), true));
+        if (subtitle is not null) stack.Children.Add(Text(subtitle, 12, Brush("TextFillColorSecondaryBrush")));
         Grid.SetColumn(stack, 1); grid.Children.Add(stack);
-        if (trailing is not null) { var t = I(trailing, 14); t.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(t, 2); grid.Children.Add(t); }
+        if (trailing is not null) { var t = Icon(trailing, 14); t.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(t, 2); grid.Children.Add(t); }
         return new Border { CornerRadius = new(12), Padding = new(12, 8, 12, 8), Background = fill, Child = grid };
     }
 
     /// <summary>
-    /// Tile placed in column col of g. The brush both colors the badge and outlines the tile.
+    /// Tile placed in the given column of grid. The brush both colors the badge and outlines the tile.
     /// </summary>
-    private static void Bucket(Grid g, int col, string icon, string label, Brush border)
+    private static void Bucket(Grid grid, int column, string icon, string label, Brush accent)
     {
         var panel = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Center };
-        panel.Children.Add(new Border { Width = 22, Height = 22, CornerRadius = new(11), Background = border,
+        panel.Children.Add(new Border { Width = 22, Height = 22, CornerRadius = new(11), Background = accent,
             HorizontalAlignment = HorizontalAlignment.Center,
             Child = new TextBlock { Text = icon, FontSize = 12, FontWeight = FontWeights.Bold,
                 Foreground = new SolidColorBrush(IsDark ? Colors.Black : Colors.White),
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
-        var lbl = T(label, 12, Brush("TextFillColorPrimaryBrush"), true); lbl.TextAlignment = TextAlignment.Center; panel.Children.Add(lbl);
-        var tile = new Border { CornerRadius = new(10), BorderThickness = new(1.5), BorderBrush = border, Padding = new(6, 8, 6, 8), Child = panel };
-        Grid.SetColumn(tile, col); g.Children.Add(tile);
+        var lbl = Text(label, 12, Brush("TextFillColorPrimaryBrush"), true); lbl.TextAlignment = TextAlignment.Center; panel.Children.Add(lbl);
+        var tile = new Border { CornerRadius = new(10), BorderThickness = new(1.5), BorderBrush = accent, Padding = new(6, 8, 6, 8), Child = panel };
+        Grid.SetColumn(tile, column); grid.Children.Add(tile);
     }
 
     private static Border Scope(string label) => new()
     {
         CornerRadius = new(8), Padding = new(8, 5, 8, 5), Background = Muted(),
-        Child = T(label, 12, Brush("TextFillColorPrimaryBrush"))
+        Child = Text(label, 12, Brush("TextFillColorPrimaryBrush"))
     };
 
     private static Grid Pill(string icon, string text, Brush fill)
@@ -182,19 +182,19 @@ public sealed class HostFlowDiagram : UserControl
         var grid = new Grid { ColumnSpacing = 6 };
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
-        var symbol = I(icon, 12, fill);
+        var symbol = Icon(icon, 12, fill);
         symbol.VerticalAlignment = VerticalAlignment.Top;
         // A 2-pixel top offset lines the top-aligned icon up with the first line of wrapping text.
         symbol.Margin = new(0, 2, 0, 0);
         grid.Children.Add(symbol);
-        var textBlock = T(text, 12, fill); Grid.SetColumn(textBlock, 1); grid.Children.Add(textBlock);
+        var textBlock = Text(text, 12, fill); Grid.SetColumn(textBlock, 1); grid.Children.Add(textBlock);
         return grid;
     }
 
     private static Border Section(string title, UIElement content)
     {
         var stack = new StackPanel { Spacing = 10 };
-        stack.Children.Add(T(title, 13, Brush("TextFillColorSecondaryBrush"), true));
+        stack.Children.Add(Text(title, 13, Brush("TextFillColorSecondaryBrush"), true));
         stack.Children.Add(content);
         return new Border { CornerRadius = new(14), BorderThickness = new(1), BorderBrush = Brush("SurfaceStrokeColorDefaultBrush"), Padding = new(12), Child = stack };
     }
@@ -204,7 +204,7 @@ public sealed class HostFlowDiagram : UserControl
     /// </summary>
     private static FontIcon FlowConnector(bool narrow = false)
     {
-        var connector = I("\uE74B", narrow ? 12 : 14);
+        var connector = Icon("\uE74B", narrow ? 12 : 14);
         connector.HorizontalAlignment = HorizontalAlignment.Center;
         connector.Margin = new(0, narrow ? 0 : 6, 0, narrow ? 0 : 6);
         return connector;

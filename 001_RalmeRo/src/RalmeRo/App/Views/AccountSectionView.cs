@@ -40,8 +40,8 @@ public sealed class AccountSectionView : UserControl
     {
         if (Account is not { } account) return;
         var body = new StackPanel { Spacing = 12 };
-        var icon = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        icon.Children.Add(new Border
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        header.Children.Add(new Border
         {
             Style = (Style)Application.Current.Resources[SharedUi.TintedIconFrameStyle],
             Width = 32, Height = 32, CornerRadius = new CornerRadius(10),
@@ -50,8 +50,8 @@ public sealed class AccountSectionView : UserControl
         var title = PremiumUi.Text(Strings.Get("Account"), "GmBody", false);
         title.FontSize = 17;
         title.VerticalAlignment = VerticalAlignment.Center;
-        icon.Children.Add(title);
-        body.Children.Add(icon);
+        header.Children.Add(title);
+        body.Children.Add(header);
 
         if (account.IsSignedIn) AddSignedIn(body, account); else AddSignedOut(body, account);
         // A service error takes precedence over the local note, and is drawn in the danger colour;

@@ -58,8 +58,8 @@ namespace RalmeRo.App.Views
                 win.AppWindow.Changed -= OnAppWindowChanged;
             }
             ViewModel.PropertyChanged -= OnVMPropertyChanged;
-            var s = App.Current?.Settings;
-            if (s != null) s.PropertyChanged -= OnSettingsChanged;
+            var settings = App.Current?.Settings;
+            if (settings != null) settings.PropertyChanged -= OnSettingsChanged;
         }
 
         private void OnSettingsChanged(object sender, PropertyChangedEventArgs e)
@@ -81,10 +81,10 @@ namespace RalmeRo.App.Views
             App.Current?.MainWindowInstance?.ShowTab("settings");
         }
 
-        private void OnVMPropertyChanged(object? sender, PropertyChangedEventArgs d)
+        private void OnVMPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            var n = d.PropertyName;
-            if (n == nameof(HomeViewModel.State) || n == nameof(HomeViewModel.Condition))
+            var name = e.PropertyName;
+            if (name == nameof(HomeViewModel.State) || name == nameof(HomeViewModel.Condition))
                 UpdateState(animated: true);
         }
 

@@ -293,12 +293,12 @@ public sealed partial class HostsPage : Page
         Grid.SetColumn(toggle, 1);
         grid.Children.Add(toggle);
 
-        var delete2 = UiFactory.CreateConfirmButton(Strings.Get("Hosts_Delete"), () => _settings?.DeleteHost(entry.Name));
+        var deleteButton = UiFactory.CreateConfirmButton(Strings.Get("Hosts_Delete"), () => _settings?.DeleteHost(entry.Name));
         // The accessible name joins the delete label with the host name, so each row's delete
         // button can be told apart.
-        AutomationProperties.SetName(delete2, Strings.Get("Hosts_Delete") + Strings.Get("Hosts_StatusPrefix") + entry.Name);
-        Grid.SetColumn(delete2, 2);
-        grid.Children.Add(delete2);
+        AutomationProperties.SetName(deleteButton, Strings.Get("Hosts_Delete") + Strings.Get("Hosts_StatusPrefix") + entry.Name);
+        Grid.SetColumn(deleteButton, 2);
+        grid.Children.Add(deleteButton);
 
         return grid;
     }

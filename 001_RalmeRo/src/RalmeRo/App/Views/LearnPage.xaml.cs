@@ -70,18 +70,18 @@ public sealed partial class LearnPage : Page
     }
 
     /// <summary>
-    /// Both key and section are resolved through Strings.Get.
+    /// Both key and tipKey are resolved through Strings.Get.
     /// </summary>
-    private static StackPanel Header(string key, string section)
+    private static StackPanel Header(string key, string tipKey)
     {
-        var body = Strings.Get(key, null);
+        var title = Strings.Get(key, null);
         var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        var heading = PremiumUi.Text(body, "SubsectionTitle", true);
+        var heading = PremiumUi.Text(title, "SubsectionTitle", true);
         heading.VerticalAlignment = VerticalAlignment.Center;
         panel.Children.Add(heading);
-        // The info button gets the heading text together with the string looked up by the section
-        // key. Each section key is a second lookup key, not displayed text.
-        panel.Children.Add(UiFactory.CreateFlyoutButton(body, Strings.Get(section, null)));
+        // The info button gets the heading text together with the string looked up by
+        // tipKey. Each tipKey is a second lookup key, not displayed text.
+        panel.Children.Add(UiFactory.CreateFlyoutButton(title, Strings.Get(tipKey, null)));
         return panel;
     }
 }

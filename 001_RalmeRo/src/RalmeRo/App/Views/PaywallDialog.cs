@@ -304,16 +304,16 @@ public sealed class PaywallDialog
             return;
         }
 
-        var account = new StackPanel { Spacing = 4 };
+        var plans = new StackPanel { Spacing = 4 };
 
         // A blank box here reads to the user as an empty plan list.
         if (_packages is null && !_loadFailed)
         {
-            account.Children.Add(PremiumUi.Text(Strings.Get("Premium_PlansLoading"), ResourceKeys.EA(), center: true));
+            plans.Children.Add(PremiumUi.Text(Strings.Get("Premium_PlansLoading"), ResourceKeys.EA(), center: true));
         }
         else if (_packages is null or { Count: 0 })
         {
-            account.Children.Add(PremiumUi.Text(Strings.Get("Premium_NoPlans"), ResourceKeys.EA(), center: true));
+            plans.Children.Add(PremiumUi.Text(Strings.Get("Premium_NoPlans"), ResourceKeys.EA(), center: true));
         }
         else
         {
@@ -350,12 +350,12 @@ public sealed class PaywallDialog
                     }
                 };
 
-                (yearly ? account : rest).Children.Add(radio);
+                (yearly ? plans : rest).Children.Add(radio);
             }
             if (rest.Children.Count > 0)
             {
                 var selectedType = RevenueCatClient.PackageType(_selected);
-                account.Children.Add(new Expander
+                plans.Children.Add(new Expander
                 {
                     Header = Strings.Get("Premium_OtherPlans"),
                     Content = rest,
@@ -368,7 +368,7 @@ public sealed class PaywallDialog
             }
         }
 
-        body.Children.Add(AccountPanel(account));
+        body.Children.Add(AccountPanel(plans));
 
         body.Children.Add(PremiumUi.Text(Strings.Get("Premium_CheckoutNote"), ResourceKeys.eD(), center: true));
         var perk = Strings.Get("Premium_Paywall");
@@ -390,9 +390,9 @@ public sealed class PaywallDialog
             }
             else
             {
-                var signIn = PremiumUi.Soft(Strings.Get("Account_SignIn"), accent: ResourceKeys.EC());
+                var signIn = PremiumUi.Soft(Strings.Get("Account_SignIn"), accentGlyph: ResourceKeys.EC());
                 signIn.Click += OnSignIn;
-                var secondSignIn = PremiumUi.Soft(Strings.Get(ResourceKeys.ED()), accent: ResourceKeys.Ed());
+                var secondSignIn = PremiumUi.Soft(Strings.Get(ResourceKeys.ED()), accentGlyph: ResourceKeys.Ed());
                 secondSignIn.Click += OnSecondarySignIn;
                 accountControls.Children.Add(signIn);
                 accountControls.Children.Add(secondSignIn);

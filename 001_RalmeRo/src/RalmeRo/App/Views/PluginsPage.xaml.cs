@@ -190,7 +190,7 @@ public sealed partial class PluginsPage
             ScamSourceText.Visibility = Visibility.Collapsed;
             return;
         }
-        Brush? link = (Brush?)Application.Current.Resources["TextAccentFillColorPrimaryBrush"];
+        Brush? linkBrush = (Brush?)Application.Current.Resources["TextAccentFillColorPrimaryBrush"];
         var first = true;
         if (s.SourceName is not null || s.Homepage is not null) {
             Separate(ref first);
@@ -198,9 +198,9 @@ public sealed partial class PluginsPage
             // Homepage is non-null here whenever SourceName is null, because of the check above.
             string displayed = s.SourceName ?? s.Homepage!.Host;
             if (s.Homepage is { } homepage) {
-                var link2 = new Hyperlink { NavigateUri = homepage, Foreground = link };
-                link2.Inlines.Add(new Run { Text = displayed });
-                ScamSourceText.Inlines.Add(link2);
+                var homepageLink = new Hyperlink { NavigateUri = homepage, Foreground = linkBrush };
+                homepageLink.Inlines.Add(new Run { Text = displayed });
+                ScamSourceText.Inlines.Add(homepageLink);
             } else ScamSourceText.Inlines.Add(new Run { Text = displayed });
         }
         if (s.License is { } license) {
@@ -209,7 +209,7 @@ public sealed partial class PluginsPage
         }
         if (s.ReportUrl is { } report) {
             Separate(ref first);
-            var reportLink = new Hyperlink { NavigateUri = report, Foreground = link };
+            var reportLink = new Hyperlink { NavigateUri = report, Foreground = linkBrush };
             reportLink.Inlines.Add(new Run { Text = Strings.Get("PluginsReportLink") });
             ScamSourceText.Inlines.Add(reportLink);
         }

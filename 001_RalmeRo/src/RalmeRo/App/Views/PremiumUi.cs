@@ -112,8 +112,8 @@ public static class PremiumUi
 
     /// <summary>Centered pill on the elevated-surface ink (non-mint actions); an accent glyph is drawn in
     /// the mint accent.</summary>
-    public static Button Soft(string text, string? glyph = null, string? accent = null) =>
-        Soft(text, accent is not null ? new FontIcon { Glyph = accent, FontSize = 15, Foreground = Brush("GmMint") }
+    public static Button Soft(string text, string? glyph = null, string? accentGlyph = null) =>
+        Soft(text, accentGlyph is not null ? new FontIcon { Glyph = accentGlyph, FontSize = 15, Foreground = Brush("GmMint") }
             : glyph is null ? null : new FontIcon { Glyph = glyph, FontSize = 15 });
 
     /// <summary>Soft pill with a custom leading icon element.</summary>

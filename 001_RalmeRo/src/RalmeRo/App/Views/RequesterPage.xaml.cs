@@ -61,12 +61,12 @@ public sealed partial class RequesterPage : Page
 
     void StatusChip_Click(object sender, RoutedEventArgs e)
     {
-        if (Element(sender) is StatusChip chip) ViewModel.SelectStatus(chip.Kind);
+        if (BoundItem(sender) is StatusChip chip) ViewModel.SelectStatus(chip.Kind);
     }
 
     async void AppFilterChip_Click(object sender, RoutedEventArgs e)
     {
-        if (Element(sender) is not AppChoice choice) return;
+        if (BoundItem(sender) is not AppChoice choice) return;
         // While locked, tapping an app chip opens the paywall instead of applying the filter.
         if (AppFilterLocked) { await SelectPlanAsync(); return; }
         ViewModel.SelectApp(choice.Name);
@@ -74,7 +74,7 @@ public sealed partial class RequesterPage : Page
 
     async void TimelineFlow_Tapped(object sender, RoutedEventArgs e)
     {
-        if (Element(sender) is not RequesterRow row) return;
+        if (BoundItem(sender) is not RequesterRow row) return;
         // The row checks come in order: an app group row, then a domain group row, then a single
         // flow. Only a single flow opens the manage dialog.
         if (row.GroupApp is { } app)
@@ -94,7 +94,7 @@ public sealed partial class RequesterPage : Page
     /// Templates set Tag to the bound item; DataContext is the fallback. Any sender that is not a
     /// FrameworkElement yields null, and callers then do nothing.
     /// </summary>
-    static object? Element(object sender) =>
+    static object? BoundItem(object sender) =>
         sender is FrameworkElement element ? element.Tag ?? element.DataContext : null;
 
     async Task ShowActionsAsync(string title, Func<ContentDialog, UIElement> build)
@@ -303,10 +303,10 @@ public sealed partial class RequesterPage : Page
                     // Block is disabled only when it is not already the current rule and the block
                     // list is full. A domain that is already blocked keeps its choice enabled and
                     // can still be reselected.
-                    var blockedAndFull = rule == DomainRule.Block
+                    var blockUnavailable = rule == DomainRule.Block
                         && current != DomainRule.Block
                         && ViewModel.BlockListFull;
-                    choiceList.Children.Add(Choice(title, hint, rule == current, !blockedAndFull, () =>
+                    choiceList.Children.Add(Choice(title, hint, rule == current, !blockUnavailable, () =>
                     {
                         // A rejected SetRule leaves the list untouched, so the marks keep showing
                         // the rule that is really in effect.

@@ -144,7 +144,7 @@ public sealed class RouteHomeCard : UserControl
             footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var manage = UiFactory.CreateIconTextButton(Strings.Get("Home_Route_Manage"), Icons.Route);
-            manage.Click += async (_, _) => await RouteDialogGuard.ShowRouteSelector(this);
+            manage.Click += async (_, _) => await RouteDialogGuard.ShowNewProxyEditorAsync(this);
             footer.Children.Add(manage);
 
             // Column 1 exists even when unlocked, so the full-page button stays in column 3 either

@@ -239,7 +239,7 @@ public sealed partial class RoutePage : Page
 
     async void OnCreateProxy(object sender, RoutedEventArgs e)
     {
-        await RouteDialogGuard.ShowRouteSelector(this);
+        await RouteDialogGuard.ShowNewProxyEditorAsync(this);
     }
 
     Border BuildSitesDevice(RouteSelection routing)
@@ -251,14 +251,14 @@ public sealed partial class RoutePage : Page
             Strings.Get("route.sites.sub"), routing.Locked));
         // Rules are drawn in list order, which is the order they are shown to the user; the move
         // buttons change that order.
-        var route = settings.RouteRules;
-        if (route.Count == 0)
+        var rules = settings.RouteRules;
+        if (rules.Count == 0)
             content.Children.Add(PremiumUi.Text(Strings.Get("route.sites.empty"), UiType.CaptionStrong, true));
-        for (var i = 0; i < route.Count; i++)
+        for (var i = 0; i < rules.Count; i++)
         {
             if (i > 0)
                 content.Children.Add(PremiumUi.Divider());
-            content.Children.Add(RouteRow(settings, route[i], i, route.Count));
+            content.Children.Add(RouteRow(settings, rules[i], i, rules.Count));
         }
         content.Children.Add(PremiumUi.Divider());
         var add = UiFactory.CreateIconTextButton(Strings.Get("route.sites.add"), Glyphs.Add);
@@ -300,9 +300,9 @@ public sealed partial class RoutePage : Page
         var labels = new StackPanel { Spacing = 1 };
         // A rule whose outbound matches no channel Id is labelled with the "off" text. For
         // example, a deleted proxy leaves its rules reading as off.
-        var general = settings.Proxies.FirstOrDefault(p => p.Id == rule.Outbound)?.Name
+        var outboundName = settings.Proxies.FirstOrDefault(p => p.Id == rule.Outbound)?.Name
             ?? Strings.Get("route.proxy.off");
-        var heading = PremiumUi.Text(general, UiType.BodyStrong, false);
+        var heading = PremiumUi.Text(outboundName, UiType.BodyStrong, false);
         heading.FontWeight = FontWeights.SemiBold;
         heading.TextTrimming = TextTrimming.CharacterEllipsis;
         labels.Children.Add(heading);
@@ -311,7 +311,7 @@ public sealed partial class RoutePage : Page
         labels.Children.Add(detail);
         Grid.SetColumn(labels, 1);
         body.Children.Add(labels);
-        var open = UiFactory.CreatePlainButton(body, general);
+        var open = UiFactory.CreatePlainButton(body, outboundName);
         open.Click += async (_, _) => await EditRuleAsync(rule);
         row.Children.Add(open);
 

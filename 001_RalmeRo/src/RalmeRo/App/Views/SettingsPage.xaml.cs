@@ -326,8 +326,8 @@ public sealed partial class SettingsPage : Page
 
     private async void OnCheckForUpdates(object sender, RoutedEventArgs e)
     {
-        var updates = App.Current?.Prompts;
-        if (updates == null) return;
+        var prompts = App.Current?.Prompts;
+        if (prompts == null) return;
 
         CheckUpdatesButton.IsEnabled = false;
         UpdateStatus.Text = Strings.Get(ResourceKeys.rY());
@@ -335,7 +335,7 @@ public sealed partial class SettingsPage : Page
         {
             // The "checking" text is replaced by the result. The finally block re-enables the
             // button even if the check throws.
-            UpdateStatus.Text = await updates.CheckNowAsync();
+            UpdateStatus.Text = await prompts.CheckNowAsync();
         }
         finally
         {
