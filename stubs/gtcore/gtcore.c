@@ -2,7 +2,7 @@
  * gtcore.c - a plain stand-in for the product's native core "gtcore"; NOT the real engine.
  *
  * The real gtcore is a packet engine (DPI bypass on a TUN adapter) that can't be had here. This
- * stand-in exports the same C entry points (003_RalmeRoService/src/Native/GtCoreNative.cs) so the
+ * stand-in exports the same C entry points (RalmeRo.Service/src/Native/GtCoreNative.cs) so the
  * service's own code runs for real on Linux. It does no packet work and no desync: tun mode is
  * unsupported (-5); socks mode runs a plain SOCKS5 proxy (no auth, CONNECT) that applies the
  * config's block/allow/desync lists and host overrides, relays bytes as they are and records each

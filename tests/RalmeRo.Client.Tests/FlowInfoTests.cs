@@ -52,7 +52,7 @@ public class FlowInfoTests
     public void SortChoicesFollowTheFlowSortOrder()
     {
         // RequesterViewModel needs the window to build, so its SortChoices list is read from the source.
-        var source = File.ReadAllText(Path.Combine(StringResourcesTests.Root, "001_RalmeRo", "src", "RalmeRo", "App", "ViewModels", "RequesterViewModel.cs"));
+        var source = File.ReadAllText(Path.Combine(StringResourcesTests.Root, "RalmeRo", "src", "RalmeRo", "App", "ViewModels", "RequesterViewModel.cs"));
         var list = Regex.Match(source, @"SortChoices[^\[]*\[(.*?)\];", RegexOptions.Singleline).Groups[1].Value;
 
         Assert.Equal(Enum.GetNames<FlowSort>(), Regex.Matches(list, @"Strings\.RequesterSort(\w+)").Select(m => m.Groups[1].Value));

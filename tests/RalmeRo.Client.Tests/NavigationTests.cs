@@ -10,7 +10,7 @@ public class NavigationTests
     [Fact]
     public void EveryTabTagOpensThePageItNames()
     {
-        var window = XDocument.Load(Path.Combine(StringResourcesTests.Root, "001_RalmeRo", "src", "RalmeRo", "App", "MainWindow.xaml"));
+        var window = XDocument.Load(Path.Combine(StringResourcesTests.Root, "RalmeRo", "src", "RalmeRo", "App", "MainWindow.xaml"));
         var tags = window.Descendants().Select(e => (string?)e.Attribute("Tag")).OfType<string>().ToList();
 
         Assert.Contains("requester", tags);

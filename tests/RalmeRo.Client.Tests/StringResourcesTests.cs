@@ -11,7 +11,7 @@ public class StringResourcesTests
     internal static readonly string Root = FindRoot(new DirectoryInfo(AppContext.BaseDirectory));
 
     static readonly Dictionary<string, string> Resw =
-        XDocument.Load(Path.Combine(Root, "001_RalmeRo", "Strings", "en-US", "Resources.resw")).Root!
+        XDocument.Load(Path.Combine(Root, "RalmeRo", "Strings", "en-US", "Resources.resw")).Root!
             .Elements("data").ToDictionary(d => (string)d.Attribute("name")!, d => (string)d.Element("value")!);
 
     static string FindRoot(DirectoryInfo? dir) =>
@@ -21,7 +21,7 @@ public class StringResourcesTests
     /// <summary>Each literal key with its Format argument count (null for Get and Localize).</summary>
     static IEnumerable<(string Key, int? Args, string Where)> Lookups()
     {
-        foreach (var path in Directory.EnumerateFiles(Path.Combine(Root, "001_RalmeRo", "src"), "*", SearchOption.AllDirectories))
+        foreach (var path in Directory.EnumerateFiles(Path.Combine(Root, "RalmeRo", "src"), "*", SearchOption.AllDirectories))
         {
             var text = File.ReadAllText(path);
             var where = Path.GetRelativePath(Root, path);
