@@ -90,7 +90,7 @@ public sealed class HostFlowDiagram : UserControl
         {
             Strings.Get("Diagram.OptionalApps"),
             Strings.Get("Diagram.ThisApp"),
-            "Diagram.Vpn",
+            Strings.Get("Diagram.Vpn"),
             Strings.Get("Diagram.HTTP3Internet")
         };
         // Lays out the four labels in a 2x2 grid: index 0 → (row 0, col 0), 1 → (0, 1), 2 → (1,
