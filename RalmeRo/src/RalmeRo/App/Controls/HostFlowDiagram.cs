@@ -133,7 +133,7 @@ public sealed class HostFlowDiagram : UserControl
     /// isn't a Brush.
     /// </summary>
     private static Brush Brush(string resource) => (Brush)Application.Current.Resources[resource];
-    private static Brush Muted() => Brush("TextFillColorSecondaryBrush");
+    private static Brush Muted() => Brush("CardBackgroundFillColorSecondaryBrush");
 
     /// <summary>
     /// Card with an icon, a title, an optional subtitle and an optional trailing icon. Null
