@@ -138,8 +138,8 @@ public sealed partial class HostsPage : Page
 
             actions.Children.Add(CreateMoreMenu());
 
-            var resetButton = UiFactory.CreateIconTextButton(Strings.Get("Hosts_Reset"), "Hosts_ResetConfirm");
-            actions.Children.Add(resetButton);
+            var exportButton = UiFactory.CreateIconTextButton(Strings.Get("Hosts_Export"), "");
+            actions.Children.Add(exportButton);
             editor.Children.Add(actions);
 
             var saved = HostRuleHelpers.CreateIconTextRow("", Strings.Get("Hosts_Saved"));
@@ -160,7 +160,7 @@ public sealed partial class HostsPage : Page
                 }
             }
 
-            resetButton.Click += OnSaveClickedAsync;
+            exportButton.Click += OnSaveClickedAsync;
 
             if (atLimit)
                 editor.Children.Add(HostRuleHelpers.CreateWarningText(Strings.Format("Hosts_LimitReached", MaxHosts)));
